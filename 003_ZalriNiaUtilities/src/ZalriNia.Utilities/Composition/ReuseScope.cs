@@ -1,0 +1,25 @@
+namespace ZalriNia.Utilities.Composition
+{
+    /// <summary>
+    /// Defines the different types of reuse scopes.
+    /// </summary>
+    public enum ReuseScope
+    {
+        /// <summary>
+        /// Indicates that instances of a service are not cached. The service instance will be
+        /// always disposed together with its container. 
+        /// </summary>
+        None,
+
+        /// <summary>
+        /// Indicates that instances of a service are cached by the container who created the instance
+        /// or one level above depending on where the service was registered.
+        /// </summary>
+        Container,
+
+        /// <summary>
+        /// Indicates that instances of a service are cached by the container that created the instance. 
+        /// </summary>
+        Global
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalriNia.Installer.Bootstrapper.Messages
+{
+    public class LanguageChangedMessage
+    {
+        public string Language { get; set; }
+    }
+}

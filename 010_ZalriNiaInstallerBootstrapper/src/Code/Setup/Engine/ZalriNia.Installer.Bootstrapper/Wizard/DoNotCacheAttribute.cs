@@ -1,0 +1,8 @@
+using System;
+
+namespace ZalriNia.Installer.Bootstrapper.Wizard
+{
+	public class DoNotCacheAttribute : Attribute
+	{
+	}
+}

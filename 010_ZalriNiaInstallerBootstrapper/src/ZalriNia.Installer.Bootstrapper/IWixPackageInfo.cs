@@ -1,0 +1,7 @@
+namespace ZalriNia.Installer.Bootstrapper
+{
+    public interface IWixPackageInfo
+    {
+        PackageInformation this[string index] { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalriNia.Installer.Bootstrapper
+{
+	public enum InstallerMode
+	{
+		Install,
+		Uninstall,
+		Maintenance
+	}
+}

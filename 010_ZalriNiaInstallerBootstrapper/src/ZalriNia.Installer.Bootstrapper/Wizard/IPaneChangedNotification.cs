@@ -1,0 +1,7 @@
+namespace ZalriNia.Installer.Bootstrapper.Wizard
+{
+    public interface IPaneChangedNotification
+    {
+        void PaneChanged();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalriNia.Installer.Bootstrapper.Wizard
+{
+    public interface IWizardPaneHost
+    {
+        IWizardController Wizard { get; set; }
+
+        void LoadPane(IWizardPaneModel pane);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalriNia.Reporting
+{
+    class HelperClass
+    {
+        public HelperClass()
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace ZalriNia.Reporting
+{
+    public static class ReportingDataAccessLayerFactory
+    {
+
+        public static IReportingDataAccessLayerFactory UsingFirebird(string filename)
+        {
+            return new FirebirdBasedReportingDalFactory {Filename = filename};
+        }
+
+        public static IReportingDataAccessLayerFactory UsingMsSql(string connectionString)
+        {
+            return new MsSqlBasedReportingDalFactory {ConnectionString = connectionString};
+        }
+    }
+}
