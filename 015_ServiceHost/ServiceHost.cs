@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting;
 using System.Threading;
 using System.Xml.Linq;
 using ZalriNia.Logger;
@@ -9,8 +10,9 @@ using ZalriNia.Logger;
 namespace ML.Svc
 {
     /// <summary>
-    /// Loads the plugins named in the &lt;plugins&gt; section of its config, each in its own AppDomain with its own
-    /// config file, calls Init(host) then Start(), and Stop() on each when asked to stop.
+    /// Publishes the services of its remoting configuration, then loads the plugins named in the &lt;plugins&gt; section of
+    /// its config, each in its own AppDomain with its own config file, calls Init(host) then Start(), and Stop() on each
+    /// when asked to stop.
     /// </summary>
     public class ServiceHost : MarshalByRefObject, IServiceHost
     {
@@ -35,6 +37,9 @@ namespace ML.Svc
 
         public void Load(string hostConfigFile)
         {
+            RemotingConfiguration.Configure(hostConfigFile, false);
+            foreach (WellKnownServiceTypeEntry service in RemotingConfiguration.GetRegisteredWellKnownServiceTypes())
+                Log.Info("Published {0} as {1}", service.TypeName, service.ObjectUri);
             XElement plugins = XDocument.Load(hostConfigFile).Root.Element("plugins");
             foreach (XElement plugin in plugins == null ? Enumerable.Empty<XElement>() : plugins.Elements("plugin"))
                 Load((string)plugin.Attribute("type"), (string)plugin.Attribute("assembly"), (string)plugin.Attribute("config"));

@@ -12,7 +12,7 @@ using ZalriNia.Logger;
 using ZalriNia.Utilities.WCF;
 using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
-using MEC.RemotingActivator;
+using MEC;
 using Module = MEC.Configuration.Base.Module;
 
 namespace ZalriNia.CentralizedConfiguration

@@ -24,7 +24,7 @@ using ZalriNia.ControlLists.WebControlList.LocalWhitelist;
 using ZalriNia.ControlLists.WebControlList.TrustedBlacklist;
 using ZalriNia.ControlLists.WebControlList.TrustedWhitelist;
 using ZalriNia.Logger;
-using ZalriNia.RemotingActivator;
+using MEC;
 using ZalriNia.Utilities;
 using ZalriNia.Utilities.WCF;
 using MEC.Configuration.Base;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.Common;
 using MEC.Configuration.Base;
-using MEC.RemotingActivator;
+using MEC;
 using MEC.Configuration.Base.ControlLists;
 using ZalriNia.Logger;
 using System.Data.SqlServerCe;

@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Data.SqlTypes;
 using System.Data.SqlServerCe;
 
-using MEC.RemotingActivator.MultiNode;
+using MEC;
 
 using MEC.Configuration.Base;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Schema;
 using MEC.Configuration.Base;
-using MEC.RemotingActivator;
+using MEC;
 
 namespace ZalriNia.PatchChecker
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZalriNia.Logger;
-using MEC.RemotingActivator;
+using MEC;
 using MEC.TicketManager.Base;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;

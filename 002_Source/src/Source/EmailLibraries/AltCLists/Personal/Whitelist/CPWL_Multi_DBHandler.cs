@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;
-using MEC.RemotingActivator;
+using MEC;
 using MEC.TicketManager.Base;
 using ZalriNia.Logger;
 

@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using System.Threading;
+using MEC.Configuration.Base;
+
+namespace MEC.ConfigurationServices
+{
+    /// <summary>
+    /// The product's configuration rules, read from the settings file. The service host publishes it over .NET Remoting;
+    /// in a process whose remoting configuration names it, CreateInstance returns the published one.
+    /// </summary>
+    public class ConfigurationService : MarshalByRefObject
+    {
+        private static int _usn;
+
+        public static ConfigurationService CreateInstance()
+        {
+            return new ConfigurationService();
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        public int InternalContextValue { get; set; }
+
+        public IRule Read(string uri)
+        {
+            Rule rule = ProductSettings.Load().Rules.FirstOrDefault(r => r.Uri == uri);
+            if (rule == null)
+                throw new ArgumentException("The product settings hold no rule " + uri, "uri");
+            return rule;
+        }
+
+        /// <summary>Moves the update sequence number, so that readers of the configuration read it again.</summary>
+        public void TriggerUSNUpdate()
+        {
+            Interlocked.Increment(ref _usn);
+        }
+
+        public void UnInit()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MEC.TicketManager.Base
+{
+    public interface ITicketManager
+    {
+        bool SetCertificatesSynched(List<string> certificateIds);
+    }
+}
