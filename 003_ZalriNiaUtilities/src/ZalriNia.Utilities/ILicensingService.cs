@@ -43,6 +43,7 @@ namespace ZalriNia.Utilities
 
     public enum ProductEdition
     {
+        Unknown = 0,
         AntispamOnly = 1,
         AntivirusOnly = 2,
         Combined = 3

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using LANDETRO.MimeCOM;
-using LANDETRO.MimeCOM.Collections;
 using ZalriNia.Utilities.NativeWrappers.Interop;
 
 namespace ZalriNia.Utilities.NativeWrappers {

@@ -75,7 +75,7 @@ namespace ZalriNia.Utilities.Web
             #region Set ASP.NET to allowed list
             Log.Info("Adding ISAPI and Filter modules and any restrictions meta data");
 
-            var aspNetFilterPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Microsoft.NET", AspNetRegIisApplication.GetAspNetFilterBasePath());
+            var aspNetFilterPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "Microsoft.NET", AspNetRegIisApplication.GetAspNetFilterBasePath());
             Log.Info("Adding ASP.NET Filter module [{0}]", aspNetFilterPath);
 
             ConfigurationElementCollection fitlersCollection = GetConfigurationSectionEntries(null, null, WebServerIsapifilters);
@@ -86,7 +86,7 @@ namespace ZalriNia.Utilities.Web
             filterElement["enableCache"] = true;
             fitlersCollection.Add(filterElement);
 
-            var aspNetIsapiPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Microsoft.NET", AspNetRegIisApplication.GetAspNetIsapiBasePath());
+            var aspNetIsapiPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "Microsoft.NET", AspNetRegIisApplication.GetAspNetIsapiBasePath());
             Log.Info("Adding ASP.NET ISAPI restrictions [{0}]", aspNetIsapiPath);
 
             ConfigurationElementCollection restrictionsCollection = GetConfigurationSectionEntries(null, null, WebServerSecurityIsapiCgiRestrictions);

@@ -127,7 +127,7 @@ namespace ZalriNia.Utilities
                     {
                         OleDbConnectionStringBuilder sb = new OleDbConnectionStringBuilder();
 
-                        if (Environment.Is64BitProcess)
+                        if (System.Environment.Is64BitProcess)
                         {
                             sb.Provider = "Microsoft.ACE.OLEDB.12.0";
                         }

@@ -125,7 +125,7 @@ namespace ZalriNia.Utilities
         {
             using (RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(registryHive, registryView))
             {
-                using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(path))
+                using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(path, true))
                 {
                     if (registryKey == null)
                         return false;
@@ -143,7 +143,7 @@ namespace ZalriNia.Utilities
         {
             using (RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(registryHive, registryView))
             {
-                using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(path))
+                using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(path, true))
                 {
                     registryKey.DeleteValue(valueName, true);
                 }

@@ -8,6 +8,7 @@ using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 using System.DirectoryServices.AccountManagement;
+using ZalriNia.Utilities.NativeWrappers;
 
 namespace MEC.Sid
 {
