@@ -129,7 +129,7 @@ namespace MEC.ReportingActivity
             if (_reportingActivity.Enabled)
             {
                 var propBag = msg as IMiddleManPropertyBagEnum;
-                var item = new Item.Item(propBag);
+                var item = new Item(propBag);
                 foreach (var key in item.Properties.Keys)
                 {
                     var value = item.Properties[key];

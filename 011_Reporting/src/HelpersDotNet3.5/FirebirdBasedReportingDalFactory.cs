@@ -50,7 +50,8 @@ namespace ZalriNia.Reporting
                         Database = Filename,
                         UserID = "SYSDBA",
                         Password = "masterkey",
-                        ServerType = FbServerType.Embedded
+                        ServerType = FbServerType.Embedded,
+                        Pooling = false // the client's pool closes embedded connections in parallel, which hangs Firebird 3's engine
                     };
 
             ConnectionString = fb.ToString();
@@ -241,7 +242,7 @@ namespace ZalriNia.Reporting
                 if (ver == 5)
                 {
                     // Current version
-                    v = new DataView(conn.GetSchema(FbMetaDataCollectionNames.Columns));
+                    v = new DataView(conn.GetSchema("Columns"));
                 }
                 else
                 {

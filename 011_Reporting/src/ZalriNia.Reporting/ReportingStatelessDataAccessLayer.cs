@@ -24,7 +24,7 @@ namespace ZalriNia.Reporting
 		{
 			_sessionFactory = sessionFactory;
 			_connection = connection;
-			_session = _sessionFactory.OpenStatelessSession(connection);
+			_session = _sessionFactory.OpenStatelessSession((System.Data.Common.DbConnection)connection);
 		}
 		public ISessionFactory SessionFactory
 		{

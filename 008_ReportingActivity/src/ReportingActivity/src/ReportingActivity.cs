@@ -89,7 +89,7 @@ namespace MEC.ReportingActivity
                 senderAddress = (string) item.Properties[ItemSchema.PROPID_ItemSenderName];
             }
             Log.Info("Sender Address - [{0}]", senderAddress);
-            rec.Sender = new EmailAddress(senderAddress, IsLocal(senderAddress));
+            rec.Sender = new ReportingEmailAddress(senderAddress, IsLocal(senderAddress));
             Log.Info("ProcessItem:: Sender {0}", rec.Sender.Address);
 
             rec.ScanDateTime = (System.DateTime)(item.Properties[ItemSchema.PROPID_ItemScanDateTime] ?? System.DateTime.Now);
@@ -110,7 +110,7 @@ namespace MEC.ReportingActivity
             }
 
             rec.Recipients.AddRange(addrTo.Split(new []{','}).Select(addr => 
-                new EmailAddress(addr, IsLocal(addr))));
+                new ReportingEmailAddress(addr, IsLocal(addr))));
 
             var threatInfo = ItemHelpers.GetValue<string>(item, ItemSchema.PROPID_ItemThreatReport, null);
             var threats = new System.Collections.Generic.List<IThreatInfo>();

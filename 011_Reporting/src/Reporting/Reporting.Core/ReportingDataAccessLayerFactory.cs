@@ -8,6 +8,11 @@ namespace ZalriNia.Reporting
             return new FirebirdBasedReportingDalFactory {Filename = filename};
         }
 
+        public static IReportingDataAccessLayerFactory UsingJet(string filename)
+        {
+            return new JetBasedReportingDalFactory {Filename = filename};
+        }
+
         public static IReportingDataAccessLayerFactory UsingMsSql(string connectionString)
         {
             return new MsSqlBasedReportingDalFactory {ConnectionString = connectionString};

@@ -10,6 +10,7 @@ namespace ZalriNia.Reporting
     /// </summary>
     public enum ReportingAntispamPluginId
     {
+        Unknown = 0,
         Blacklist = 1,
         Whitelist = 1,
         HeaderChecking = 2,
@@ -57,8 +58,9 @@ namespace ZalriNia.Reporting
         string _messageId;
         public ReportEntry()
         {
-            Recipients = new List<EmailAddress>();
+            Recipients = new List<ReportingEmailAddress>();
             Threats = new ThreatInfoCollection();
+            ServerName = System.Net.Dns.GetHostName(); // the server that processed the email: this one
         }
 
         /// <summary>
@@ -108,12 +110,17 @@ namespace ZalriNia.Reporting
         /// <summary>
         /// Gets or sets the email sender
         /// </summary>
-        public EmailAddress Sender { get; set; }
+        public ReportingEmailAddress Sender { get; set; }
 
         /// <summary>
         /// Gets the email recipients
         /// </summary>
-        public ICollection<EmailAddress> Recipients { get; private set; }
+        public ICollection<ReportingEmailAddress> Recipients { get; private set; }
+
+        /// <summary>
+        /// Gets or sets the name of the server that processed the email
+        /// </summary>
+        public string ServerName { get; set; }
 
         /// <summary>
         /// Gets the list of threats detected on this message
@@ -230,6 +237,7 @@ namespace ZalriNia.Reporting
         Internal,
         Downloaded,
         Mixed,
-        Unknown
+        Unknown,
+        Holding
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
-using System.Data.OleDb;
+using OleDbConnection = NHibernate.JetDriver.JetDbConnection; // Mono implements no OLE DB: Jet is reached through the Jet driver
+using OleDbConnectionStringBuilder = NHibernate.JetDriver.JetConnectionStringBuilder;
 using System.IO;
 using FluentNHibernate.Cfg.Db;
 using MEC.ConfigurationServices;
@@ -111,7 +112,7 @@ namespace ZalriNia.Reporting
 			InitializeSessionFactory();
 		}
 
-		public IReportingDataAccessLayer Open()
+		public IReportingDataAccessLayer Open(bool stateless = false)
 		{
 			if ((++_counter) == 1000)
 			{
@@ -302,7 +303,7 @@ namespace ZalriNia.Reporting
 						destDBFullPath = destDBFullPath.Replace(":", "");
 						destDBFullPath = destDBFullPath.Replace(" ", "");
 
-						destDBFullPath = sourceDBFullPath.Substring(0, sourceDBFullPath.LastIndexOf("\\") + 1) + destDBFullPath;
+						destDBFullPath = sourceDBFullPath.Substring(0, sourceDBFullPath.LastIndexOf(Path.DirectorySeparatorChar) + 1) + destDBFullPath;
 						_log.Info("Dest DB Path: [{0}]", destDBFullPath);
 
 						File.Move(sourceDBFullPath, destDBFullPath);

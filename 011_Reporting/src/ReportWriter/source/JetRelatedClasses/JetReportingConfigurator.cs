@@ -1,5 +1,7 @@
 using System;
-using System.Data.OleDb;
+using OleDbCommand = NHibernate.JetDriver.JetDbCommand; // Mono implements no OLE DB: Jet is reached through the Jet driver
+using OleDbConnection = NHibernate.JetDriver.JetDbConnection;
+using OleDbConnectionStringBuilder = NHibernate.JetDriver.JetConnectionStringBuilder;
 using System.IO;
 using FluentNHibernate.Cfg;
 using FluentNHibernate.Cfg.Db;

@@ -28,6 +28,8 @@ namespace ZalriNia.Reporting
                 _log.Error("Factory == null - Factory not setup properly!!");
                 throw new InvalidOperationException("Factory not setup properly");
             }
+
+            Factory.InitializeBackend();
         }
 
         public void Write(ReportEntry entry)

@@ -7,7 +7,7 @@ namespace ZalriNia.Reporting
 {
     class CSchemaChecker
     {
-        public static string[] tableNames = { "landetro_dle_db_version", "meces_emailusers", "meces_malware", "meces_spam", "meces_users", "meces_processed", "meces_blockreasons" };
+        public static string[] tableNames = { "landetro_dle_db_version", "meces_emailusers", "meces_malware", "meces_spam", "meces_users", "meces_processed", "meces_blockreasons", "meces_servers" };
         private static ILoggerEx _log = LogManager.GetLogger("ReportWriter");
         public static bool CheckSchema(DataView dvColumns)
         {
@@ -316,9 +316,9 @@ namespace ZalriNia.Reporting
 
 
                     case "meces_processed":
-                        if (dvColumns.Count != 6)
+                        if (dvColumns.Count != 7)
                         {
-                            _log.Error("Table [{0}] should have exactly 6 columns only!!", userSqlTables);
+                            _log.Error("Table [{0}] should have exactly 7 columns only!!", userSqlTables);
                             return false;
                         }
 
@@ -381,6 +381,19 @@ namespace ZalriNia.Reporting
 
                                     break;
 
+                                case "serverid":
+                                    if (dataType.Equals("int") || dataType.Equals("3"))
+                                    {
+                                        _log.Info("Checking column [{0}]...VALID", columnName);
+                                    }
+                                    else
+                                    {
+                                        _log.Error("Table [{0}] Column name [{1}] Has an invalid data type [{2}]...returning", userSqlTables, columnName, dataType);
+                                        return false;
+                                    }
+
+                                    break;
+
                                 case "size":
                                     if (dataType.Equals("int") || dataType.Equals("3"))
                                     {
@@ -427,6 +440,67 @@ namespace ZalriNia.Reporting
                                     }
 
                                     break;
+                                default:
+
+                                    _log.Error("Table [{0}] has an invalid column name [{1}]...returning", userSqlTables, columnName);
+                                    return false;
+
+                            }//switch name
+                        }//for
+                        #endregion
+
+                        break;
+
+
+                    case "meces_servers":
+                        if (dvColumns.Count != 2)
+                        {
+                            _log.Error("Table [{0}] should have exactly 2 columns only!!", userSqlTables);
+                            return false;
+                        }
+
+                        #region meces_servers
+                        for (i = 0; i < dvColumns.Count; i++)
+                        {
+                            columnName = dvColumns[i]["COLUMN_NAME"].ToString().ToLower();
+                            dataType = dvColumns[i]["DATA_TYPE"].ToString().ToLower();
+
+                            switch (columnName)
+                            {
+                                case "id":
+                                    if (dataType.Equals("int") || dataType.Equals("3"))
+                                    {
+                                        _log.Info("Checking column [{0}]...VALID", columnName);
+                                    }
+                                    else
+                                    {
+                                        _log.Error("Table [{0}] Column name [{1}] Has an invalid data type [{2}]...returning", userSqlTables, columnName, dataType);
+                                        return false;
+                                    }
+                                    break;
+
+                                case "servername":
+                                    if (dataType.Equals("nvarchar") || dataType.Equals("130"))
+                                    {
+                                        textLength = Convert.ToInt32(dvColumns[i]["CHARACTER_MAXIMUM_LENGTH"]);
+
+                                        if (textLength == 255)
+                                        {
+                                            _log.Info("Checking column [{0}]...VALID", columnName);
+                                        }
+                                        else
+                                        {
+                                            _log.Error("Table [{0}] Column name [{1}] Has an invalid text length [{2}]...returning", userSqlTables, columnName, textLength);
+                                            return false;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        _log.Error("Table [{0}] Column name [{1}] Has an invalid data type [{2}]...returning", userSqlTables, columnName, dataType);
+                                        return false;
+                                    }
+                                    break;
+
                                 default:
 
                                     _log.Error("Table [{0}] has an invalid column name [{1}]...returning", userSqlTables, columnName);

@@ -1,0 +1,25 @@
+using System.Collections;
+using LANDETRO.ML.MiddleMan;
+
+namespace MEC
+{
+    /// <summary>A mail item of the pipeline: its properties (names of ItemSchema), as a queue message carries them.</summary>
+    public class Item
+    {
+        private readonly Hashtable _properties = new Hashtable();
+
+        public Item(IMiddleManPropertyBagEnum propertyBag)
+        {
+            string name;
+            object value;
+            propertyBag.Reset();
+            while (propertyBag.Next(out name, out value))
+                _properties[name] = value;
+        }
+
+        public Hashtable Properties
+        {
+            get { return _properties; }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Linq;
+
+namespace ZalriNia.Reporting
+{
+    public interface IRepository<T> : IQueryable<T>
+    {
+        T Get(Object id);
+        T Get(Func<T, bool> predicate);
+        IQueryable<T> All();
+        IQueryable<T> All(Func<T, bool> predicate);
+        T Insert(T entity);
+        void Update(T entity);
+        void InsertOrUpdate(T entity);
+        void Delete(T entity);
+    }
+}
