@@ -1,0 +1,11 @@
+namespace MEC.Configuration.Base.GeneralSettings
+{
+    /// <summary>
+    /// The antispam plugin group and whether it is on (stored as a number, -1 is on).
+    /// </summary>
+    public class Antispam
+    {
+        public virtual string ID { get; set; }
+        public virtual int IsEnabled { get; set; }
+    }
+}

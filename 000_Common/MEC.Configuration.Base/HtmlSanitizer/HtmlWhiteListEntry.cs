@@ -1,0 +1,12 @@
+namespace MEC.Configuration.Base.HtmlSanitizer
+{
+    /// <summary>
+    /// An entry the HTML sanitizer lets through.
+    /// </summary>
+    public class HtmlWhiteListEntry : IHtmlEntry
+    {
+        public virtual int ID { get; set; }
+        public virtual string ParentID { get; set; }
+        public virtual string Entry { get; set; }
+    }
+}
