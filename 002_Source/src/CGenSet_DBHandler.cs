@@ -10,7 +10,6 @@ using ZalriNia.Logger;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.GeneralSettings;
 using ZalriNia.ControlLists.ContentFiltering;
-using MEC.Configuration.Base.Extension;
 
 namespace ZalriNia.ControlLists.GeneralSettings.Settings
 {

@@ -5,7 +5,7 @@ using ZalriNia.Logger;
 using ZalriNia.ControlLists.ContentFiltering;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.GeneralSettings;
-using MEC.Configuration.Base.Extension;
+using Module = MEC.Configuration.Base.Module;
 
 namespace ZalriNia.ControlLists.GeneralSettings.Settings
 {

@@ -3,8 +3,8 @@ using System.Linq.Expressions;
 
 using ZalriNia.Logger;
 using ZalriNia.ControlLists.ContentFiltering;
-using MEC.Configuration.Base.Extension;
 using MEC.Configuration.Base;
+using Module = MEC.Configuration.Base.Module;
 
 namespace ZalriNia.ControlLists.GeneralSettings.PluginGroup
 {

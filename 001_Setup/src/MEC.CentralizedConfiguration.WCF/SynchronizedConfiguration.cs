@@ -7,6 +7,7 @@ using ZalriNia.ControlLists.GeneralSettings.Antispam;
 using MEC.Configuration.Base;
 using ZalriNia.Logger;
 using ZalriNia.Utilities.WCF;
+using ContentFilteringRules = MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.CentralizedConfiguration
 {

@@ -4,6 +4,8 @@ using MEC.Configuration.Base.GeneralSettings;
 
 namespace ZalriNia.ControlLists.GeneralSettings.Settings.Model
 {
+	using Autoupdate = MEC.Configuration.Base.GeneralSettings.Autoupdate;
+
 	public class AutoupdateMap : ClassMap<Autoupdate>
 	{
 		public AutoupdateMap()

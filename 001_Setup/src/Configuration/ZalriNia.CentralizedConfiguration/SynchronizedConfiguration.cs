@@ -246,7 +246,7 @@ namespace ZalriNia.CentralizedConfiguration
             string senderMachineName = eelContract.SenderMachineName.ToLowerInvariant();
             string localMachineName = Environment.MachineName.ToLowerInvariant();
 
-            eelContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.EmailExploit);
+            eelContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.EmailExploitList);
 
             // If the sender and the recipient are the same, avoid double entry
             if (!CHelper.IsServerNameEqualToMachineName(senderMachineName, localMachineName))
@@ -268,12 +268,12 @@ namespace ZalriNia.CentralizedConfiguration
 
                 CsForceRefresh();
 
-                TimeStampState timeStampState = ControlLists.CHelper.GetTimeStampState(Module.EmailExploit, eelContract.NewUpdateDate);
+                TimeStampState timeStampState = ControlLists.CHelper.GetTimeStampState(Module.EmailExploitList, eelContract.NewUpdateDate);
                 if (timeStampState == TimeStampState.TooOld)
                 {
                     _log.Info("Updating local timestamp...");
 
-                    if (ControlLists.CHelper.UpdateLocalTimestamp(Module.EmailExploit, eelContract.NewUpdateDate))
+                    if (ControlLists.CHelper.UpdateLocalTimestamp(Module.EmailExploitList, eelContract.NewUpdateDate))
                         _log.Info("Updating local timestamp...SUCCESS");
                     else
                         _log.Error("Updating local timestamp...FAILED");
@@ -287,7 +287,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("Scheduling tx for [{0}]", m.Server);
                 CMultiNodeHandler.AddEntry(
                     eelContract.EmailExploitList,
-                    Module.EmailExploit,
+                    Module.EmailExploitList,
                     MultiNodeAction.Add,
                     m.Server,
                     eelContract.NewUpdateDate,
@@ -299,7 +299,7 @@ namespace ZalriNia.CentralizedConfiguration
 
         public void AddToSlaveEmailExploitList(EELContract eelContract)
         {
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.EmailExploit))
+            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.EmailExploitList))
                 throw new Exception("A full update is running");
 
             _log.Info(">> AddToSlaveEmailExploitList()");
@@ -311,7 +311,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            TimeStampState timeStampState = ControlLists.CHelper.GetTimeStampState(Module.EmailExploit, eelContract.OldUpdateDate);
+            TimeStampState timeStampState = ControlLists.CHelper.GetTimeStampState(Module.EmailExploitList, eelContract.OldUpdateDate);
 
             _log.Info("Updating local database...");
             using (CEE_DBHandler cDB = new CDBFactory(SetupType.Slave).GetEmailExploitDB())
@@ -338,7 +338,7 @@ namespace ZalriNia.CentralizedConfiguration
             if (timeStampState == TimeStampState.NotTooOld)
             {
                 _log.Info("Updating local timestamp...");
-                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.EmailExploit, eelContract.NewUpdateDate))
+                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.EmailExploitList, eelContract.NewUpdateDate))
                     _log.Info("Updating local timestamp...SUCCESS");
                 else
                     _log.Error("Updating local timestamp...FAILED");
@@ -376,7 +376,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.EmailExploit) && TrxMonitor.FirstTimeSyncReady)
+            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.EmailExploitList) && TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
                 _log.Info("<< InitializeEmailExploitListDownload()");
@@ -413,7 +413,7 @@ namespace ZalriNia.CentralizedConfiguration
                 
                 // Finalize timestamp
                 _log.Info("Updating local timestamp...");
-                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.EmailExploit, TimeStamp))
+                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.EmailExploitList, TimeStamp))
                     _log.Info("Updating local timestamp...SUCCESS");
                 else
                     _log.Error("Updating local timestamp...FAILED");
@@ -421,7 +421,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializeEmailExploitListDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.EmailExploit);
+            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.EmailExploitList);
         }
 
         #endregion

@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using MEC.Configuration.Base;
 using ZalriNia.Logger;
+using Module = MEC.Configuration.Base.Module;
 
 using ZalriNia.ControlLists;
 using MEC;

@@ -9,6 +9,7 @@ using ZalriNia.ControlLists;
 using ZalriNia.Logger;
 using ZalriNia.ControlLists.AntiVirus.VirusScanList;
 using ZalriNia.ControlLists.ContentFiltering.AdvancedFiltering;
+using ContentFilteringRules = MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.CentralizedConfiguration
 {

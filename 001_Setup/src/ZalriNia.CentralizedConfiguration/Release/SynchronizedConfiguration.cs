@@ -28,15 +28,8 @@ using ZalriNia.RemotingActivator;
 using ZalriNia.Utilities;
 using ZalriNia.Utilities.WCF;
 using MEC.Configuration.Base;
-using aiGlobalWhitelistFilter = MEC.Configuration.Base.AIGwlisSettings;
-using bsWhitelist = MEC.Configuration.Base.WhitelistBackscatter;
 using gsPluginGroup = MEC.Configuration.Base.PluginGroupContract;
-using pBlacklist = MEC.Configuration.Base.BlacklistContract;
 using pwWhitelist = MEC.Configuration.Base.PWContract;
-using pWhitelist = MEC.Configuration.Base.WhitelistContract;
-using rcWhitelist = MEC.Configuration.Base.RCPWContract;
-using stTrustedBlacklist = MEC.Configuration.Base.TSBLContract;
-using stTrustedWhitelist = MEC.Configuration.Base.TSWLContract;
 
 #endregion
 

@@ -412,7 +412,7 @@ namespace ZalriNia.CentralizedConfiguration
             _log.Info("Page Size [{0}]", cs.PageSize);
             
             var Test = new DEContract();
-            Test.NewUpdateDate = CHelper.GetCurrentTimeStamp(Module.ContentFiltering);
+            Test.NewUpdateDate = CHelper.GetCurrentTimeStamp(Module.DecompressionEngine);
             using(var dbHandler = new CDBFactory(SetupType.CentralizedManagementConsole).GetDecompressionEngineDB())
             {
                 dbHandler.Init(CHelper.GetAvapicfgDBPath());

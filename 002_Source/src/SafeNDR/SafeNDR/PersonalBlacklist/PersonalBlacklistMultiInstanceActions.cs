@@ -6,6 +6,7 @@ using MEC.TicketManager.Base;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;
 using System.Linq;
+using User = MEC.Configuration.Base.ControlLists.User;
 
 namespace ZalriNia.ControlLists.Personal.Blacklist
 {

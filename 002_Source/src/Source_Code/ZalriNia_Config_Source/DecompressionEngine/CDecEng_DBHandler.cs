@@ -12,6 +12,8 @@ using MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
 {
+    using DecompressionEngine = MEC.Configuration.Base.ContentFilteringRules.DecompressionEngine;
+
     public class CDecEng_DBHandler:IDisposable
     {
         private static ILoggerEx _log = LogManager.GetLogger("ZalriNia.ControlLists.DecompressionEngine");

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZalriNia.Logger;
 using MEC.Configuration.Base;
-using MEC.Configuration.Base.Agent;
-using MEC.Configuration.Base.Impl;
 
 namespace ZalriNia.ControlLists.GeneralSettings.AccessControl
 {
@@ -21,7 +19,7 @@ namespace ZalriNia.ControlLists.GeneralSettings.AccessControl
 
             _log.Info("Adding access control rule to transfers db...");
 
-            if (CMultiNodeHandler.AddEntry(stUsers, Module.ControlLists, MultiNodeAction.Add))
+            if (CMultiNodeHandler.AddEntry(stUsers, Module.AccessControl, MultiNodeAction.Add))
             {
                 _log.Info("Adding to transfers db...SUCCESS");
             }
@@ -44,7 +42,7 @@ namespace ZalriNia.ControlLists.GeneralSettings.AccessControl
 
             _log.Info("Adding to transfers db...");
 
-            if (CMultiNodeHandler.AddEntry(stUsers, Module.ControlLists, MultiNodeAction.Update))
+            if (CMultiNodeHandler.AddEntry(stUsers, Module.AccessControl, MultiNodeAction.Delete))
             {
                 _log.Info("Adding to transfers db...SUCCESS");
             }

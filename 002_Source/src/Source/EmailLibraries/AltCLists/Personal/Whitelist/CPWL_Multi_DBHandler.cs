@@ -6,6 +6,7 @@ using MEC.Configuration.Base.ControlLists;
 using MEC.RemotingActivator;
 using MEC.TicketManager.Base;
 using ZalriNia.Logger;
+using User = MEC.Configuration.Base.ControlLists.User;
 
 
 namespace ZalriNia.ControlLists.Personal.Whitelist

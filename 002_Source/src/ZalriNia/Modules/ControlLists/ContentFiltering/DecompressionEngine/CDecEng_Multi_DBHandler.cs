@@ -11,6 +11,8 @@ using MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
 {
+    using DecompressionEngine = MEC.Configuration.Base.ContentFilteringRules.DecompressionEngine;
+
     public class CDecEng_Multi_DBHandler : CDecEng_DBHandler
     {
         #region Private declarations
