@@ -74,7 +74,7 @@ namespace MEC.Configuration.Base.Tests
             File.WriteAllText(pluginConfig, File.ReadAllText(Path.Combine(bin, "SamplePlugin.config")).Replace("8085", port));
 
             _host = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = hostConfig });
-            var host = (ServiceHost)_host.CreateInstanceAndUnwrap("ML.Svc", typeof(ServiceHost).FullName, false, 0, null, new object[] { Dir }, null, null);
+            var host = (ServicePluginHost)_host.CreateInstanceAndUnwrap("ML.Svc", typeof(ServicePluginHost).FullName, false, 0, null, new object[] { Dir }, null, null);
             host.Load(hostConfig);
 
             _plugin = AppDomain.CreateDomain("plugin", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = pluginConfig });

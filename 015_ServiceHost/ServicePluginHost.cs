@@ -14,13 +14,13 @@ namespace ML.Svc
     /// its config, each in its own AppDomain with its own config file, calls Init(host) then Start(), and Stop() on each
     /// when asked to stop.
     /// </summary>
-    public class ServiceHost : MarshalByRefObject, IServiceHost
+    public class ServicePluginHost : MarshalByRefObject, IServiceHost
     {
         private static readonly ILoggerEx Log = LogManager.GetLogger("ML.Svc");
         private readonly string _configDir;
         private readonly List<KeyValuePair<AppDomain, IServicePlugin>> _plugins = new List<KeyValuePair<AppDomain, IServicePlugin>>();
 
-        public ServiceHost(string configDir)
+        public ServicePluginHost(string configDir)
         {
             _configDir = configDir;
         }
@@ -96,7 +96,7 @@ namespace ML.Svc
         public static int Main(string[] args)
         {
             string configFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-            var host = new ServiceHost(Path.GetDirectoryName(configFile));
+            var host = new ServicePluginHost(Path.GetDirectoryName(configFile));
             Log.Info("Service host starting");
             host.Load(configFile);
 

@@ -29,7 +29,7 @@ namespace ML.Svc.Tests
         public void Stop() { Note("Stop"); }
     }
 
-    public class ServiceHostTests
+    public class ServicePluginHostTests
     {
         [Fact]
         public void LoadsEachPluginInItsOwnDomainThenStopsIt()
@@ -41,7 +41,7 @@ namespace ML.Svc.Tests
             File.WriteAllText(Path.Combine(dir, "rec.config"),
                 "<configuration><appSettings><add key='record' value='calls.txt'/></appSettings></configuration>");
 
-            var host = new ServiceHost(dir);
+            var host = new ServicePluginHost(dir);
             host.Load(Path.Combine(dir, "host.config"));
             host.StopAll();
 
