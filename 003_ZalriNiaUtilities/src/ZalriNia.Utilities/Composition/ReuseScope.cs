@@ -20,6 +20,12 @@ namespace ZalriNia.Utilities.Composition
         /// <summary>
         /// Indicates that instances of a service are cached by the container that created the instance. 
         /// </summary>
-        Global
+        Global,
+
+        /// <summary>
+        /// Indicates that instances of a service are cached for the unit of work the container serves:
+        /// every service the container resolves shares one instance until the container is disposed.
+        /// </summary>
+        UnitOfWork
     }
 }

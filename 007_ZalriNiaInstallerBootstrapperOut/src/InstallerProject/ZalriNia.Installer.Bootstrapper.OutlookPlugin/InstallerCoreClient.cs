@@ -10,7 +10,7 @@ using ZalriNia.Installer.Bootstrapper.OutlookPlugin.Utils;
 using ZalriNia.Installer.Bootstrapper.OutlookPlugin.Utils.Commands;
 using ZalriNia.Installer.Bootstrapper.OutlookPlugin.ViewModels;
 using ZalriNia.Installer.Bootstrapper.OutlookPlugin.Views.Panes;
-using ZalriNia.Installer.Bootstrapper.Ux.Commands;
+using ZalriNia.Installer.Bootstrapper.Commands;
 using ZalriNia.Installer.Bootstrapper.Ux.ViewModelling;
 using ZalriNia.Installer.Bootstrapper.Wizard;
 using ZalriNia.Installer.Bootstrapper.Wizard.StandardModels;
@@ -24,7 +24,7 @@ using SecurityIdentifier = ZalriNia.Utilities.Identity.SecurityIdentifier;
 
 namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin
 {
-    public class InstallerCoreConfigurator : Application, IBootstrapper
+    public class InstallerCoreConfigurator : Application, IBootstrapperUserInterface
     {
         private static readonly ILoggerEx Log = LogManager.GetLogger("InstallerCore");
 
@@ -62,6 +62,7 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin
                     {
                         c.Register<LaunchFailureLogsCommand>();
                         c.Register<CustomStartInstallCommand>();
+                        c.Register<ViewLicenseAgreementCommand>();
 
                         c.Register<IOutlookDetection>().FromConcreteType<OutlookDetection>();
                         c.Register<IRequirementsSearcher>().FromConcreteType<RequirementsSearcher>();
@@ -88,25 +89,26 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin
                 config =>
                     {
                         config.UseDefaultProgressModelWith<InstallProgressPane>();
+                        config.DiscoverPanesInAssembly(typeof(ApplyProgressViewModel).Assembly);
                         config.DiscoverPanesInAssembly(Assembly.GetExecutingAssembly());
 
                         if ( CheckPowerUserPrivilges() ) 
                         {                           
                             if ( outlookMissing )
                             {
-                                config.AddSequence(InstallerMode.Default).FirstPane<OfficeOutlookNotDetectedViewModel>();
+                                config.AddSequence(InstallerMode.Install).FirstPane<OfficeOutlookNotDetectedViewModel>();
                             }
                             else
                             {
-                                config.AddSequence(InstallerMode.Default).FirstPane<LangSelectAndLicenseAgreementViewModel>();
+                                config.AddSequence(InstallerMode.Install).FirstPane<LangSelectAndLicenseAgreementViewModel>();
                             }
                             
-                            config.AddSequence(InstallerMode.Remove).FirstPane<UninstallConfirmationViewModel>();
+                            config.AddSequence(InstallerMode.Uninstall).FirstPane<UninstallConfirmationViewModel>();
                         }
                         else
                         {
-                            config.AddSequence(InstallerMode.Default).FirstPane<StandardUserErrorViewModel>();
-                            config.AddSequence(InstallerMode.Remove).FirstPane<StandardUserErrorViewModel>();
+                            config.AddSequence(InstallerMode.Install).FirstPane<StandardUserErrorViewModel>();
+                            config.AddSequence(InstallerMode.Uninstall).FirstPane<StandardUserErrorViewModel>();
                         }
                     });
 
@@ -114,7 +116,7 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin
             PackageInformation spamTagPackage = installerCore.Packages["LANDETROZalriNiaSpamTag.msi"];
 
             controller.Mode = spamTagPackage != null && spamTagPackage.State == PackageState.Present ? 
-                              InstallerMode.Remove : launchConfiguration.Mode;
+                              InstallerMode.Uninstall : launchConfiguration.Mode;
         }
 
         public IApplyProgress NavigateToProgressView(IContainer container)
@@ -135,7 +137,7 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin
                 return navigator.NavigateTo<SetupFailedViewModel>();
             }
 
-            if (controller.Mode == InstallerMode.Remove)
+            if (controller.Mode == InstallerMode.Uninstall)
             {
                 Log.Info("Switching to uninstall complete pane");
                 return navigator.NavigateTo<UninstallCompleteViewModel>();
@@ -158,6 +160,43 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin
             var windowView = (Window)mgr.GetViewFor(window);
             windowView.DataContext = window;
             windowView.Show();
+        }
+
+        public void Launch(IContainer container, IBootstrapperLaunchConfiguration launchConfiguration)
+        {
+            if (launchConfiguration.DisplayLevel == Display.Full)
+            {
+                Show(container);
+                return;
+            }
+
+            Log.Info("Running the wizard unattended");
+            NavigateToFirstPane(container, launchConfiguration);
+            container.Resolve<IWizardController>().ExecuteAllNext();
+        }
+
+        public void NavigateToFirstPane(IContainer container, IBootstrapperLaunchConfiguration launchConfiguration)
+        {
+            var controller = container.Resolve<IWizardController>();
+
+            Log.Info("Switching to the first pane of [{0}]", controller.Mode);
+            controller.LoadPane(controller.FirstPanes[controller.Mode]);
+        }
+
+        public IApplyComplete NavigateToSetupCancelledView(IContainer container)
+        {
+            Log.Info("Switching to setup cancelled pane");
+            var navigator = container.Resolve<IWizardNavigator>();
+            return navigator.NavigateTo<SetupCancelledViewModel>();
+        }
+
+        public void UpdateProgress(IContainer container, string packageId, int overallPercentage, int progressPercentage)
+        {
+            var progress = container.Resolve<IWizardController>().CurrentPane as IApplyProgress;
+            if (progress != null)
+            {
+                progress.Progress = overallPercentage;
+            }
         }
     }
 }

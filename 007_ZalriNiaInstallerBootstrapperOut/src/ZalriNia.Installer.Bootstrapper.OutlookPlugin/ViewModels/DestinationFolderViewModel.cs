@@ -53,6 +53,11 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin.ViewModels
             return true;
         }
 
+        // the last pane before the installation: its Install button goes on
+        public override void Next(IWizardNavigator navigator)
+        {
+        }
+
         #region Properties
         public string DestinationFolder
         {

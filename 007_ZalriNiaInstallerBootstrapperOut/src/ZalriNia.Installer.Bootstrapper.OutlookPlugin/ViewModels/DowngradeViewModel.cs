@@ -12,5 +12,9 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin.ViewModels
             BackButtonHidden = true;
             FinishButtonEnabled = true;
         }
+
+        public override void Next(IWizardNavigator navigator)
+        {
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using ZalriNia.Installer.Bootstrapper.Ux.ViewModelling;
 using ZalriNia.Installer.Bootstrapper.Wizard;
 using ZalriNia.Utilities.Composition;
+using IContainer = ZalriNia.Utilities.Composition.IContainer;
 
 namespace ZalriNia.Installer.Bootstrapper.Ux
 {

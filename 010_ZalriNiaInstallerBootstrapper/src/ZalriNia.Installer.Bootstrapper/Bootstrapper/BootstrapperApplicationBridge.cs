@@ -119,6 +119,7 @@ namespace ZalriNia.Installer.Bootstrapper
 
 				default:
 					Log.Info("DisplayMode is [{0}], continuing with Apply on [{1}]", this.Command.Display, this.Command.Action);
+					this._installerCore.NavigateToProgressView();
 					break;
 			}
 
@@ -139,7 +140,7 @@ namespace ZalriNia.Installer.Bootstrapper
 				Log.Info("OnApplyComplete >> user decided to cancel.");
 			}
 
-			switch (this.Command.Action)
+			switch (this._installerCore.PlannedAction)
 			{
 				case LaunchAction.Install:
 					if (operationCancelled)

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using ZalriNia.Installer.Bootstrapper.Ux;
 using ZalriNia.Installer.Bootstrapper.Wizard;
 using ZalriNia.Utilities.Composition;
+using IContainer = ZalriNia.Utilities.Composition.IContainer;
 using ZalriNia.Utilities.WPF.Localization;
 
 namespace ZalriNia.Installer.Bootstrapper.Commands

@@ -69,13 +69,13 @@ namespace ZalriNia.Installer.Bootstrapper.OutlookPlugin.Views.Panes
             {
                 Log.Info("Loading EULA for culture [{0}]", lang);
 
-                string url = string.Format("/{0};component/Data/EULA.{1}.rtf", Assembly.GetExecutingAssembly().FullName, lang);
+                string url = string.Format("/{0};component/Data/EULA.{1}.rtf", Assembly.GetExecutingAssembly().GetName().Name, lang);
                 Stream stream;
                 if (!TryGetResourceStream(url, out stream))
                 {
                     Log.Warn("Failed to load translated EULA, loading default ...");
                     
-                    url = string.Format("/{0};component/Data/EULA.rtf", Assembly.GetExecutingAssembly().FullName);
+                    url = string.Format("/{0};component/Data/EULA.rtf", Assembly.GetExecutingAssembly().GetName().Name);
                     if (!TryGetResourceStream(url, out stream))
                     {
                         Log.Warn("Failed to load default EULA");

@@ -26,7 +26,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
 
     public ContentControl Create(Type viewType)
     {
-      if (!DefaultDispatcher.CheckAccess())
+      if (DefaultDispatcher != null && !DefaultDispatcher.CheckAccess())
       {
         Func<Type, ContentControl> f = Create;
         return (ContentControl)DefaultDispatcher.Invoke(f, viewType);
@@ -39,7 +39,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
 
     public void InvokeOnUiThread(Action action)
     {
-      if (DefaultDispatcher.CheckAccess())
+      if (DefaultDispatcher == null || DefaultDispatcher.CheckAccess())
       {
         action();
       }
@@ -51,7 +51,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
 
     public void InvokeOnUiThread<TData>(Action<TData> action, TData data)
     {
-      if (DefaultDispatcher.CheckAccess())
+      if (DefaultDispatcher == null || DefaultDispatcher.CheckAccess())
       {
         action(data);
       }
@@ -63,7 +63,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
 
     public TResult InvokeOnUiThread<TArg, TResult>(Func<TArg, TResult> action, TArg data)
     {
-      if (DefaultDispatcher.CheckAccess())
+      if (DefaultDispatcher == null || DefaultDispatcher.CheckAccess())
       {
         return action(data);
       }

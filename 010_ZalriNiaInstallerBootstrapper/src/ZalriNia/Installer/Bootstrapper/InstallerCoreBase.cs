@@ -205,6 +205,12 @@ namespace ZalriNia.Installer.Bootstrapper
                 _applyComplete.IsInstall = this.LaunchConfiguration.Mode == InstallerMode.Install;
                 _applyComplete.IsUninstall = this.LaunchConfiguration.Mode == InstallerMode.Uninstall;
             });
+
+            if (LaunchConfiguration.DisplayLevel != Display.Full)
+            {
+                // unattended: the complete pane's Finish ends the run
+                Container.Resolve<Wizard.IWizardController>().ExecuteAllNext();
+            }
         }
 
         public virtual void NavigateToSetupCancelledView(LaunchAction plannedAction, int status, ApplyRestart restart)

@@ -17,11 +17,11 @@ namespace ZalriNia.Installer.Bootstrapper
             container.Setup(c =>
             {
                 c.Register<IInstallerCore>().FromInstance(instance);
+                c.Register<IViewHandler>().FromConcreteType<DefaultViewHandler>().Scoped(ReuseScope.UnitOfWork);
                 if (!isSilent)
                 {
                     Log.Debug("Not silent, registering UI classes");
                     c.Register<IWizardController>().FromConcreteType<WizardController>().Scoped(ReuseScope.UnitOfWork);
-                    c.Register<IViewHandler>().FromConcreteType<DefaultViewHandler>().Scoped(ReuseScope.UnitOfWork);
                     c.Register<IWizardNavigator>().FromConcreteType<DefaultWizardNavigator>().Scoped(ReuseScope.UnitOfWork);
                 }
                 else
