@@ -18,7 +18,7 @@ namespace ZalriNia.Installer.Bootstrapper.Tests
     }
 
     // The bundle run by the Burn stand-in: the engine's calls go through the product's bridge to a recording core.
-    public class BootstrapperTests : IDisposable
+    public class BootstrapperTests
     {
         private const string Package = "LANDETROZalriNiaSpamTag.msi";
         private const string ProductKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{6A1D3C1E-54B1-4E8C-9D0B-0F2B8A7C1D12}";
@@ -61,11 +61,6 @@ namespace ZalriNia.Installer.Bootstrapper.Tests
             Directory.CreateDirectory(_bundleFolder);
             Registry.LocalMachine.DeleteSubKeyTree(ProductKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(LegalKey, false);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_bundleFolder, true);
         }
 
         [Fact]
