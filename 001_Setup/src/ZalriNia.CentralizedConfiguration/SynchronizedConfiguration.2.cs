@@ -176,7 +176,7 @@ namespace ZalriNia.CentralizedConfiguration
         #region Support methods
 
         private static void ModifySlave(BaseCentralizationContract baseContract, string methodName, Module module, Func<bool> updateDataBase,
-                                        ThreadStart threadMethod, Action configureServiceRefresh)
+                                        ThreadStart threadMethod, Action configureServiceRefresh = null)
         {
             var state = ControlLists.CHelper.GetTimeStampState(module, baseContract.OldUpdateDate);
             if (state == TimeStampState.SmallerThanOld)

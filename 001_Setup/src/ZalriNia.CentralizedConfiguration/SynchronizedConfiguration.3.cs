@@ -64,8 +64,6 @@ namespace ZalriNia.CentralizedConfiguration
 
         #region GWL
 
-        private static ILoggerEx _log = LogManager.GetLogger("ZalriNia.CentralizedConfiguration");
-
         private static void AddOrDeleteMasterGlobalWhitelist(GWContract gwlContract, string methodName, bool isAdd)
         {
             // check whether global whitelist is enabled

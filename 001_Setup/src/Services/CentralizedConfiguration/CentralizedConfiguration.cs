@@ -36,6 +36,7 @@ namespace ZalriNia.CentralizedConfiguration
 
         static MultiNodeStatus _currentMultiNodeStatus = MultiNodeStatus.Off;
         static int _currentPort;
+        static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
         #region IServicePlugin Members
 
         public string GetPluginName()
@@ -96,8 +97,6 @@ namespace ZalriNia.CentralizedConfiguration
 
             _serviceHost = new ServiceHost(typeof(SynchronizedConfiguration));
 
-            _serviceHost.AddDefaultEndpoints();
-
             // Set up service behavior to publish meta-data
             ServiceMetadataBehavior smb = _serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>();
             if (smb == null)
@@ -150,7 +149,7 @@ namespace ZalriNia.CentralizedConfiguration
                 ReceiveTimeout = TimeSpan.MaxValue
             };
 
-            ServiceEndpoint se = _serviceHost.AddServiceEndpoint(typeof(ISynchronizedConfiguration), netTcpBinding, new Uri(string.Format("net.tcp://0:{0}/Configuration", tcpPort)));
+            ServiceEndpoint se = _serviceHost.AddServiceEndpoint(typeof(ISynchronizedConfiguration), netTcpBinding, new Uri(string.Format("net.tcp://localhost:{0}/Configuration", tcpPort)));
 			
             ServiceSecurityAuditBehavior newAudit = new ServiceSecurityAuditBehavior();
             newAudit.AuditLogLocation = System.ServiceModel.AuditLogLocation.Application;
@@ -158,11 +157,12 @@ namespace ZalriNia.CentralizedConfiguration
             newAudit.ServiceAuthorizationAuditLevel = System.ServiceModel.AuditLevel.Failure;
             newAudit.SuppressAuditFailure = false;
 
-            //enable meta data exchange
-            _serviceHost.AddServiceEndpoint("IMetadataExchange",
-                                            MetadataExchangeBindings.CreateMexTcpBinding(),
-                                            string.Format("net.tcp://localhost:{0}/Configuration/mex", tcpPort)
-                                            );
+            //enable meta data exchange (Mono cannot share the service's port with it)
+            if (!IsMono)
+                _serviceHost.AddServiceEndpoint("IMetadataExchange",
+                                                MetadataExchangeBindings.CreateMexTcpBinding(),
+                                                string.Format("net.tcp://localhost:{0}/Configuration/mex", tcpPort)
+                                                );
 
             // --- NEW ROBUST CERTIFICATE SELECTION LOGIC ---
             try
@@ -211,7 +211,8 @@ namespace ZalriNia.CentralizedConfiguration
             _serviceHost.Credentials.ClientCertificate.Authentication.RevocationMode = X509RevocationMode.NoCheck;
 
             _serviceHost.Description.Behaviors.Remove<ServiceSecurityAuditBehavior>();
-            _serviceHost.Description.Behaviors.Add(newAudit);
+            if (!IsMono) // Mono has no security auditing
+                _serviceHost.Description.Behaviors.Add(newAudit);
 
             _serviceHost.Opening += (sender, eventArgs) =>
             {

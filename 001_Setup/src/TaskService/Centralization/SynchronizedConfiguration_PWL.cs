@@ -48,7 +48,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
             
             var sender = pwlContract.SenderMachineName.ToLowerInvariant();
-            var recepient = Environment.MachineName.ToLowerInvariant();
+            var recepient = System.Environment.MachineName.ToLowerInvariant();
 
             pwlContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.PersonalWL);
 
@@ -114,7 +114,7 @@ namespace ZalriNia.CentralizedConfiguration
         {
             #region Check if we are doing a full update
 
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.PersonalWL))
+            if (TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL))
             {
                 throw new Exception("A full update is running");
             }
@@ -134,7 +134,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (tmState == TimeStampState.SmallerNew)
             {
-                if (!TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
+                if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                     Thread td = new Thread(InitializePersonalWhitelistDownload);
@@ -205,7 +205,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             var sender = pwlContract.SenderMachineName.ToLowerInvariant();
-            var recepient = Environment.MachineName.ToLowerInvariant();
+            var recepient = System.Environment.MachineName.ToLowerInvariant();
 
             #region Update TimeStamp
 
@@ -275,7 +275,7 @@ namespace ZalriNia.CentralizedConfiguration
         {
             #region Check if we are doing a full update
 
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.PersonalWL))
+            if (TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL))
             {
                 throw new Exception("A full update is running");
             }
@@ -295,7 +295,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (tmState == TimeStampState.SmallerNew)
             {
-                if (!TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
+                if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                     Thread td = new Thread(InitializePersonalWhitelistDownload);
@@ -366,7 +366,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             var sender = pwlContract.SenderMachineName.ToLowerInvariant();
-            var recepient = Environment.MachineName.ToLowerInvariant();
+            var recepient = System.Environment.MachineName.ToLowerInvariant();
 
             #region Update TimeStamp
 
@@ -558,7 +558,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.PersonalWL) && TrxMonitor.FirstTimeSyncReady)
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.PersonalWL) && TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
                 _log.Info("<< InitializePersonalWhitelistDownload()");
@@ -615,7 +615,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Error("InitializePersonalWhitelistDownload failed: {0}", ex);
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PersonalWL);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PersonalWL);
         }
 
         #endregion

@@ -53,7 +53,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.PersonalWhitelist) && TrxMonitor.FirstTimeSyncReady)
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.PersonalWhitelist) && TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
                 _log.Info("<< SendPersonalWhitelistToMaster()");
@@ -114,7 +114,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             #endregion
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PersonalWhitelist);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PersonalWhitelist);
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             string sender = tmContract.SenderMachineName.ToLowerInvariant();
-            string localMachine = Environment.MachineName.ToLowerInvariant();
+            string localMachine = System.Environment.MachineName.ToLowerInvariant();
             tmContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.TemplateManager);
 
             foreach (CentralizationHost host in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
@@ -195,7 +195,7 @@ namespace ZalriNia.CentralizedConfiguration
         /// </summary>
         public void AddToSlaveTemplateManager(TEMContract tmContract)
         {
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.TemplateManager))
+            if (TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.TemplateManager))
                 throw new Exception("A full update is running");
 
             _log.Info(">> AddToSlaveTemplateManager()");
@@ -280,7 +280,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.TemplateManager) &&
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.TemplateManager) &&
                 TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
@@ -325,7 +325,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializeTemplateManagerDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.TemplateManager);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.TemplateManager);
         }
 
         /// <summary>
@@ -400,7 +400,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             string sender = stContract.SenderMachineName.ToLowerInvariant();
-            string localMachine = Environment.MachineName.ToLowerInvariant();
+            string localMachine = System.Environment.MachineName.ToLowerInvariant();
             stContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.PluginGroup);
 
             // update only if newer version
@@ -481,7 +481,7 @@ namespace ZalriNia.CentralizedConfiguration
         /// </summary>
         public void UpdateToSlavePluginGroupRule(gsPluginGroup stContract)
         {
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.PluginGroup))
+            if (TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PluginGroup))
                 throw new Exception("A full update is running");
 
             _log.Info(">> UpdateToSlavePluginGroupRule(Rule Name [{0}])", stContract.PluginGroup.ID);
@@ -579,7 +579,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.PluginGroup) &&
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.PluginGroup) &&
                 TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
@@ -645,7 +645,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializePluginGroupDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PluginGroup);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PluginGroup);
         }
     }
 }

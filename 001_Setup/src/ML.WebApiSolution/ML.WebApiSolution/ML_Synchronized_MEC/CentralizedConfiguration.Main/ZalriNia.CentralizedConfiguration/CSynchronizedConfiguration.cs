@@ -175,7 +175,7 @@ namespace ZalriNia.CentralizedConfiguration
             _log.Info(string.Format(">> {0}(List size [{1}])", methodName, ldContract.LocalDomains.Count));
 
             var senderMcName = ldContract.SenderMachineName.ToLowerInvariant();
-            var currentMcName = Environment.MachineName.ToLowerInvariant();
+            var currentMcName = System.Environment.MachineName.ToLowerInvariant();
             ldContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.LocalDomain);
 
             if (!CHelper.IsServerNameEqualToMachineName(senderMcName, currentMcName))
@@ -447,7 +447,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
             var senderMcName = suContract.SenderMachineName.ToLowerInvariant();
-            var currentMcName = Environment.MachineName.ToLowerInvariant();
+            var currentMcName = System.Environment.MachineName.ToLowerInvariant();
             suContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.SmtpUser);
 
             if (!CHelper.IsServerNameEqualToMachineName(senderMcName, currentMcName))

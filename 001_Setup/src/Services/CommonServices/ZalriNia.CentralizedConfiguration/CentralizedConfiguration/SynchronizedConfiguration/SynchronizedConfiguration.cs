@@ -16,5 +16,7 @@ namespace ZalriNia.CentralizedConfiguration
             = "Attachment Filtering is disabled...returning";
 
         private static ILoggerEx _log = MasterLogger.Instance;
+
+        private static CTransfersMonitor TrxMonitor { get { return CentralizedConfiguration.TrxMonitor; } }
     }
 }
