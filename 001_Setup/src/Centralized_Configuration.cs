@@ -7,7 +7,6 @@ using ZalriNia.ControlLists;
 using ZalriNia.ControlLists.GWL;
 using ZalriNia.ControlLists.PerimeterSmtp;
 using ZalriNia.Utilities.WCF;
-using ZalriNia.Utilities.Helpers;
 namespace ZalriNia.CentralizedConfiguration
 {
     public partial class SynchronizedConfiguration : ISynchronizedConfiguration

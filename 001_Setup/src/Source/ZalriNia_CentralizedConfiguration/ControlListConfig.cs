@@ -4,7 +4,6 @@ using System.Linq;
 using System.ServiceModel;
 
 using MEC.Configuration.Base;
-using CentralizedConfiguration;
 using ZalriNia.ControlLists;
 using ZalriNia.Logger;
 using ZalriNia.ControlLists.AntiVirus.VirusScanList;

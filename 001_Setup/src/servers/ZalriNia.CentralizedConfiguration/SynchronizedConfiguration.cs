@@ -3,7 +3,6 @@ using System.ServiceModel;
 using ZalriNia.Utilities.WCF;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ContentFilteringRules;
-using ML.Svc.Base;
 using ZalriNia.Logger;
 using ZalriNia.ControlLists;
 using ZalriNia.ControlLists.ContentFiltering.ContentChecking;

@@ -7,7 +7,6 @@ using ZalriNia.ControlLists.AntiVirus.VirusScan;
 using ZalriNia.Logger;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.AntiVirusRules;
-using MEC.Configuration.Services;
 #endregion
 
 namespace ZalriNia.CentralizedConfiguration
