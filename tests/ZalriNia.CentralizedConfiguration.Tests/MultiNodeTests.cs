@@ -45,7 +45,7 @@ namespace ZalriNia.CentralizedConfiguration.Tests
                 SenderMachineName = sender,
                 NewUpdateDate = newDate,
                 OldUpdateDate = oldDate,
-                AllGlobalWhitelist = new List<string>(emails).ConvertAll(e => new GlobalWhitelist(e, EmailType.Sender, ""))
+                AllGlobalWhitelist = new List<string>(emails).ConvertAll(e => new GlobalWhitelist(e, EmailType.Email, ""))
             };
         }
 

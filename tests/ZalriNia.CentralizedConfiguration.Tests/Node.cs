@@ -26,7 +26,7 @@ namespace ZalriNia.CentralizedConfiguration.Tests
 
         public void Queue(string email, string destination, DateTime timestamp, DateTime previous)
         {
-            var contract = new GWContract { AllGlobalWhitelist = new List<GlobalWhitelist> { new GlobalWhitelist(email, EmailType.Sender, "") } };
+            var contract = new GWContract { AllGlobalWhitelist = new List<GlobalWhitelist> { new GlobalWhitelist(email, EmailType.Email, "") } };
             CMultiNodeHandler.AddEntry(contract, Module.GlobalWhitelist, MultiNodeAction.Add, destination, timestamp, previous);
         }
 
@@ -67,6 +67,8 @@ namespace ZalriNia.CentralizedConfiguration.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string remoting = FreePort().ToString();
             Directory.CreateDirectory(Dir);
+            if (Directory.Exists(Path.Combine(bin, "Product")))
+                Copy(Path.Combine(bin, "Product"), Path.Combine(Dir, "Product"));
             string hostNames = string.Join("", Array.ConvertAll(hosts, h => string.Format(
                 "<Host><Server>{0}</Server><ConfigurationPort>{1}</ConfigurationPort><URL /></Host>", h.Server, h.ConfigurationPort)));
             Write("ProductSettings.xml", Regex.Replace(File.ReadAllText(Path.Combine(bin, "ProductSettings.xml")), "<MultiNodeSetup>.*</MultiNodeSetup>",
@@ -130,6 +132,15 @@ namespace ZalriNia.CentralizedConfiguration.Tests
                 if (DateTime.Now > end)
                     throw new TimeoutException();
             }
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from))
+                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         private static int FreePort()

@@ -8,15 +8,12 @@ using ZalriNia.ControlLists.GBL;
 using System.ServiceModel;
 using System.Data.SqlServerCe;
 using System.Data.SqlClient;
-using ZalriNia.ControlLists.AutoWhiteList;
 using System.ServiceModel.Channels;
 using System.Threading;
 using System.ServiceModel.Description;
 using System.Linq;
 using MEC.TicketManager.Base;
-using ZalriNia.ControlLists.ECB;
 using System.Collections.Generic;
-using ZalriNia.ControlLists.Telemetry;
 namespace ZalriNia.CentralizedConfiguration
 {
 	/// <summary>
