@@ -7,7 +7,7 @@ apt-get update -qq
 apt-get install -y -qq --no-install-recommends mono-complete xvfb xauth libsqlite3-0 gcc libc6-dev openssl > /dev/null
 dotnet restore Enterprise.sln -nologo -v q
 # The certificate the WCF services look up (LANDETROZalriNia in LocalMachine\My, with its key), made here, never committed.
-certmgr -list -c -m My | grep -q LANDETROZalriNia || (
+certmgr -list -c -m My | grep LANDETROZalriNia > /dev/null || (
   cd "$(mktemp -d)" &&
   openssl req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 3650 -subj "/CN=LANDETROZalriNia" 2>/dev/null &&
   openssl pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:LANDETROZalriNia \
