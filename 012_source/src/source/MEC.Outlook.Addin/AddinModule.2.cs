@@ -948,7 +948,7 @@ namespace IxraRel
         {
             try
             {
-                bool isOnBattery = System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
+                bool isOnBattery = IsOnBattery();
                 if (isOnBattery)
                     Log.Write("Running on Battery. Synchronization Tasks will not be launched!");
                 else
