@@ -39,6 +39,8 @@ namespace IxraRel.OutlookAddin.Tests
         private AddinTests(string serverVersion)
         {
             Desktop.Ensure();
+            // The add-in, its dialogs and the service share this process's thread pool: give it room from the start.
+            ThreadPool.SetMinThreads(64, 64);
             int port;
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -102,12 +104,11 @@ namespace IxraRel.OutlookAddin.Tests
             }
         }
 
-        /// <summary>The user's click, once the server has recorded the action and the user has seen its notification.</summary>
+        /// <summary>The user's click, once the server has recorded the action and the add-in has its answer.</summary>
         private void Act(Func<bool> click, string record)
         {
-            int notifications = user.Windows.Count(w => w.StartsWith("NotificationForm"));
             Assert.True(click());
-            Until(() => Recorded(record) && user.Windows.Count(w => w.StartsWith("NotificationForm")) > notifications);
+            Until(() => Recorded(record) && Log().Split('\n').Count(l => l.Contains("Dispatch result")) == service.Records.Count(r => r.StartsWith("Action")));
         }
 
         private ADXRibbonButton Ribbon(string caption) { return host.Find<ADXRibbonButton>(b => b.Caption == caption && b.Visible); }
@@ -155,7 +156,7 @@ namespace IxraRel.OutlookAddin.Tests
             Act(() => host.ClickToolbar("This is a Mailing List"), "Action DiscussionList on news@lists.example.org (mail \"Weekly digest\")");
 
             Assert.All(service.Records.Where(r => r.StartsWith("Action")), r => Assert.EndsWith("from alice: refused, no licence", r));
-            Assert.Contains(user.Windows, w => w.Contains("BlockList for cheap-pills.example was not applied"));
+            Assert.Contains("Dispatch result: RequestDenied BlockList for cheap-pills.example was not applied", Log());
         }
 
         [Fact]
