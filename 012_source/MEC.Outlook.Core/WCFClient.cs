@@ -30,7 +30,7 @@ namespace MEC.Outlook.Core
             if (context > 0)
                 return new ContextClient(channel, context);
 
-            ((ICommunicationObject)channel).Abort();
+            ((ICommunicationObject)channel).Close();
             return null;
         }
 
@@ -74,7 +74,7 @@ namespace MEC.Outlook.Core
             public ClientAccessResponse SubmitAction(string action, bool useEmailDomain, string sender, string subject) { return Call(() => channel.SubmitAction(action, useEmailDomain, sender, subject)); }
             public ClientAccessResponse SynchList(string list, string[] addresses) { return Call(() => channel.SynchList(list, addresses)); }
             public void CallHome(string clientVersion, string outlookVersion) { Call(() => { channel.CallHome(clientVersion, outlookVersion); return 0; }); }
-            public void Dispose() { ((ICommunicationObject)channel).Abort(); }
+            public void Dispose() { ((ICommunicationObject)channel).Close(); }
         }
     }
 }

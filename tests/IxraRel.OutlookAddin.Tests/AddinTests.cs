@@ -41,6 +41,7 @@ namespace IxraRel.OutlookAddin.Tests
             Desktop.Ensure();
             // The add-in, its dialogs and the service share this process's thread pool: give it room from the start.
             ThreadPool.SetMinThreads(64, 64);
+            ServicePointManager.DefaultConnectionLimit = 64;
             int port;
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
