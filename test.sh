@@ -12,7 +12,8 @@ passed=0; failed=0; status=0
 for dll in tests/bin/*/*.Tests.dll; do
   xml="${dll%.dll}.results.xml"
   rm -f "$xml"
-  mono "$runner" "$dll" -noshadow -nologo -xml "$xml" || status=1
+  # WinForms (the Outlook add-in) needs an X display: every run gets its own Xvfb.
+  xvfb-run -a mono "$runner" "$dll" -noshadow -nologo -xml "$xml" || status=1
   [ -f "$xml" ] || { status=1; continue; }
   p=$(grep -o '<assembly [^>]*' "$xml" | grep -o ' passed="[0-9]*"' | grep -o '[0-9]*')
   f=$(grep -o '<assembly [^>]*' "$xml" | grep -o ' failed="[0-9]*"' | grep -o '[0-9]*')
