@@ -52,7 +52,9 @@ namespace ZalriNia.CentralizedQuarantine
 
                 service = new QuarantineService();
                 serviceHost = new ServiceHost(service);
-                serviceHost.AddDefaultEndpoints();
+                // AddDefaultEndpoints added nothing (the host has no base address) and Mono lacks it. Mono has neither port
+                // sharing nor security auditing: the mex endpoint and the audit behaviour are left to Windows.
+                bool isMono = Type.GetType("Mono.Runtime") != null;
 
                 ServiceMetadataBehavior mex = serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>();
                 if (mex == null)
@@ -108,9 +110,10 @@ namespace ZalriNia.CentralizedQuarantine
                 };
 
 
+                // Windows listens on every address whatever the host name; Mono cannot listen on host 0.
                 ServiceEndpoint ep = serviceHost.AddServiceEndpoint(typeof(IQuarantine),
                     netTcpBinding,
-                    new Uri(string.Format("net.tcp://0:{0}/Quarantine", tcpPort)));
+                    new Uri(string.Format("net.tcp://localhost:{0}/Quarantine", tcpPort)));
 
 
                 ServiceSecurityAuditBehavior newAudit = new ServiceSecurityAuditBehavior();
@@ -120,9 +123,12 @@ namespace ZalriNia.CentralizedQuarantine
                 newAudit.ServiceAuthorizationAuditLevel = AuditLevel.Failure;
                 newAudit.SuppressAuditFailure = false;
 
-                serviceHost.AddServiceEndpoint("IMetadataExchange",
-                    MetadataExchangeBindings.CreateMexTcpBinding(),
-                    string.Format("net.tcp://localhost:{0}/Quarantine/mex", tcpPort));
+                if (!isMono)
+                {
+                    serviceHost.AddServiceEndpoint("IMetadataExchange",
+                        MetadataExchangeBindings.CreateMexTcpBinding(),
+                        string.Format("net.tcp://localhost:{0}/Quarantine/mex", tcpPort));
+                }
 
                 serviceHost.Credentials.ServiceCertificate.SetCertificate(StoreLocation.LocalMachine,
                     StoreName.My,
@@ -130,7 +136,10 @@ namespace ZalriNia.CentralizedQuarantine
                     "LANDETROZalriNia");
 
                 serviceHost.Description.Behaviors.Remove<ServiceSecurityAuditBehavior>();
-                serviceHost.Description.Behaviors.Add(newAudit);
+                if (!isMono)
+                {
+                    serviceHost.Description.Behaviors.Add(newAudit);
+                }
 
                 serviceHost.Opening += (object sender, EventArgs eventArgs) =>
                 {
@@ -173,7 +182,8 @@ namespace ZalriNia.CentralizedQuarantine
 
             CheckServiceStatus();
 
-            var serviceStatusTimer = new Timer(new TimeSpan(0, 0, 2, 0).TotalMilliseconds);
+            var checkSeconds = System.Configuration.ConfigurationManager.AppSettings["ServiceStatusCheckSeconds"];
+            var serviceStatusTimer = new Timer(checkSeconds == null ? new TimeSpan(0, 0, 2, 0).TotalMilliseconds : new TimeSpan(0, 0, int.Parse(checkSeconds)).TotalMilliseconds);
             serviceStatusTimer.Elapsed += serviceStatusTimer_Elapsed;
             serviceStatusTimer.Start();
 

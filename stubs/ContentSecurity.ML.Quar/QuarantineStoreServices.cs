@@ -1,0 +1,96 @@
+// Stands in for the maker's native malware quarantine store services (ContentSecurity.ML.QSS), published over .NET Remoting.
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using ContentSecurity.ML.Quar;
+using MEC;
+
+namespace ContentSecurity.ML.QSS
+{
+    /// <summary>The result of a store call. One result keeps one value: the other names are the names callers give it.</summary>
+    public enum QSSRESULT
+    {
+        resNormal = 0,
+        resFailed = 1,
+
+        RESULT_SUCCESS = resNormal
+    }
+
+    public interface IQuarantineStore
+    {
+        IQuarInput getQuarInput();
+    }
+
+    public interface IQuarInput
+    {
+        QSSRESULT addQuarItem(Hashtable props, string rawFile, out string id);
+    }
+
+    public interface IQuarManageItem
+    {
+        void getItemProps(string id, ref Hashtable props);
+    }
+
+    /// <summary>The malware store's services: adding items and reading their properties.</summary>
+    public class QuarantineStoreServices : MarshalByRefObject, IQuarantineStore
+    {
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        public IQuarInput getQuarInput()
+        {
+            return new MalwareStore();
+        }
+
+        public IQuarManageItem getQuarManageItem()
+        {
+            return new MalwareStore();
+        }
+    }
+
+    /// <summary>
+    /// The malware store: each item in the folder Malware/&lt;item id&gt; under the QuarantineStoreFolder setting, with the
+    /// mail (message.eml) and its properties (properties.xml: &lt;property name type&gt;value&lt;/property&gt;), recipients among them.
+    /// </summary>
+    internal class MalwareStore : MarshalByRefObject, IQuarInput, IQuarManageItem
+    {
+        private const string Store = "Malware";
+
+        /// <summary>Stores the item under its ItemId property (a new one when it has none) and gives it a short id.</summary>
+        public QSSRESULT addQuarItem(Hashtable props, string rawFile, out string id)
+        {
+            id = props[ItemSchema.PROPID_ItemId] as string;
+            if (string.IsNullOrEmpty(id))
+                id = Guid.NewGuid().ToString("B").ToUpperInvariant();
+            if (!File.Exists(rawFile))
+                return QSSRESULT.resFailed;
+
+            string folder = StoreFolder.Create(Store, id, rawFile);
+            var stored = new Hashtable(props);
+            stored[ItemSchema.PROPID_ItemId] = id;
+            stored[ItemSchema.PROPID_ItemIdShort] = id.Trim('{', '}').Substring(0, 8);
+            new XElement("properties", stored.Cast<DictionaryEntry>().Where(p => p.Value != null).Select(p =>
+                    new XElement("property", new XAttribute("name", p.Key), new XAttribute("type", p.Value.GetType().FullName),
+                        p.Value is DateTime ? ((DateTime)p.Value).ToString("o") : Convert.ToString(p.Value, CultureInfo.InvariantCulture))))
+                .Save(Path.Combine(folder, StoreFolder.PropertiesFile));
+            return QSSRESULT.resNormal;
+        }
+
+        public void getItemProps(string id, ref Hashtable props)
+        {
+            props = new Hashtable();
+            foreach (XElement property in XElement.Load(Path.Combine(StoreFolder.Item(Store, id), StoreFolder.PropertiesFile)).Elements())
+            {
+                Type type = Type.GetType((string)property.Attribute("type"));
+                props[(string)property.Attribute("name")] = type == typeof(DateTime)
+                    ? DateTime.Parse(property.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+                    : Convert.ChangeType(property.Value, type, CultureInfo.InvariantCulture);
+            }
+        }
+    }
+}
