@@ -80,5 +80,11 @@ namespace ContentSecurity.ML.Quar
                 return true;
             }
         }
+
+        internal static QuarItemProps ReadProps(string folder)
+        {
+            using (var stream = File.OpenRead(Path.Combine(folder, StoreFolder.PropertiesFile)))
+                return (QuarItemProps)Serializer.Deserialize(stream);
+        }
     }
 }

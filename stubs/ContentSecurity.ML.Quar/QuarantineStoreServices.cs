@@ -76,7 +76,7 @@ namespace ContentSecurity.ML.QSS
             stored[ItemSchema.PROPID_ItemIdShort] = id.Trim('{', '}').Substring(0, 8);
             new XElement("properties", stored.Cast<DictionaryEntry>().Where(p => p.Value != null).Select(p =>
                     new XElement("property", new XAttribute("name", p.Key), new XAttribute("type", p.Value.GetType().FullName),
-                        p.Value is DateTime ? ((DateTime)p.Value).ToString("o") : Convert.ToString(p.Value, CultureInfo.InvariantCulture))))
+                        p.Value is Array ? ((Array)p.Value).Cast<object>().Select(v => new XElement("value", Text(v))) : (object)Text(p.Value))))
                 .Save(Path.Combine(folder, StoreFolder.PropertiesFile));
             return QSSRESULT.resNormal;
         }
@@ -87,10 +87,29 @@ namespace ContentSecurity.ML.QSS
             foreach (XElement property in XElement.Load(Path.Combine(StoreFolder.Item(Store, id), StoreFolder.PropertiesFile)).Elements())
             {
                 Type type = Type.GetType((string)property.Attribute("type"));
-                props[(string)property.Attribute("name")] = type == typeof(DateTime)
-                    ? DateTime.Parse(property.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
-                    : Convert.ChangeType(property.Value, type, CultureInfo.InvariantCulture);
+                if (type.IsArray)
+                {
+                    XElement[] values = property.Elements("value").ToArray();
+                    Array array = Array.CreateInstance(type.GetElementType(), values.Length);
+                    for (int i = 0; i < values.Length; i++)
+                        array.SetValue(Value(values[i].Value, type.GetElementType()), i);
+                    props[(string)property.Attribute("name")] = array;
+                }
+                else
+                    props[(string)property.Attribute("name")] = Value(property.Value, type);
             }
+        }
+
+        private static string Text(object value)
+        {
+            return value is DateTime ? ((DateTime)value).ToString("o") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        private static object Value(string text, Type type)
+        {
+            return type == typeof(DateTime)
+                ? DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+                : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
     }
 }

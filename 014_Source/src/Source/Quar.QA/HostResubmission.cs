@@ -22,11 +22,11 @@ namespace Quar.QA
     {
         private static string _cat = "QuarQA";
         
-        public QuarantineAction Plugin { get; set; }
+        public IQuarantineHostClient Plugin { get; set; }
         
         private volatile bool isInResubmission = false;
         
-        public HostResubmission(QuarantineAction plugin)
+        public HostResubmission(IQuarantineHostClient plugin)
         {
             Plugin = plugin;
             

@@ -26,7 +26,7 @@ using ContentSecurity.ML.QAS;
 
 namespace Quar.QA
 {
-    public class QuarantineAction : IPlugin
+    public class QuarantineAction : IPlugin, IQuarantineHostClient
     {
         private static string _cat = "QuarQA";
 
@@ -524,6 +524,7 @@ namespace Quar.QA
                                         catch (Exception ex)
                                         {
                                             Trace.WriteLine(string.Format("Error: {0}", ex), _cat);
+                                            isLastHostSubmissionSuccess = false;
                                             return false;
                                         }
                                     }

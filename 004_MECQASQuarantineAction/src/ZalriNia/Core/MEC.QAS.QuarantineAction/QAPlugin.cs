@@ -22,10 +22,12 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Channels;
 using MEC.Configuration.Base;
 using System.Security.Cryptography;
+using HostResubmission = Quar.QA.HostResubmission;
+using LANDETRORegistry = ZalriNia.Utilities.LANDETRORegistry;
 
 namespace MEC.QAS
 {
-    public class QAPlugin : IPlugin
+    public class QAPlugin : IPlugin, Quar.QA.IQuarantineHostClient
     {
         protected IHost _host;
         //-----------------------------------------
@@ -322,7 +324,7 @@ namespace MEC.QAS
                         }
                         else
                         {
-                            if (iface.addQuarItem(item.Properties, sFilePath, ref sItemId) != QSSRESULT.RESULT_SUCCESS)
+                            if (iface.addQuarItem(item.Properties, sFilePath, out sItemId) != QSSRESULT.RESULT_SUCCESS)
                             {
                                 Trace.WriteLine("Error: ProcessItem: failed to add quar item", _cat);
                                 throw new ApplicationException("ProcessItem: failed to add quar item");

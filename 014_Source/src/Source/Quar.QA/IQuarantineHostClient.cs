@@ -1,0 +1,13 @@
+using System.Collections;
+using MEC.Configuration.Base;
+
+namespace Quar.QA
+{
+    /// <summary>A quarantine action that sends its items to the quarantine host (QuarantineAction, MEC.QAS.QAPlugin): what HostResubmission uses.</summary>
+    public interface IQuarantineHostClient
+    {
+        CentralizationObj CentralizationSettings { get; }
+        bool IsLocalMachine(string hostNameOrAddress);
+        bool IsSavedOnHost(string filePath = null, Hashtable itemProps = null, QuarantineItem prePopulatedQuarItem = null, bool isFromResubmission = false);
+    }
+}
