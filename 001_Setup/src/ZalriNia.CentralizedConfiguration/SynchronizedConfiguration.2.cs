@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading;
 using ZalriNia.ControlLists;
-using ZalriNia.ControlLists.AdvancedForwarding;
 using ZalriNia.ControlLists.ContentFiltering.ContentChecking;
 using ZalriNia.ControlLists.HtmlSanitizer;
-using ZalriNia.ControlLists.KeyPhrase;
 using ZalriNia.ControlLists.SmtpUser;
 using ZalriNia.Logger;
 using ZalriNia.Utilities.WCF;
@@ -176,7 +174,7 @@ namespace ZalriNia.CentralizedConfiguration
         #region Support methods
 
         private static void ModifySlave(BaseCentralizationContract baseContract, string methodName, Module module, Func<bool> updateDataBase,
-                                        ThreadStart threadMethod, Action configureServiceRefresh)
+                                        ThreadStart threadMethod, Action configureServiceRefresh = null)
         {
             var state = ControlLists.CHelper.GetTimeStampState(module, baseContract.OldUpdateDate);
             if (state == TimeStampState.SmallerThanOld)

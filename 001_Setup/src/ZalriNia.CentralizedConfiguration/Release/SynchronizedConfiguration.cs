@@ -8,21 +8,10 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using ZalriNia.ControlLists;
-using ZalriNia.ControlLists.AdaptiveImprovments;
-using ZalriNia.ControlLists.AdaptiveImprovments.BadWordsFilter;
-using ZalriNia.ControlLists.AdaptiveImprovments.GlobalWhitelistFilter;
-using ZalriNia.ControlLists.Backscatter;
 using ZalriNia.ControlLists.GeneralSettings.PluginGroup;
 using ZalriNia.ControlLists.Personal.Blacklist;
-using ZalriNia.ControlLists.Personal.RecipientWhitelist;
 using ZalriNia.ControlLists.Personal.Whitelist;
 using ZalriNia.ControlLists.TemplateManager;
-using ZalriNia.ControlLists.Trusted.Blacklist;
-using ZalriNia.ControlLists.Trusted.Whitelist;
-using ZalriNia.ControlLists.WebControlList;
-using ZalriNia.ControlLists.WebControlList.LocalWhitelist;
-using ZalriNia.ControlLists.WebControlList.TrustedBlacklist;
-using ZalriNia.ControlLists.WebControlList.TrustedWhitelist;
 using ZalriNia.Logger;
 using MEC;
 using ZalriNia.Utilities;
@@ -53,7 +42,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.PersonalWhitelist) && TrxMonitor.FirstTimeSyncReady)
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.PersonalWhitelist) && TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
                 _log.Info("<< SendPersonalWhitelistToMaster()");
@@ -114,7 +103,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             #endregion
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PersonalWhitelist);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PersonalWhitelist);
         }
 
         /// <summary>
@@ -164,7 +153,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             string sender = tmContract.SenderMachineName.ToLowerInvariant();
-            string localMachine = Environment.MachineName.ToLowerInvariant();
+            string localMachine = System.Environment.MachineName.ToLowerInvariant();
             tmContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.TemplateManager);
 
             foreach (CentralizationHost host in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
@@ -195,7 +184,7 @@ namespace ZalriNia.CentralizedConfiguration
         /// </summary>
         public void AddToSlaveTemplateManager(TEMContract tmContract)
         {
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.TemplateManager))
+            if (TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.TemplateManager))
                 throw new Exception("A full update is running");
 
             _log.Info(">> AddToSlaveTemplateManager()");
@@ -280,7 +269,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.TemplateManager) &&
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.TemplateManager) &&
                 TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
@@ -325,7 +314,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializeTemplateManagerDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.TemplateManager);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.TemplateManager);
         }
 
         /// <summary>
@@ -400,7 +389,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             string sender = stContract.SenderMachineName.ToLowerInvariant();
-            string localMachine = Environment.MachineName.ToLowerInvariant();
+            string localMachine = System.Environment.MachineName.ToLowerInvariant();
             stContract.OldUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.PluginGroup);
 
             // update only if newer version
@@ -481,7 +470,7 @@ namespace ZalriNia.CentralizedConfiguration
         /// </summary>
         public void UpdateToSlavePluginGroupRule(gsPluginGroup stContract)
         {
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.PluginGroup))
+            if (TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PluginGroup))
                 throw new Exception("A full update is running");
 
             _log.Info(">> UpdateToSlavePluginGroupRule(Rule Name [{0}])", stContract.PluginGroup.ID);
@@ -579,7 +568,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            if (!TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.PluginGroup) &&
+            if (!TrxMonitor.BeginUpdateSlave(System.Environment.MachineName, Module.PluginGroup) &&
                 TrxMonitor.FirstTimeSyncReady)
             {
                 _log.Info("Another full update is running...returning");
@@ -645,7 +634,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializePluginGroupDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PluginGroup);
+            TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PluginGroup);
         }
     }
 }
