@@ -82,7 +82,6 @@ namespace ML.Svc
                 {
                     string name = entry.Value.GetPluginName();
                     entry.Value.Stop();
-                    AppDomain.Unload(entry.Key);
                     Log.Info("Stopped plugin {0}", name);
                 }
                 catch (Exception ex)
