@@ -147,7 +147,7 @@ namespace ZalriNia.ControlLists.GeneralSettings.Settings
                 IRepository<MEC.Configuration.Base.GeneralSettings.GeneralSettingsSync> oDBTable = _stDal.GetRepositoryFor<MEC.Configuration.Base.GeneralSettings.GeneralSettingsSync>();
                 
                 //workaround: Used to get large amount of data
-                List<MEC.Configuration.Base.GeneralSettings.GeneralSettingsSync> oRules = oDBTable.OrderBy(x => x.ID).Select(x => new MEC.Configuration.Base.GeneralSettings.GeneralSettingsSync { AdministratorEmail = x.AdministratorEmail, Serial = x.Serial }).ToList();
+                List<MEC.Configuration.Base.GeneralSettings.GeneralSettingsSync> oRules = oDBTable.OrderBy(x => x.ID).Select(x => new MEC.Configuration.Base.GeneralSettings.GeneralSettingsSync { ID = x.ID, AdministratorEmail = x.AdministratorEmail, Serial = x.Serial }).ToList();
                 oRules = oRules.Take(pageNumber * pageSize).ToList();
                 oRules.RemoveRange(0, (pageNumber - 1) * pageSize);
 

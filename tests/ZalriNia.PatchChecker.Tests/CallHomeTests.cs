@@ -42,6 +42,7 @@ namespace ZalriNia.PatchChecker.Tests
             listener.Stop();
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(bin, "ProductSettings.xml"), Path.Combine(dir, "ProductSettings.xml"));
+            Directory.CreateDirectory(Path.Combine(dir, System.Xml.Linq.XDocument.Load(Path.Combine(dir, "ProductSettings.xml")).Root.Element("ProductFolder").Value));
             string config = Path.Combine(dir, "patch.config"), record = Path.Combine(dir, "callhome.txt");
             File.WriteAllText(config, string.Format(@"<configuration><appSettings>
   <add key='ProductSettingsFile' value='{0}'/><add key='CallHomeRecordFile' value='{1}'/></appSettings>

@@ -5,5 +5,7 @@ namespace MEC.Configuration.Base.AdvancedEmailSecurityRules
     /// </summary>
     public class Trojan
     {
+        public virtual string ID { get; set; }
+        public virtual bool Enabled { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace MEC.Configuration.Base.AntiVirusRules
     /// </summary>
     public class VirusScan
     {
+        public virtual string ID { get; set; }
+        public virtual bool Enabled { get; set; }
     }
 }

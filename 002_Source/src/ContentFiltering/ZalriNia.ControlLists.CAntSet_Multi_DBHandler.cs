@@ -13,7 +13,7 @@ namespace ZalriNia.ControlLists.GeneralSettings.Antispam
             bool retValue = true;
 
             _log.Info("Adding to transfers db...");
-            if (CMultiNodeHandler.AddEntry(stRule, Module.ControlLists_Antispam, MultiNodeAction.Add))
+            if (CMultiNodeHandler.AddEntry(stRule, Module.ControlLists_Antispam, MultiNodeAction.Update))
             {
                 _log.Info("Adding to transfers db...SUCCESS");
             }

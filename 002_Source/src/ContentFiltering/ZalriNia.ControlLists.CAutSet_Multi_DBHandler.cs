@@ -13,7 +13,7 @@ namespace ZalriNia.ControlLists.GeneralSettings.Autoupdate
             bool retValue = true;
 
             _log.Info("Adding to transfers db...");
-            if (CMultiNodeHandler.AddEntry(stRule, Module.ControlLists_Autoupdate, MultiNodeAction.Add))
+            if (CMultiNodeHandler.AddEntry(stRule, Module.ControlLists_Autoupdate, MultiNodeAction.Update))
             {
                 _log.Info("Adding to transfers db...SUCCESS");
             }

@@ -74,7 +74,7 @@ namespace ZalriNia.ControlLists.LocalDomain
                     if (dbPath.Contains("antispam"))
                     {
                         _meDbPath = System.IO.Path.Combine(dbPath, "config.mdb");
-                        _msecDbPath = System.IO.Path.Combine(dbPath.Replace("antispam", "emailsecurity"), "data\\avapicfg.mdb");
+                        _msecDbPath = System.IO.Path.Combine(dbPath.Replace("antispam", "emailsecurity"), "data", "avapicfg.mdb");
                     }
                     else if (dbPath.Contains("emailsecurity"))
                     {

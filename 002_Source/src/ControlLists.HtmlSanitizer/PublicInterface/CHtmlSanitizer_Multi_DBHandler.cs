@@ -16,7 +16,7 @@ namespace ZalriNia.ControlLists.HtmlSanitizer
 
             _log.Info("Adding to transfers db...");
 
-            if (CMultiNodeHandler.AddEntry(htmlSanitizer, Module.HtmlSanitizer, MultiNodeAction.Add))
+            if (CMultiNodeHandler.AddEntry(htmlSanitizer, Module.HtmlSanitizer, MultiNodeAction.Update))
             {
                 _log.Info("Adding to transfers db...SUCCESS");
             }

@@ -25,6 +25,7 @@ namespace ZalriNia.ControlLists.LocalDomain.Model
             Map(x => x.DkimHeadersSubject).Column("dkim_headers_subject").Default("1");
             Map(x => x.DkimHeadersDate).Column("dkim_headers_date").Default("1");
             Map(x => x.DkimHeadersMessageId).Column("dkim_headers_message_id").Default("1");
+            Map(x => x.DkimSelector).Column("dkim_selector").Nullable();
 
         }
     }

@@ -9,10 +9,8 @@ using System.Runtime.InteropServices;
 using ZalriNia.ControlLists.Common;
 using ZalriNia.Logger;
 
-using MEC.Configuration.Backup;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;
-using MEC.Integration.Remoting;
 
 namespace ZalriNia.ControlLists.GWL
 {
@@ -112,7 +110,7 @@ namespace ZalriNia.ControlLists.GWL
             var success = true;
             //email address should stored in lower case
             gwlEntries = WhiteListHelper.GetProcessedEntries(gwlEntries);
-            using (var gwlDal = _dalFactory.OpenWithoutTransaction(transaction: false))
+            using (var gwlDal = _dalFactory.OpenWithoutTransaction(stateless: false))
             {
                 WhiteListHelper.CheckNullArgument(gwlDal, "gwlDal");
 
@@ -165,7 +163,7 @@ namespace ZalriNia.ControlLists.GWL
             var success = true;
             //email address should stored in lower case
             entries = WhiteListHelper.GetProcessedEntries(entries);
-            using (var gwlDal = _dalFactory.OpenWithoutTransaction(transaction: true))
+            using (var gwlDal = _dalFactory.OpenWithoutTransaction(stateless: true))
             {
                 WhiteListHelper.CheckNullArgument(gwlDal, "gwlDal");
                 try
@@ -259,7 +257,7 @@ namespace ZalriNia.ControlLists.GWL
             //email address should stored in lower case
             gwlEntries = gwlEntries.Select(x => new GlobalWhitelist(x.Email.ToLowerInvariant(), (EmailType)x.Type, x.Description))
                                    .ToList();
-            using (var gwlDal = _dalFactory.OpenWithTransaction(transaction: false))
+            using (var gwlDal = _dalFactory.OpenWithTransaction(stateless: false))
             {
                 try
                 {   

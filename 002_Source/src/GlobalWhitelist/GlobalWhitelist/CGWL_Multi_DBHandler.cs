@@ -6,10 +6,8 @@ using System.Runtime.InteropServices;
 using ZalriNia.ControlLists.Common;
 using ZalriNia.Logger;
 
-using MEC.Configuration.Backup;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;
-using MEC.Integration.Remoting;
 
 namespace ZalriNia.ControlLists.GWL
 {

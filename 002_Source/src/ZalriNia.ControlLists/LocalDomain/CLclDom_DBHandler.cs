@@ -96,7 +96,7 @@ namespace ZalriNia.ControlLists.LocalDomain
                                                    where x.Item.ToLowerInvariant().Equals(lclDom.Entry.ToLowerInvariant())
                                                    select x).FirstOrDefault();
                     if (oMSEClclDom == null)
-                        oMSECreps.Insert(new MSECLocalDomain { Item = lclDom.Entry });
+                        oMSECreps.Insert(new MSECLocalDomain { Item = lclDom.Entry, ParentID = string.Empty });
                 }
 
                 _lclDomDal.Commit();

@@ -81,7 +81,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.AttachmentFiltering
                     afRule.MoveToFolder = CHelper.VerifyFolderPath(afRule.MoveToFolder);
 
                     // Get the maximum priority
-                    afRule.Priority = affRep.Max(x => x.Priority) + 1;
+                    afRule.Priority = (affRep.Max(x => (int?)x.Priority) ?? 0) + 1;
 
                     // Set the IDs to 0, as they are invalid and NHibernate will try and match them by ID
                     foreach (AFAttachment att in afRule.AttachmentList)

@@ -2,7 +2,6 @@ using System;
 using ZalriNia.ControlLists.DataAccess;
 using ZalriNia.Logger;
 using MEC.Configuration.Base;
-using MEC.Configuration.Management;
 
 namespace ZalriNia.ControlLists.GeneralSettings
 {

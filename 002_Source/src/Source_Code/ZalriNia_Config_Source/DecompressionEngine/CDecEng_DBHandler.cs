@@ -19,6 +19,12 @@ namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
         private static ILoggerEx _log = LogManager.GetLogger("ZalriNia.ControlLists.DecompressionEngine");
         private ICntFltrDataAccessLayer _deDal;
 
+        /// <summary>The page size that makes GetDecompressionEngineRule's page number a row number.</summary>
+        public static class SearchCriteria
+        {
+            public const int ByRowNumber = 1;
+        }
+
 
         public CDecEng_DBHandler()
         {

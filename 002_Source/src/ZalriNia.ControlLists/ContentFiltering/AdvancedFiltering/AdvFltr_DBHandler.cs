@@ -184,7 +184,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.AdvancedFiltering
               {
                 this._acfDal.Open();
                 IRepository<AdvancedFiltering> advancedFilteringTable = this._acfDal.GetRepositoryFor<AdvancedFiltering>();
-                AdvancedFiltering ruleInDB = advancedFilteringTable.FirstOrDefault(x => x.DisplayName.Equals(advancedFiltering.DisplayName, System.StringComparison.OrdinalIgnoreCase));
+                AdvancedFiltering ruleInDB = advancedFilteringTable.FirstOrDefault(x => x.DisplayName.ToLowerInvariant().Equals(advancedFiltering.DisplayName.ToLowerInvariant()));
                 if ((isAddRule && ruleInDB == null) || (!isAddRule && ruleInDB != null))
                 {
                     if (isAddRule)
@@ -193,7 +193,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.AdvancedFiltering
 
                         advancedFiltering.MoveToFolder = CHelper.VerifyFolderPath(advancedFiltering.MoveToFolder);
 
-                        advancedFiltering.Priority = advancedFilteringTable.Max(x => x.Priority) + 1;
+                        advancedFiltering.Priority = (advancedFilteringTable.Max(x => (int?)x.Priority) ?? 0) + 1;
                         foreach (RuleUsers user in advancedFiltering.Users)
                         {
                             user.ID = 0;

@@ -74,7 +74,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.ContentChecking
                 {
                     contCheck.LogFile = CHelper.VerifyFilePath(contCheck.LogFile, "KeywordFiltering");
                     contCheck.MoveToFolder = CHelper.VerifyFolderPath(contCheck.MoveToFolder);
-                    contCheck.Priority = ccRepos.Max(x => x.Priority) + 1;
+                    contCheck.Priority = (ccRepos.Max(x => (int?)x.Priority) ?? 0) + 1;
 
                     foreach (CCSubject sub in contCheck.SubjectList)
                     {

@@ -14,7 +14,7 @@ namespace ZalriNia.ControlLists.AWL
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("2CB60B0F-65AE-4814-946D-C1317AD98E38")]
     [ComVisible(true)]
-    public class CAWL_DBHandler : IAWL_DBHandler
+    public class CAWL_DBHandler : IAWL_DBHandler, IDisposable
     {
         #region Variables definitions
         private CDALFactory _dalFactory;

@@ -19,7 +19,7 @@ namespace ZalriNia.ControlLists.AntiVirus.VirusScanList
             bool success = true;
 
             _log.Info("Adding to transfers db...");
-            if (CMultiNodeHandler.AddEntry(avRule, Module.AVVirusScanList, MultiNodeAction.Add))
+            if (CMultiNodeHandler.AddEntry(avRule, Module.AVVirusScanList, MultiNodeAction.Update))
                 _log.Info("Adding to transfers db...SUCCESS");
             else
             {
@@ -38,7 +38,7 @@ namespace ZalriNia.ControlLists.AntiVirus.VirusScanList
             bool success = true;
 
             _log.Info("Adding to transfers db...");
-            if (CMultiNodeHandler.AddEntry(GetVirusScanListPriorityRules(), Module.AVVirusScanListPriority, MultiNodeAction.Add))
+            if (CMultiNodeHandler.AddEntry(GetVirusScanListPriorityRules(), Module.AVVirusScanListPriority, MultiNodeAction.Update))
                 _log.Info("Adding to transfers db...SUCCESS");
             else
             {

@@ -13,7 +13,7 @@ namespace ZalriNia.ControlLists.GBL
     [ClassInterface(ClassInterfaceType.None)]
     [ComVisible(true)]
     [Guid("04E5BFB1-AC9F-499D-A548-BA76F2067FFD")]
-    public class CGBL_DBHandler : IGBL_DBHandler
+    public class CGBL_DBHandler : IGBL_DBHandler, IDisposable
     {
         #region IGBL_DBHandler - Constructor/Destructor
 

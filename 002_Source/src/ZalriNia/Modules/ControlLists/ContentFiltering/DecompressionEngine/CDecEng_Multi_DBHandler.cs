@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Linq;
 
 using ZalriNia.Logger;
-using ZalriNia.Database;
 using ZalriNia.ControlLists.ContentFiltering.DecompressionEngine.Model;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ContentFilteringRules;

@@ -1,0 +1,141 @@
+// Stands in for SQL Server Compact's connection to an .sdf database: the file is an SQLite database here.
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using Mono.Data.Sqlite;
+
+namespace System.Data.SqlServerCe
+{
+    public sealed class SqlCeConnection : DbConnection
+    {
+        private readonly SqliteConnection _connection = new SqliteConnection();
+        private string _connectionString;
+        private string _dataSource;
+
+        public SqlCeConnection()
+        {
+        }
+
+        public SqlCeConnection(string connectionString)
+        {
+            ConnectionString = connectionString;
+        }
+
+        internal SqliteConnection Connection
+        {
+            get { return _connection; }
+        }
+
+        internal string FilePath { get; private set; }
+
+        /// <summary>Data Source=&lt;file&gt;; the engine's other keys (Max Database Size, Max Buffer Size, with or without
+        /// the SSCE: prefix) are accepted; Default Lock Timeout (ms) is how long a locked database is waited for.</summary>
+        public override string ConnectionString
+        {
+            get { return _connectionString; }
+            set
+            {
+                _connectionString = value;
+                var keys = new DbConnectionStringBuilder { ConnectionString = value };
+                object dataSource, lockTimeout;
+                _dataSource = keys.TryGetValue("Data Source", out dataSource) ? ((string)dataSource).Trim() : string.Empty;
+                FilePath = WindowsPath(_dataSource);
+                var sqlite = new SqliteConnectionStringBuilder { DataSource = FilePath, FailIfMissing = true };
+                if (keys.TryGetValue("SSCE:Default Lock Timeout", out lockTimeout) || keys.TryGetValue("Default Lock Timeout", out lockTimeout))
+                    sqlite.DefaultTimeout = Math.Max(1, Convert.ToInt32(lockTimeout) / 1000);
+                _connection.ConnectionString = sqlite.ToString();
+            }
+        }
+
+        // The engine runs on Windows, where file names match whatever their case: find the file that way here too.
+        internal static string WindowsPath(string path)
+        {
+            if (path.Length == 0 || File.Exists(path) || Directory.Exists(path))
+                return path;
+            string parent = Path.GetDirectoryName(path);
+            if (string.IsNullOrEmpty(parent))
+                return path;
+            parent = WindowsPath(parent);
+            string name = Path.GetFileName(path);
+            if (Directory.Exists(parent))
+            {
+                string match = Directory.EnumerateFileSystemEntries(parent)
+                    .FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase));
+                if (match != null)
+                    return match;
+            }
+            return Path.Combine(parent, name);
+        }
+
+        public override string Database
+        {
+            get { return string.Empty; }
+        }
+
+        public override string DataSource
+        {
+            get { return _dataSource; }
+        }
+
+        public override string ServerVersion
+        {
+            get { return _connection.ServerVersion; }
+        }
+
+        public override ConnectionState State
+        {
+            get { return _connection.State; }
+        }
+
+        public override void ChangeDatabase(string databaseName)
+        {
+            _connection.ChangeDatabase(databaseName);
+        }
+
+        public override void Open()
+        {
+            try
+            {
+                _connection.Open();
+            }
+            catch (SqliteException ex)
+            {
+                throw SqlCeException.From(ex);
+            }
+        }
+
+        public override void Close()
+        {
+            _connection.Close();
+        }
+
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+        {
+            return new SqlCeTransaction(this, isolationLevel == IsolationLevel.Unspecified
+                ? _connection.BeginTransaction()
+                : _connection.BeginTransaction(isolationLevel));
+        }
+
+        protected override DbCommand CreateDbCommand()
+        {
+            return new SqlCeCommand { Connection = this };
+        }
+
+        public override DataTable GetSchema(string collectionName)
+        {
+            return _connection.GetSchema(collectionName);
+        }
+
+        public override DataTable GetSchema(string collectionName, string[] restrictionValues)
+        {
+            return _connection.GetSchema(collectionName, restrictionValues);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                _connection.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}
