@@ -189,7 +189,31 @@ namespace ZalriNia.CentralizedConfiguration
 
         public static bool SetSynchedCertificates(List<string> certs)
         {
-            return TicketManager.SetCertificatesSynched(certs);
+            // The ticket manager keeps no list of synched certificates: the Tickets folder's Synched.txt does.
+            return ZalriNia.ControlLists.CHelper.SetSynchedCertificates(certs);
+        }
+
+        // The module timestamps and the transfers database are the control lists' (ZalriNia.ControlLists.CHelper).
+        public const string MultiNodeDBName = ZalriNia.ControlLists.CHelper.MultiNodeDBName;
+
+        public static string GetControlListsPath()
+        {
+            return ZalriNia.ControlLists.CHelper.GetControlListsPath();
+        }
+
+        public static DateTime GetCurrentTimeStamp(Module module)
+        {
+            return ZalriNia.ControlLists.CHelper.GetCurrentTimeStamp(module);
+        }
+
+        public static TimeStampState GetTimeStampState(Module module, DateTime timeStamp)
+        {
+            return ZalriNia.ControlLists.CHelper.GetTimeStampState(module, timeStamp);
+        }
+
+        public static bool UpdateLocalTimestamp(Module module, DateTime timeStamp)
+        {
+            return ZalriNia.ControlLists.CHelper.UpdateLocalTimestamp(module, timeStamp);
         }
     }
 }

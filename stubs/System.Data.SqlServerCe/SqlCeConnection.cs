@@ -40,7 +40,7 @@ namespace System.Data.SqlServerCe
                 object dataSource, lockTimeout;
                 _dataSource = keys.TryGetValue("Data Source", out dataSource) ? ((string)dataSource).Trim() : string.Empty;
                 FilePath = WindowsPath(_dataSource);
-                var sqlite = new SqliteConnectionStringBuilder { DataSource = FilePath, FailIfMissing = true };
+                var sqlite = new SqliteConnectionStringBuilder { DataSource = FilePath, FailIfMissing = true, Enlist = false };
                 if (keys.TryGetValue("SSCE:Default Lock Timeout", out lockTimeout) || keys.TryGetValue("Default Lock Timeout", out lockTimeout))
                     sqlite.DefaultTimeout = Math.Max(1, Convert.ToInt32(lockTimeout) / 1000);
                 _connection.ConnectionString = sqlite.ToString();
@@ -102,6 +102,11 @@ namespace System.Data.SqlServerCe
             {
                 throw SqlCeException.From(ex);
             }
+        }
+
+        // Like Enlist=false above: the SQLite file keeps to its own transactions, whatever System.Transactions scope is about.
+        public override void EnlistTransaction(System.Transactions.Transaction transaction)
+        {
         }
 
         public override void Close()

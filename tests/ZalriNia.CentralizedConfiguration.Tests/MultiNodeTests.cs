@@ -68,7 +68,7 @@ namespace ZalriNia.CentralizedConfiguration.Tests
             Assert.Equal(_master.GlobalWhitelist(), pages);
             Assert.Equal(stamp.ToString("s"), Stamp(_master).ToString("s"));
             // one transfer for each node but the master and the sender; the one that cannot be reached stays queued
-            Assert.Contains("GlobalWhitelist Add other.invalid", _master.Client.Transfers());
+            Assert.Contains(string.Format("{0} {1} other.invalid", Module.GlobalWhitelist, MultiNodeAction.Add), _master.Client.Transfers());
             Assert.DoesNotContain(_master.Client.Transfers(), t => t.EndsWith("slave.invalid"));
         }
 

@@ -67,8 +67,8 @@ namespace ZalriNia.CentralizedConfiguration.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string remoting = FreePort().ToString();
             Directory.CreateDirectory(Dir);
-            if (Directory.Exists(Path.Combine(bin, "Product")))
-                Copy(Path.Combine(bin, "Product"), Path.Combine(Dir, "Product"));
+            using (var script = System.Diagnostics.Process.Start("bash", string.Format("\"{0}\" \"{1}\"", Path.Combine(bin, "Data", "create-databases.sh"), Path.Combine(Dir, "Product"))))
+                script.WaitForExit();
             string hostNames = string.Join("", Array.ConvertAll(hosts, h => string.Format(
                 "<Host><Server>{0}</Server><ConfigurationPort>{1}</ConfigurationPort><URL /></Host>", h.Server, h.ConfigurationPort)));
             Write("ProductSettings.xml", Regex.Replace(File.ReadAllText(Path.Combine(bin, "ProductSettings.xml")), "<MultiNodeSetup>.*</MultiNodeSetup>",
@@ -132,15 +132,6 @@ namespace ZalriNia.CentralizedConfiguration.Tests
                 if (DateTime.Now > end)
                     throw new TimeoutException();
             }
-        }
-
-        private static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         private static int FreePort()

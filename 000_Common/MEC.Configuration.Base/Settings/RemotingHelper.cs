@@ -75,7 +75,7 @@ namespace MEC.Configuration.Base
         private static bool IsThisMachine(IPAddress[] addresses)
         {
             IPAddress[] localAddresses = Dns.GetHostAddresses(Dns.GetHostName());
-            return addresses.Any(address => IPAddress.IsLoopback(address) || localAddresses.Contains(address));
+            return addresses.Any(address => address.Equals(IPAddress.Loopback) || address.Equals(IPAddress.IPv6Loopback) || localAddresses.Contains(address));
         }
 
         public CentralizationObj GetCentralizationSettings()
