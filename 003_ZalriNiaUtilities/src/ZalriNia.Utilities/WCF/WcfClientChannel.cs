@@ -1,4 +1,7 @@
 using System;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 
 namespace ZalriNia.Utilities.WCF
@@ -46,6 +49,8 @@ namespace ZalriNia.Utilities.WCF
         /// </summary>
         public static WcfClientChannel<T> GetClientChannel<T>(this ChannelFactory<T> factory)
         {
+            if (Type.GetType("Mono.Runtime") != null)
+                return new WcfClientChannel<T>((T)new CallChannel<T>(factory.Endpoint).GetTransparentProxy());
             return new WcfClientChannel<T>(factory.CreateChannel());
         }
 
@@ -55,6 +60,40 @@ namespace ZalriNia.Utilities.WCF
         public static WcfClientChannel<T> GetClientChannel<T>(this ChannelFactory<T> factory, EndpointAddress address)
         {
             return new WcfClientChannel<T>(factory.CreateChannel(address));
+        }
+    }
+
+    /// <summary>
+    /// Under Mono a streamed net.tcp channel carries one request, and closing it closes its factory:
+    /// each call goes over a channel of its own from a factory of its own for the endpoint.
+    /// </summary>
+    internal class CallChannel<T> : RealProxy
+    {
+        private readonly System.ServiceModel.Description.ServiceEndpoint _endpoint;
+
+        public CallChannel(System.ServiceModel.Description.ServiceEndpoint endpoint) : base(typeof(T))
+        {
+            _endpoint = endpoint;
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage)msg;
+            var factory = new ChannelFactory<T>(_endpoint);
+            try
+            {
+                var channel = new WcfClientChannel<T>(factory.CreateChannel());
+                using (channel)
+                    return new ReturnMessage(call.MethodBase.Invoke(channel.Channel, call.Args), null, 0, call.LogicalCallContext, call);
+            }
+            catch (TargetInvocationException ex)
+            {
+                return new ReturnMessage(ex.InnerException, call);
+            }
+            finally
+            {
+                factory.Abort();
+            }
         }
     }
 }
