@@ -38,9 +38,15 @@ namespace NHibernate.JetDriver
                 _connection.ConnectionString = new SqliteConnectionStringBuilder
                 {
                     DataSource = WindowsPath(new JetConnectionStringBuilder(value).DataSource),
-                    FailIfMissing = true
+                    FailIfMissing = true,
+                    Enlist = false
                 }.ToString();
             }
+        }
+
+        // Like Enlist=false above: the SQLite file keeps to its own transactions, whatever System.Transactions scope is about.
+        public override void EnlistTransaction(System.Transactions.Transaction transaction)
+        {
         }
 
         // Jet runs on Windows, where file names match whatever their case: find the file that way here too.
