@@ -34,11 +34,13 @@ namespace MEC.NotificationServices
                 _text = _text.Replace((string)value.Key, Convert.ToString(value.Value, CultureInfo.InvariantCulture));
         }
 
-        /// <summary>Replaces [NAME] by the text of the element &lt;name&gt; of the &lt;properties&gt; document.</summary>
+        /// <summary>Replaces [NAME] by the text of the element &lt;name&gt; of the &lt;properties&gt; document (the last one of that name).</summary>
         public void ResolveTemplates(string properties)
         {
-            ResolveTemplates(new Hashtable(XElement.Parse(properties).Elements()
-                .ToDictionary(e => "[" + e.Name.LocalName.ToUpperInvariant() + "]", e => (object)e.Value)));
+            var values = new Hashtable();
+            foreach (XElement e in XElement.Parse(properties).Elements())
+                values["[" + e.Name.LocalName.ToUpperInvariant() + "]"] = e.Value;
+            ResolveTemplates(values);
         }
 
         public void Submit(MessageEnvelope envelope)

@@ -7,6 +7,11 @@ namespace MEC
     public class Item
     {
         private readonly Hashtable _properties = new Hashtable();
+        private readonly ItemState _state = new ItemState();
+
+        public Item()
+        {
+        }
 
         public Item(IMiddleManPropertyBagEnum propertyBag)
         {
@@ -20,6 +25,12 @@ namespace MEC
         public Hashtable Properties
         {
             get { return _properties; }
+        }
+
+        /// <summary>The state the plugins leave on the item (ItemStateSchema).</summary>
+        public ItemState State
+        {
+            get { return _state; }
         }
     }
 }

@@ -29,6 +29,20 @@ namespace MEC.QAS
                 Columns.Add("threatdetail", typeof(string));
                 Columns.Add("threaterror", typeof(string));
                 Columns.Add("isitemlevel", typeof(bool));
+                Columns.Add("threatname", typeof(string));
+            }
+
+            public threatRow AddthreatRow(int threatpluginid, string partid, string threatdetail, string threaterror, string threatname, bool isitemlevel)
+            {
+                var row = (threatRow)NewRow();
+                row.threatpluginid = threatpluginid;
+                row.partid = partid;
+                row.threatdetail = threatdetail;
+                row.threaterror = threaterror;
+                row["threatname"] = threatname;
+                row.isitemlevel = isitemlevel;
+                Rows.Add(row);
+                return row;
             }
 
             public IEnumerator GetEnumerator()

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using MEC.Configuration.Base;
+using User = ZalriNia.Reporting.Model.User; // MEC.Configuration.Base has a User too
 using ZalriNia.Reporting.Model;
 using ZalriNia.Logger;
 

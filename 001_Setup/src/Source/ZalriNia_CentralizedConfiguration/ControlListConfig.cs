@@ -4,11 +4,11 @@ using System.Linq;
 using System.ServiceModel;
 
 using MEC.Configuration.Base;
-using CentralizedConfiguration;
 using ZalriNia.ControlLists;
 using ZalriNia.Logger;
 using ZalriNia.ControlLists.AntiVirus.VirusScanList;
 using ZalriNia.ControlLists.ContentFiltering.AdvancedFiltering;
+using ContentFilteringRules = MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.CentralizedConfiguration
 {

@@ -12,10 +12,18 @@ using MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
 {
+    using DecompressionEngine = MEC.Configuration.Base.ContentFilteringRules.DecompressionEngine;
+
     public class CDecEng_DBHandler:IDisposable
     {
         private static ILoggerEx _log = LogManager.GetLogger("ZalriNia.ControlLists.DecompressionEngine");
         private ICntFltrDataAccessLayer _deDal;
+
+        /// <summary>The page size that makes GetDecompressionEngineRule's page number a row number.</summary>
+        public static class SearchCriteria
+        {
+            public const int ByRowNumber = 1;
+        }
 
 
         public CDecEng_DBHandler()

@@ -7,6 +7,7 @@ using ZalriNia.Logger;
 using ZalriNia.Reporting.Backend;
 using ZalriNia.Reporting.Model;
 using MEC.Configuration.Base;
+using User = ZalriNia.Reporting.Model.User; // MEC.Configuration.Base has a User too
 using NHibernate.Exceptions;
 
 namespace ZalriNia.Reporting

@@ -4,13 +4,14 @@ using System.Configuration;
 using System.Linq;
 
 using ZalriNia.Logger;
-using ZalriNia.Database;
 using ZalriNia.ControlLists.ContentFiltering.DecompressionEngine.Model;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ContentFilteringRules;
 
 namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
 {
+    using DecompressionEngine = MEC.Configuration.Base.ContentFilteringRules.DecompressionEngine;
+
     public class CDecEng_Multi_DBHandler : CDecEng_DBHandler
     {
         #region Private declarations
