@@ -4,7 +4,7 @@ set -eu
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
-apt-get install -y -qq --no-install-recommends mono-complete xvfb xauth libsqlite3-0 gcc libc6-dev openssl sqlite3 > /dev/null
+apt-get install -y -qq --no-install-recommends mono-complete xvfb xauth libsqlite3-0 gcc libc6-dev openssl sqlite3 firebird3.0-server-core libfbclient2 > /dev/null
 dotnet restore Enterprise.sln -nologo -v q
 # The certificate the WCF services look up (LANDETROZalriNia in LocalMachine\My, with its key), made here, never committed.
 certmgr -list -c -m My | grep LANDETROZalriNia > /dev/null || (
