@@ -17,3 +17,5 @@ create antispam config.mdb
 create antispam/Data ControlLists.sdf
 create emailsecurity/Data avapicfg.mdb
 create emailsecurity/Data userlist.mdb
+# The mail templates the configuration sync serves and takes (CHelper.GetTemplatesPath: <SuiteFolder>/Templates).
+mkdir -p "$root/Templates"

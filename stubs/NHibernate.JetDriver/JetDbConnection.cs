@@ -52,6 +52,7 @@ namespace NHibernate.JetDriver
         // Jet runs on Windows, where file names match whatever their case: find the file that way here too.
         private static string WindowsPath(string path)
         {
+            path = path.Replace('\\', Path.DirectorySeparatorChar); // Windows takes '\' as a separator too
             if (path.Length == 0 || File.Exists(path) || Directory.Exists(path))
                 return path;
             string parent = Path.GetDirectoryName(path);

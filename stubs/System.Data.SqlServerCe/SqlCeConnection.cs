@@ -50,6 +50,7 @@ namespace System.Data.SqlServerCe
         // The engine runs on Windows, where file names match whatever their case: find the file that way here too.
         internal static string WindowsPath(string path)
         {
+            path = path.Replace('\\', Path.DirectorySeparatorChar); // Windows takes '\' as a separator too
             if (path.Length == 0 || File.Exists(path) || Directory.Exists(path))
                 return path;
             string parent = Path.GetDirectoryName(path);
