@@ -37,7 +37,7 @@ namespace NHibernate.JetDriver
                 // Jet opens only an existing database file.
                 _connection.ConnectionString = new SqliteConnectionStringBuilder
                 {
-                    DataSource = WindowsPath(new JetConnectionStringBuilder(value).DataSource),
+                    DataSource = SqliteFiles.WindowsPath.Find(new JetConnectionStringBuilder(value).DataSource),
                     FailIfMissing = true,
                     Enlist = false
                 }.ToString();
@@ -47,27 +47,6 @@ namespace NHibernate.JetDriver
         // Like Enlist=false above: the SQLite file keeps to its own transactions, whatever System.Transactions scope is about.
         public override void EnlistTransaction(System.Transactions.Transaction transaction)
         {
-        }
-
-        // Jet runs on Windows, where file names match whatever their case: find the file that way here too.
-        private static string WindowsPath(string path)
-        {
-            path = path.Replace('\\', Path.DirectorySeparatorChar); // Windows takes '\' as a separator too
-            if (path.Length == 0 || File.Exists(path) || Directory.Exists(path))
-                return path;
-            string parent = Path.GetDirectoryName(path);
-            if (string.IsNullOrEmpty(parent))
-                return path;
-            parent = WindowsPath(parent);
-            string name = Path.GetFileName(path);
-            if (Directory.Exists(parent))
-            {
-                string match = Directory.EnumerateFileSystemEntries(parent)
-                    .FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase));
-                if (match != null)
-                    return match;
-            }
-            return Path.Combine(parent, name);
         }
 
         public override string Database

@@ -39,33 +39,12 @@ namespace System.Data.SqlServerCe
                 var keys = new DbConnectionStringBuilder { ConnectionString = value };
                 object dataSource, lockTimeout;
                 _dataSource = keys.TryGetValue("Data Source", out dataSource) ? ((string)dataSource).Trim() : string.Empty;
-                FilePath = WindowsPath(_dataSource);
+                FilePath = SqliteFiles.WindowsPath.Find(_dataSource);
                 var sqlite = new SqliteConnectionStringBuilder { DataSource = FilePath, FailIfMissing = true, Enlist = false };
                 if (keys.TryGetValue("SSCE:Default Lock Timeout", out lockTimeout) || keys.TryGetValue("Default Lock Timeout", out lockTimeout))
                     sqlite.DefaultTimeout = Math.Max(1, Convert.ToInt32(lockTimeout) / 1000);
                 _connection.ConnectionString = sqlite.ToString();
             }
-        }
-
-        // The engine runs on Windows, where file names match whatever their case: find the file that way here too.
-        internal static string WindowsPath(string path)
-        {
-            path = path.Replace('\\', Path.DirectorySeparatorChar); // Windows takes '\' as a separator too
-            if (path.Length == 0 || File.Exists(path) || Directory.Exists(path))
-                return path;
-            string parent = Path.GetDirectoryName(path);
-            if (string.IsNullOrEmpty(parent))
-                return path;
-            parent = WindowsPath(parent);
-            string name = Path.GetFileName(path);
-            if (Directory.Exists(parent))
-            {
-                string match = Directory.EnumerateFileSystemEntries(parent)
-                    .FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase));
-                if (match != null)
-                    return match;
-            }
-            return Path.Combine(parent, name);
         }
 
         public override string Database
