@@ -105,6 +105,7 @@ namespace ZalriNia.CentralizedConfiguration.Tests
 
             Assert.Subset(new HashSet<string>(_slave.GlobalWhitelist()), new HashSet<string>(_master.GlobalWhitelist()));
             Assert.Equal(Stamp(_master).ToString("s"), Stamp(_slave).ToString("s"));
+            Assert.Empty(_master.Call(c => c.GetVirusScanListPriorityListFromMaster()).PriorityList);
         }
 
         [Fact]

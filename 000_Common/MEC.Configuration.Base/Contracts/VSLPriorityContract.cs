@@ -11,6 +11,6 @@ namespace MEC.Configuration.Base
     public class VSLPriorityContract : BaseCentralizationContract
     {
         [DataMember]
-        public List<Priority> PriorityList { get; set; }
+        public List<Priority> PriorityList { get; set; } = new List<Priority>();
     }
 }
