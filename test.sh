@@ -14,10 +14,11 @@ for dll in tests/bin/*/*.Tests.dll; do
   rm -f "$xml"
   # WinForms (the Outlook add-in) needs an X display: every run gets its own Xvfb.
   # Mono's WinForms on X11 now and then crashes natively (SIGSEGV in XFilterEvent) before the runner writes its
-  # results: such a run, and only such a run, is made once more. A failed test is never run again.
-  xvfb-run -a mono "$runner" "$dll" -noshadow -nologo -xml "$xml" ||
-    [ -f "$xml" ] || { echo "no results from $dll (the runtime crashed): running it once more";
-                       xvfb-run -a mono "$runner" "$dll" -noshadow -nologo -xml "$xml"; } || status=1
+  # results; Mono's AppDomain.Unload now and then hangs when a test tears its nodes down. Such a run (no results), and
+  # only such a run, is made once more. A failed test is never run again.
+  timeout 900 xvfb-run -a mono "$runner" "$dll" -noshadow -nologo -xml "$xml" ||
+    [ -f "$xml" ] || { echo "no results from $dll (the runtime crashed or hung): running it once more";
+                       timeout 900 xvfb-run -a mono "$runner" "$dll" -noshadow -nologo -xml "$xml"; } || status=1
   [ -f "$xml" ] || { status=1; continue; }
   p=$(grep -o '<assembly [^>]*' "$xml" | grep -o ' passed="[0-9]*"' | grep -o '[0-9]*')
   f=$(grep -o '<assembly [^>]*' "$xml" | grep -o ' failed="[0-9]*"' | grep -o '[0-9]*')

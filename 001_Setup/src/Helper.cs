@@ -132,8 +132,7 @@ namespace ZalriNia.CentralizedConfiguration
 
         public static string GetTicketManagerPath()
         {
-            string path = RemotingHelper.GetAntispamDataPath();
-            path = path.ToLowerInvariant().Replace("antispam", "attendant");
+            string path = ZalriNia.ControlLists.CHelper.GetAttendantPath(); // not lowercased whole: another folder off Windows
             return System.IO.Path.Combine(path, "tickets");
         }
 

@@ -5,20 +5,28 @@ using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;
 using Xunit;
 
+// Nodes of two test classes at once slow each other's timers past the tests' waits.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalriNia.CentralizedConfiguration.Tests
 {
     // A master and a slave on this machine; the master lists the slave and a node that cannot be reached.
+    // The slave listed as localhost is this machine to the master, which then sends it no changes of its own.
     public class TwoNodes : IDisposable
     {
         public readonly Node Master, Slave;
         public static readonly CentralizationHost Unreachable = new CentralizationHost { Server = "other.invalid", ConfigurationPort = "1" };
 
-        public TwoNodes()
+        public TwoNodes() : this("localhost")
+        {
+        }
+
+        internal TwoNodes(string slaveServer)
         {
             Master = new Node(MultiNodeStatus.Master, 0, Unreachable);
             Slave = new Node(MultiNodeStatus.Slave, Master.Port);
             Master.Write("ProductSettings.xml", File.ReadAllText(Path.Combine(Master.Dir, "ProductSettings.xml")).Replace("</HostNames>",
-                "<Host><Server>localhost</Server><ConfigurationPort>" + Slave.Port + "</ConfigurationPort><URL /></Host></HostNames>"));
+                "<Host><Server>" + slaveServer + "</Server><ConfigurationPort>" + Slave.Port + "</ConfigurationPort><URL /></Host></HostNames>"));
         }
 
         public void Dispose()
@@ -131,6 +139,21 @@ namespace ZalriNia.CentralizedConfiguration.Tests
 
     public class PluginTests
     {
+        [Fact]
+        public void MasterTicketCertificateReachesTheSlaveOnTheTimer()
+        {
+            using (var nodes = new TwoNodes("127.0.0.2")) // a loopback address that is not this machine's name
+            {
+                string tickets = Path.Combine(nodes.Master.Dir, "Product", "attendant", "Data", "tickets");
+                Directory.CreateDirectory(tickets);
+                File.WriteAllText(Path.Combine(tickets, "cert1.prp"), "<TMCertificateProps />");
+                File.WriteAllBytes(Path.Combine(tickets, "cert1.bin"), new byte[] { 1, 2, 3 });
+
+                string copy = Path.Combine(nodes.Slave.Dir, "Product", "attendant", "Data", "tickets", "cert1.bin");
+                Node.Until(() => File.Exists(copy) && File.ReadAllBytes(copy).Length == 3);
+            }
+        }
+
         [Fact]
         public void PluginOpensTheServiceAndFollowsTheSettings()
         {

@@ -111,7 +111,7 @@ namespace ZalriNia.CentralizedConfiguration.Tests
 
         public string Write(string name, string text)
         {
-            File.WriteAllText(Path.Combine(Dir, name), text);
+            Until(() => { File.WriteAllText(Path.Combine(Dir, name), text); return true; }); // the node may be reading it
             return Path.Combine(Dir, name);
         }
 

@@ -283,9 +283,13 @@ namespace ZalriNia.ControlLists
         /// <summary>The certificates not yet sent to the master (Synched.txt lists those sent).</summary>
         public static List<string> GetUnsynchedCertificateIDs()
         {
+            return GetAllCertificateIDs().Except(GetSynchedCertificateIDs()).ToList();
+        }
+
+        private static string[] GetSynchedCertificateIDs()
+        {
             string synchedPath = Path.Combine(GetTicketsPath(), SynchedCertificatesFileName);
-            var synched = File.Exists(synchedPath) ? File.ReadAllLines(synchedPath) : new string[0];
-            return GetAllCertificateIDs().Except(synched).ToList();
+            return File.Exists(synchedPath) ? File.ReadAllLines(synchedPath) : new string[0];
         }
 
         public static bool SetSynchedCertificates(List<string> certs)
@@ -293,7 +297,7 @@ namespace ZalriNia.ControlLists
             try
             {
                 Directory.CreateDirectory(GetTicketsPath());
-                File.AppendAllLines(Path.Combine(GetTicketsPath(), SynchedCertificatesFileName), certs);
+                File.AppendAllLines(Path.Combine(GetTicketsPath(), SynchedCertificatesFileName), certs.Except(GetSynchedCertificateIDs()).ToList());
                 return true;
             }
             catch (Exception ex)
