@@ -132,8 +132,7 @@ namespace ZalriNia.CentralizedConfiguration
 
         public static string GetTicketManagerPath()
         {
-            string path = ZalriNia.ControlLists.CHelper.GetAttendantPath(); // not lowercased whole: another folder off Windows
-            return System.IO.Path.Combine(path, "tickets");
+            return ZalriNia.ControlLists.CHelper.GetTicketsPath(); // not the whole path lowercased: another folder off Windows
         }
 
         public static string GetAntispamConfigPath()

@@ -107,7 +107,7 @@ namespace ZalriNia.ControlLists
             return Regex.Replace(RemotingHelper.GetAntispamDataPath(), "antispam", "attendant", RegexOptions.IgnoreCase);
         }
 
-        private static string GetTicketsPath()
+        public static string GetTicketsPath()
         {
             return Path.Combine(GetAttendantPath(), "tickets");
         }

@@ -38,7 +38,7 @@ namespace ZalriNia.CentralizedConfiguration
             _multiNodeTransfer = multiNodeTransfer;
             _multiNodeTransferManager = multiNodeTransferManager;
             _transferHandlers = transferHandlers;
-            _certificateDirectory = Path.Combine(ZalriNia.ControlLists.CHelper.GetAttendantPath(), "tickets");
+            _certificateDirectory = CHelper.GetTicketManagerPath();
             _log.Info("Ticket Manager Certificates Path [{0}]", _certificateDirectory);
         }
 
