@@ -3,47 +3,11 @@ using System.Data.Common;
 
 namespace System.Data.SqlServerCe
 {
-    public sealed class SqlCeTransaction : DbTransaction
+    public sealed class SqlCeTransaction : SqliteFiles.FileTransaction
     {
-        private readonly SqlCeConnection _connection;
-        private readonly DbTransaction _transaction;
-
         internal SqlCeTransaction(SqlCeConnection connection, DbTransaction transaction)
+            : base(connection, transaction)
         {
-            _connection = connection;
-            _transaction = transaction;
-        }
-
-        internal DbTransaction Transaction
-        {
-            get { return _transaction; }
-        }
-
-        protected override DbConnection DbConnection
-        {
-            get { return _connection; }
-        }
-
-        public override IsolationLevel IsolationLevel
-        {
-            get { return _transaction.IsolationLevel; }
-        }
-
-        public override void Commit()
-        {
-            _transaction.Commit();
-        }
-
-        public override void Rollback()
-        {
-            _transaction.Rollback();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                _transaction.Dispose();
-            base.Dispose(disposing);
         }
     }
 }
