@@ -24,26 +24,7 @@ namespace MEC.Configuration.Base.ControlLists
     /// <summary>
     /// The key of a personal whitelist entry: the address and the user.
     /// </summary>
-    public class PersonalWhitelistId
+    public class PersonalWhitelistId : PersonalListKey
     {
-        public virtual Email EmailId { get; set; }
-        public virtual User UserId { get; set; }
-
-        public override bool Equals(object obj)
-        {
-            var other = obj as PersonalWhitelistId;
-            if (other == null || EmailId == null || UserId == null || other.EmailId == null || other.UserId == null)
-                return ReferenceEquals(this, obj);
-
-            return EmailId.EmailID == other.EmailId.EmailID && UserId.UserId == other.UserId.UserId;
-        }
-
-        public override int GetHashCode()
-        {
-            if (EmailId == null || UserId == null)
-                return base.GetHashCode();
-
-            return EmailId.EmailID * 397 ^ UserId.UserId;
-        }
     }
 }
