@@ -134,6 +134,12 @@ namespace ZalriNia.CentralizedConfiguration.Tests
             _master.Call(c => c.TestConnection());
             Assert.True(_master.Call(c => c.IsModuleEnabled(Module.GlobalWhitelist)));
             Assert.True(_master.Call(c => c.IsSMTPMode()));
+
+            string settings = File.ReadAllText(Path.Combine(_master.Dir, "ProductSettings.xml"));
+            _master.Write("ProductSettings.xml", settings.Replace("<IsGlobalBLEnabled>true", "<IsGlobalBLEnabled>false"));
+            Node.Until(() => !_master.Call(c => c.IsModuleEnabled(Module.GlobalBlacklist)));
+            Assert.True(_master.Call(c => c.IsModuleEnabled(Module.GlobalWhitelist)));
+            _master.Write("ProductSettings.xml", settings);
         }
     }
 

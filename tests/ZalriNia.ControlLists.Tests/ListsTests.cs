@@ -29,9 +29,11 @@ namespace ZalriNia.ControlLists.Tests
                 Assert.True(db.AddOrUpdate("Boss@Example.com", (int)EmailType.Email, "the boss"));
                 Assert.True(db.AddOrUpdate("*@partner.com", (int)EmailType.Domain, "partner"));
                 Assert.True(db.AddOrUpdate("boss@example.com", (int)EmailType.Email, "changed"));
-                Assert.True(db.AddOrUpdate(" ", (int)EmailType.Email, "empty: skipped"));
+                // an empty address in a batch is skipped; the rest of the batch is stored
+                Assert.True(db.AddOrUpdate(new List<GlobalWhitelist> { new GlobalWhitelist("ceo@example.com", EmailType.Email, null),
+                    new GlobalWhitelist(" ", EmailType.Email, "empty: skipped"), new GlobalWhitelist("hr@example.com", EmailType.Email, null) }));
                 var all = db.GetAllGlobalWhitelist();
-                Assert.Equal(2, all.Count);
+                Assert.Equal(new[] { "*@partner.com", "boss@example.com", "ceo@example.com", "hr@example.com" }, all.Select(x => x.Email).OrderBy(x => x));
                 Assert.Equal("changed", all.Single(x => x.Email == "boss@example.com").Description);
                 int total;
                 Assert.Equal(new[] { "*@partner.com" }, db.GetGlobalWhitelist("partner", 1, 10, out total).Select(x => x.Email));

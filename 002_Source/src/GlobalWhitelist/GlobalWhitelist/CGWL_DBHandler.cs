@@ -135,10 +135,10 @@ namespace ZalriNia.ControlLists.GWL
                         {
                             gwlDal.Commit();
                         }
-                        else if (count == gwlEntries.Count)// commit remaining part of list
-                        {
-                            gwlDal.Commit();
-                        }
+                    }
+                    if (count % 1000 != 0)// commit remaining part of list
+                    {
+                        gwlDal.Commit();
                     }
                 }
                 catch (Exception x)
