@@ -32,9 +32,12 @@ namespace ContentSecurity.ML.QSS
     public interface IQuarManageItem
     {
         void getItemProps(string id, ref Hashtable props);
+        string[] getItemIds();
+        string getItemFile(string id);
+        QSSRESULT deleteQuarItem(string id);
     }
 
-    /// <summary>The malware store's services: adding items and reading their properties.</summary>
+    /// <summary>The malware store's services: adding items, listing them, reading their mail and properties, deleting them.</summary>
     public class QuarantineStoreServices : MarshalByRefObject, IQuarantineStore
     {
         public override object InitializeLifetimeService()
@@ -98,6 +101,26 @@ namespace ContentSecurity.ML.QSS
                 else
                     props[(string)property.Attribute("name")] = Value(property.Value, type);
             }
+        }
+
+        public string[] getItemIds()
+        {
+            string store = StoreFolder.Of(Store);
+            return Directory.Exists(store) ? Directory.GetDirectories(store).OrderBy(Directory.GetCreationTimeUtc).Select(Path.GetFileName).ToArray() : new string[0];
+        }
+
+        public string getItemFile(string id)
+        {
+            return Path.Combine(StoreFolder.Item(Store, id), StoreFolder.MessageFile);
+        }
+
+        public QSSRESULT deleteQuarItem(string id)
+        {
+            string folder = StoreFolder.Item(Store, id);
+            if (!Directory.Exists(folder))
+                return QSSRESULT.resFailed;
+            Directory.Delete(folder, true);
+            return QSSRESULT.resNormal;
         }
 
         private static string Text(object value)

@@ -102,5 +102,30 @@ namespace MEC.QAS.QuarantineAction.Tests
                 Assert.Contains("SMTP:user@localhost;", File.ReadAllText(Path.Combine(item, "properties.xml")));
             }
         }
+
+        [Fact]
+        public void ItemsQuarantinedWhileTheHostWasAwayAreMovedToItAsMalwareWhenItAnswersAgain()
+        {
+            using (var host = new Node(true, "Off"))
+            using (var node = new Node(false))
+            {
+                node.SendQuarantineTo(host);
+                using (var pipeline = new Pipeline(node, Plugin))
+                {
+                    pipeline.Process(Mail("user@localhost"), Scan());
+                    string kept = Assert.Single(node.Items("Malware"));
+
+                    host.EditSettings(c => c.Element("MultiNodeSetup").SetElementValue("Status", "Master"));
+                    Node.WaitFor(host.QuarantineServiceOpen);
+                    pipeline.Process(Mail("user@localhost"), Scan());
+                    Node.WaitFor(() => node.Items("Malware").Length == 0);
+
+                    Assert.Empty(node.Items("Malware"));
+                    Assert.Contains(kept, host.Items("Malware"));
+                    Assert.Equal(2, host.Items("Malware").Length);
+                    Assert.Empty(host.Items("Spam"));
+                }
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using ContentSecurity.ML.Quar;
 using ContentSecurity.ML.Quar.Base;
+using ContentSecurity.ML.QSS;
 using ZalriNia.Utilities;
 using ZalriNia.Utilities.WCF;
 using MEC;
@@ -7,6 +8,7 @@ using MEC.Configuration.Base;
 using MEC.ConfigurationServices;
 using MEC.QAS;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -81,6 +83,25 @@ namespace Quar.QA
                     }
 
                     var activator = new MEC.RemotingActivator();
+                    if (Plugin.QuarantineItemType == ItemType.Email)
+                    {
+                        // the malware store: each item goes to the host from its mail and properties, as the plugin sends it
+                        var store = ((QuarantineStoreServices)activator.GetObject(typeof(QuarantineStoreServices))).getQuarManageItem();
+                        foreach (string itemId in store.getItemIds())
+                        {
+                            Hashtable props = null;
+                            store.getItemProps(itemId, ref props);
+                            if (!Plugin.IsSavedOnHost(store.getItemFile(itemId), props, isFromResubmission: true))
+                            {
+                                Trace.WriteLine("Error: Item not saved on host.", _cat);
+                                break;
+                            }
+                            Trace.WriteLine("Item saved on host. Deleting locally...", _cat);
+                            Trace.WriteLine(store.deleteQuarItem(itemId) == QSSRESULT.RESULT_SUCCESS ? "Item saved on host. Deleting locally...ok"
+                                : "Error: Item saved on host. Deleting locally failed! Check the quarantine logs.", _cat);
+                        }
+                        return;
+                    }
                     var quar = (IQuar)activator.GetObject(typeof(IQuar));
                     
                     bool canResume = true;

@@ -9,5 +9,7 @@ namespace Quar.QA
         CentralizationObj CentralizationSettings { get; }
         bool IsLocalMachine(string hostNameOrAddress);
         bool IsSavedOnHost(string filePath = null, Hashtable itemProps = null, QuarantineItem prePopulatedQuarItem = null, bool isFromResubmission = false);
+        /// <summary>What it quarantines, and so the local store it resubmits: spam (IQuar) or malware (QSS).</summary>
+        ItemType QuarantineItemType { get; }
     }
 }

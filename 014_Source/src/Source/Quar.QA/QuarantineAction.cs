@@ -614,6 +614,11 @@ namespace Quar.QA
         }
         public MEC.Configuration.Base.CentralizationObj PreviousCentralizationSettings { get; set; }
 
+        public ItemType QuarantineItemType
+        {
+            get { return ItemType.ITEM_TYPE_UNKNOWN; }
+        }
+
         public bool Uninit()
         {
             q = null;

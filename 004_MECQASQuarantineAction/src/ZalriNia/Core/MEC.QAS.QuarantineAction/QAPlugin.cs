@@ -661,6 +661,11 @@ namespace MEC.QAS
 
         public CentralizationObj PreviousCentralization { get; set; }
 
+        public ItemType QuarantineItemType
+        {
+            get { return ItemType.Email; }
+        }
+
         //-----------------------------------------
         public bool Uninit()
         {
