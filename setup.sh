@@ -13,3 +13,6 @@ certmgr -list -c -m My | grep LANDETROZalriNia > /dev/null || (
   openssl pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:LANDETROZalriNia \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 &&
   certmgr -add -c -m -p LANDETROZalriNia My cert.pfx > /dev/null )
+# The product's short name, which the product's installer writes under the suite key of registrykey.ini and reporting's
+# administrator mails read: written into Mono's LocalMachine registry.
+csharp -e 'using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANDETRO\ZalriNia\StandardSchema\CSEC\ProductName")) key.SetValue("Short", "LANDETRO ZalriNia");'

@@ -7,9 +7,11 @@ namespace LANDETROCryptoStub
 {
     public static class LANDETROCrypto
     {
-        /// <summary>Decrypts base-64 Triple DES data under the MD5 digest of the key phrase.</summary>
+        /// <summary>Decrypts base-64 Triple DES data under the MD5 digest of the key phrase; empty data is an empty secret.</summary>
         public static string SimpleDecrypt(string key, string data)
         {
+            if (string.IsNullOrEmpty(data))
+                return string.Empty;
             using (var md5 = MD5.Create())
             using (var des = TripleDES.Create())
             {

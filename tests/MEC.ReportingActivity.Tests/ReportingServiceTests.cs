@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Remoting;
 using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Win32;
@@ -28,6 +29,9 @@ namespace MEC.ReportingActivity.Tests
             _database = Path.Combine(_dir, "reports.mdb");
             Directory.CreateDirectory(_queue);
             Directory.CreateDirectory(_recovery);
+            // the installation's registry entry of the product name (found through registrykey.ini in the current folder)
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANDETRO\ZalriNia\StandardSchema\CSEC\ProductName"))
+                key.SetValue("Short", "LANDETRO ZalriNia");
         }
 
         private void StartHost()
@@ -39,7 +43,8 @@ namespace MEC.ReportingActivity.Tests
             listener.Stop();
 
             File.Copy(Path.Combine(bin, "ML.Svc.exe"), Path.Combine(_dir, "ML.Svc.exe"));
-            File.WriteAllText(Path.Combine(_dir, "ML.Svc.exe.config"), File.ReadAllText(Path.Combine(bin, "ML.Svc.exe.config")).Replace("8085", port));
+            File.WriteAllText(Path.Combine(_dir, "ML.Svc.exe.config"), File.ReadAllText(Path.Combine(bin, "ML.Svc.exe.config"))
+                .Replace("8085", port).Replace("\"Templates\"", "\"" + Path.Combine(bin, "Templates") + "\""));
             File.WriteAllText(Path.Combine(_dir, "ReportingActivity.config"), File.ReadAllText(Path.Combine(bin, "ReportingActivity.config"))
                 .Replace("8085", port).Replace("\"Templates\"", "\"" + Path.Combine(bin, "Templates") + "\""));
             foreach (var file in new[] { "SuiteConfiguration.xml", "registrykey.ini", "ProductSettings.xml" })
@@ -175,9 +180,6 @@ namespace MEC.ReportingActivity.Tests
         [Fact]
         public void JetDatabaseOver1Point7Gb_IsMovedAside_ANewOneIsStarted_AndTheAdministratorIsMailed()
         {
-            // the installation's registry entry of the product name (found through registrykey.ini in the host's folder)
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LANDETRO\ZalriNia\StandardSchema\CSEC\ProductName"))
-                key.SetValue("Short", "ZalriNia");
             using (var file = File.Create(_database))
                 file.SetLength(1800L * 1024 * 1024);
             Put(_queue, "m1", Guid.NewGuid(), 1);
@@ -189,8 +191,43 @@ namespace MEC.ReportingActivity.Tests
             Assert.Equal("Subject m1", Assert.Single(ReadAll()).ReportEntry.Subject);
             string mail = File.ReadAllText(Files(_pickup, "*.eml")[0]);
             Assert.Contains("X-Receiver: administrator@localhost", mail);
-            Assert.Contains("Subject: ZalriNia: a new reporting database was started", mail);
+            Assert.Contains("Subject: LANDETRO ZalriNia: a new reporting database was started", mail);
             Assert.Contains(old, mail);
+        }
+
+        private static void WriteToFirebird(string database)
+        {
+            var writer = new ReportWriter();
+            writer.Setup(c => c.UseBackendFactory(ReportingDataAccessLayerFactory.UsingFirebird(database)));
+            var id = Guid.NewGuid();
+            writer.Write(new ReportEntry { Id = id, Subject = "Firebird", MessageId = "<" + id + "@example.com>", ScanDateTime = DateTime.Now,
+                Sender = new ReportingEmailAddress("alice@example.com", false) });
+        }
+
+        [Fact]
+        public void FirebirdDatabaseOver7Gb_IsStillWritten_AndTheAdministratorIsMailedThroughTheHostsNotificationServices()
+        {
+            StartHost();
+            // the test reaches the host's services as the reporting plugin does (its shipped config); embedded Firebird loads
+            // libfbembed.so, which Debian's libfbclient.so.2 is, and the product's name is found through registrykey.ini, in
+            // the current folder
+            RemotingConfiguration.Configure(Path.Combine(_dir, "ReportingActivity.config"), false);
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            string client = Directory.GetDirectories("/usr/lib").Select(d => Path.Combine(d, "libfbclient.so.2")).First(File.Exists);
+            Process.Start("ln", "-sf " + client + " " + Path.Combine(bin, "libfbembed.so")).WaitForExit();
+            Environment.CurrentDirectory = bin;
+
+            string database = Path.Combine(_dir, "reports.fdb");
+            WriteToFirebird(database);
+            Assert.Empty(Files(_pickup));
+            using (var file = File.OpenWrite(database))
+                file.SetLength(7200L * 1024 * 1024);
+            WriteToFirebird(database);
+
+            string mail = File.ReadAllText(Assert.Single(Files(_pickup, "*.eml")));
+            Assert.Contains("X-Receiver: administrator@localhost", mail);
+            Assert.Contains("Subject: LANDETRO ZalriNia: the reporting database is over 7 GB", mail);
+            Assert.Contains(database, mail);
         }
     }
 }
