@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using System.Threading;
 using AddinExpress.MSO;
 using Microsoft.Office.Interop.Outlook;
@@ -199,6 +200,13 @@ namespace IxraRel.OutlookAddin.Tests
         [Fact]
         public void ConsoleSettingsHelpAbout_OpenTheirPagesAndForms()
         {
+            // The machine's browser, as the example registers one: here it records the addresses it is given.
+            string browser = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "browser.sh"), opened = browser + ".txt";
+            File.Delete(opened);
+            File.WriteAllText(browser, "#!/bin/sh\necho \"$@\" >> " + opened + "\n");
+            Process.Start("chmod", "+x " + browser).WaitForExit();
+            using (var key = Registry.ClassesRoot.CreateSubKey(@"http\shell\open\command"))
+                key.SetValue(null, browser + " %1");
             Start();
 
             host.ClickRibbon("User Console");
@@ -208,10 +216,10 @@ namespace IxraRel.OutlookAddin.Tests
             host.ClickRibbon("About");
             Until(() => Seen("AboutForm"));
 
-            var log = Log();
-            Assert.Contains("Launching User Console using: " + "http://localhost:", log);
-            Assert.Contains("Pages/Default.aspx?UserConsole=true", log);
-            Assert.Contains("/Help/en/meplug.htm?MTI=0|MTJ=0|GB=0|GBD=0|GW=0|GWD=0|", log);
+            Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length >= 2);
+            var pages = File.ReadAllLines(opened);
+            Assert.Contains(pages, p => Regex.IsMatch(p, "^http://localhost:[0-9]+//Pages/Default.aspx\\?UserConsole=true$"));
+            Assert.Contains(pages, p => p.Contains("/Help/en/meplug.htm?MTI=0|MTJ=0|GB=0|GBD=0|GW=0|GWD=0|"));
             Assert.Contains(user.Windows, w => w.StartsWith("SettingsForm") && w.Contains("_Services/"));
             Assert.Contains(user.Windows, w => w.StartsWith("AboutForm") && w.Contains("1.0.0.0"));
         }

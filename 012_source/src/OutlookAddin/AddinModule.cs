@@ -552,7 +552,10 @@ namespace IxraRel
                 #endregion
 
                 Log.Write(String.Format("Launching User Console using: {0}", webServiceUrl));     
-                Process.Start(webServiceUrl);
+                if (Type.GetType("Mono.Runtime") != null) // Mono opens no address itself: the registered browser opens it, as for Help
+                    Process.Start(Manager.GetDefaultBrowserPath(), string.Format("\"{0}\"", webServiceUrl));
+                else
+                    Process.Start(webServiceUrl);
             }
             catch (Exception ex)
             {
