@@ -35,8 +35,7 @@ namespace ContentSecurity.ML.Quar
 
         internal QuarSnapshot(int pageSize)
         {
-            string store = StoreFolder.Of(QuarStore.Store);
-            _folders = Directory.Exists(store) ? Directory.GetDirectories(store).OrderBy(Directory.GetCreationTimeUtc).ToList() : new List<string>();
+            _folders = StoreFolder.Items(QuarStore.Store).ToList();
             _pageSize = pageSize;
         }
 

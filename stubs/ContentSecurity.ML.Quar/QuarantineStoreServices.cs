@@ -105,8 +105,7 @@ namespace ContentSecurity.ML.QSS
 
         public string[] getItemIds()
         {
-            string store = StoreFolder.Of(Store);
-            return Directory.Exists(store) ? Directory.GetDirectories(store).OrderBy(Directory.GetCreationTimeUtc).Select(Path.GetFileName).ToArray() : new string[0];
+            return StoreFolder.Items(Store).Select(Path.GetFileName).ToArray();
         }
 
         public string getItemFile(string id)

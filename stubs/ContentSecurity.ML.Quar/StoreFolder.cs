@@ -2,6 +2,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 
 namespace ContentSecurity.ML.Quar
 {
@@ -25,6 +26,13 @@ namespace ContentSecurity.ML.Quar
         public static string Of(string store)
         {
             return Path.Combine(Root, store);
+        }
+
+        /// <summary>The folders of a store's items, oldest first.</summary>
+        public static string[] Items(string store)
+        {
+            string folder = Of(store);
+            return Directory.Exists(folder) ? Directory.GetDirectories(folder).OrderBy(Directory.GetCreationTimeUtc).ToArray() : new string[0];
         }
 
         public static string Item(string store, string id)
