@@ -40,10 +40,11 @@ namespace MEC.NotificationServices
     public class NotificationSubsystem : MarshalByRefObject
     {
         private readonly Dictionary<int, NotificationObject> _notifications = new Dictionary<int, NotificationObject>();
+        private int _nextNotification;
 
         public int CreateNotification(string template)
         {
-            var id = _notifications.Count + 1;
+            var id = ++_nextNotification;
             _notifications[id] = new NotificationObject(template);
             return id;
         }
@@ -70,10 +71,11 @@ namespace MEC.NotificationServices
     public class MessagingSubsystem : MarshalByRefObject
     {
         private readonly Dictionary<int, MemoryStream> _messages = new Dictionary<int, MemoryStream>();
+        private int _nextMessage;
 
         public int CreateMessage()
         {
-            var id = _messages.Count + 1;
+            var id = ++_nextMessage;
             _messages[id] = new MemoryStream();
             return id;
         }
