@@ -18,6 +18,17 @@ namespace MEC.Configuration.Base
     {
         internal static readonly object Sync = new object();
 
+        private static readonly Dictionary<Tuple<Type, string>, XmlSerializer> Serializers = new Dictionary<Tuple<Type, string>, XmlSerializer>();
+
+        private static XmlSerializer SerializerFor(Type type, string name)
+        {
+            var key = Tuple.Create(type, name);
+            XmlSerializer serializer;
+            if (!Serializers.TryGetValue(key, out serializer))
+                Serializers[key] = serializer = new XmlSerializer(type, new XmlRootAttribute(name));
+            return serializer;
+        }
+
         public string MEProductFolder { get; set; }
         public string ProductFolder { get; set; }
         public string SuiteFolder { get; set; }
@@ -58,7 +69,7 @@ namespace MEC.Configuration.Base
                 var noNamespaces = new XmlSerializerNamespaces();
                 noNamespaces.Add(string.Empty, string.Empty);
                 using (XmlWriter writer = part.CreateWriter())
-                    new XmlSerializer(value.GetType(), new XmlRootAttribute(name)).Serialize(writer, value, noNamespaces);
+                    SerializerFor(value.GetType(), name).Serialize(writer, value, noNamespaces);
 
                 XElement old = doc.Root.Element(name);
                 if (old != null)
