@@ -40,6 +40,8 @@ namespace ZalriNia.CentralizedConfiguration
 				return;
 			}
 
+			try
+			{
 			CentralizationObj cObj = CHelper.GetMasterServer();
 
 			_log.Info("Connecting to master server...");
@@ -77,7 +79,11 @@ namespace ZalriNia.CentralizedConfiguration
 				}
 				_log.Info("<< SendGlobalWhitelistToMaster()");
 			}
-			TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GlobalWL);
+			}
+			finally
+			{
+				TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GlobalWL);
+			}
 		}
 
 		public void InitializeGlobalBlacklistDownload()
@@ -97,6 +103,8 @@ namespace ZalriNia.CentralizedConfiguration
 				return;
 			}
 
+			try
+			{
 			CentralizationObj cObj = CHelper.GetMasterServer();
 			_log.Info("Connecting to master server...");
 			var cf = CHelper.BuildChannelFactory(cObj.MultiNodeSetup.MasterServer, Convert.ToInt32(cObj.MultiNodeSetup.RemotePort));
@@ -129,13 +137,18 @@ namespace ZalriNia.CentralizedConfiguration
                     catch (Exception ex)
                     {
                         _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                        return;
                     }
                 }
 				_log.Info("Updating local timestamp...");
 				ControlLists.CHelper.UpdateLocalTimestamp(Module.GlobalBL, timeStamp);
 				_log.Info("<< InitializeGlobalBlacklistDownload()");
 			}
-			TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GlobalBL);
+			}
+			finally
+			{
+				TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GlobalBL);
+			}
 		}
 
 		private static void GetOptions(ISynchronizedConfiguration wcfHost, ChunkSize chunkSize, CGBL_DBHandler gblDb, int gblSize, ref DateTime timeStamp)
@@ -363,7 +376,7 @@ namespace ZalriNia.CentralizedConfiguration
 			{
 				using (var dbHandler = new CDBFactory(SetupType.SqlServerCe).GetGlobalBlacklistDB())
 				{
-					if (dbHandler.Init(CHelper.GetConfigDBPath()) == false)
+					if (dbHandler.Init(CHelper.GetControlListDBPath()) == false)
 					{
 						_log.Error("Failed to initialize database...returning");
 						return;
@@ -415,7 +428,7 @@ namespace ZalriNia.CentralizedConfiguration
 			_log.Info("Updating local database...");
 			using (var dbHandler = new CDBFactory(SetupType.SqlServerCe).GetGlobalBlacklistDB())
 			{
-				if (dbHandler.Init(CHelper.GetConfigDBPath()) == false)
+				if (dbHandler.Init(CHelper.GetControlListDBPath()) == false)
 				{
 					_log.Error("Failed to initialize database...returning");
 					_log.Info("<< UpdateToSlaveGlobalBlocklist()");
