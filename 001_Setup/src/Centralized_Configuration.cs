@@ -433,6 +433,8 @@ namespace ZalriNia.CentralizedConfiguration
             ChannelFactory<ISynchronizedConfiguration> fc = CHelper.BuildChannelFactory(
                 centralizationObject.MultiNodeSetup.MasterServer, Convert.ToInt32(centralizationObject.MultiNodeSetup.RemotePort));
 
+            try
+            {
             using (WcfClientChannel<ISynchronizedConfiguration> client = fc.GetClientChannel())
             {
                 ISynchronizedConfiguration proxy = client.Channel;
@@ -469,6 +471,8 @@ namespace ZalriNia.CentralizedConfiguration
                     catch (Exception ex)
                     {
                         _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                        _log.Info("<< InitializeGlobalWhitelistDownload()");
+                        return;
                     }
                 }
 
@@ -478,8 +482,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeGlobalWhitelistDownload()");
             }
-
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GWL);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GWL);
+            }
         }
     }
 }
