@@ -43,7 +43,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< UpdateToSlaveAutoWhitelist()");
                 
                 // THEN START DOWNLOADING THE AUTOWHITELIST
-                Thread t = new Thread(InitializeAutoWhitelistDownload);
+                Thread t = new Thread(() =>
+                {
+                    try { InitializeAutoWhitelistDownload(); }
+                    catch (Exception exc) { _log.Error("A problem occurred while downloading the Autowhitelist. Ex: {0}", exc); }
+                });
                 t.Start();
 
                 return;
@@ -53,7 +57,7 @@ namespace ZalriNia.CentralizedConfiguration
             _log.Info("Updating local database...");
             using (CAWL_DBHandler cDB = new CDBFactory(SetupType.Slave).GetAutoWhitelistDB())
             {
-                if (!cDB.Init(CHelper.GetConfigDBPath()))
+                if (!cDB.Init(CHelper.GetControlListDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< UpdateToSlaveAutoWhitelist()");
@@ -109,6 +113,7 @@ namespace ZalriNia.CentralizedConfiguration
                 catch (Exception exc)
                 {
                     _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", exc);
+                    throw;
                 }
 
             }
@@ -138,6 +143,8 @@ namespace ZalriNia.CentralizedConfiguration
                 masterServer.MultiNodeSetup.MasterServer,
                 Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
 
+            try
+            {
             using (WcfClientChannel<ISynchronizedConfiguration> channel = channelFactory.GetClientChannel())
             {
                 ISynchronizedConfiguration clientChannel = channel.Channel;
@@ -159,8 +166,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeAutoWhitelistDownload()");
             }
-
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AutoWhitelist);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AutoWhitelist);
+            }
         }
 
         public void SendAutoWhitelistToMaster()
@@ -390,6 +400,8 @@ namespace ZalriNia.CentralizedConfiguration
                 masterServer.MultiNodeSetup.MasterServer,
                 Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
 
+            try
+            {
             using (WcfClientChannel<ISynchronizedConfiguration> channel = channelFactory.GetClientChannel())
             {
                 ISynchronizedConfiguration clientChannel = channel.Channel;
@@ -420,8 +432,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeEmailExploitListDownload()");
             }
-
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.EmailExploitList);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.EmailExploitList);
+            }
         }
 
         #endregion
