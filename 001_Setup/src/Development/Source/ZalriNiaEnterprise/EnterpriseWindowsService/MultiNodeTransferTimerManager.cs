@@ -51,18 +51,26 @@ namespace ZalriNia.CentralizedConfiguration
         private void GlobalTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             _globalTimer.Stop();
-            if (_multiNodeTransfer.RemotingHelper.GetCentralizationSettings().MultiNodeSetup.Status !=
-                MEC.Configuration.Base.MultiNodeStatus.Off)
+            try
             {
-                try
+                if (_multiNodeTransfer.RemotingHelper.GetCentralizationSettings().MultiNodeSetup.Status !=
+                    MEC.Configuration.Base.MultiNodeStatus.Off)
                 {
-                    _multiNodeTransferManager.ExecuteTransfers(_transferHandlers);
+                    try
+                    {
+                        _multiNodeTransferManager.ExecuteTransfers(_transferHandlers);
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error("Error occured at DoWork() method. Error Message: {0}", ex.Message);
+                        _log.Error("Full Error Details: {0}", ex.ToString());
+                    }
                 }
-                catch (Exception ex)
-                {
-                    _log.Error("Error occured at DoWork() method. Error Message: {0}", ex.Message);
-                    _log.Error("Full Error Details: {0}", ex.ToString());
-                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Error reading centralization settings. Error Message: {0}", ex.Message);
+                _log.Error("Full Error Details: {0}", ex.ToString());
             }
 
             lock (_multiNodeTransfer.TransferRecordLockObject)
@@ -77,9 +85,17 @@ namespace ZalriNia.CentralizedConfiguration
         private void TMTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             _ticketManagerTimer.Stop();
-            if (_multiNodeTransfer.RemotingHelper.GetCentralizationSettings().MultiNodeSetup.Status != MEC.Configuration.Base.MultiNodeStatus.Off)
+            try
             {
-                TicketManagerHelper.CheckTicketManagerCertificates(_multiNodeTransfer.RemotingHelper, _certificateDirectory);
+                if (_multiNodeTransfer.RemotingHelper.GetCentralizationSettings().MultiNodeSetup.Status != MEC.Configuration.Base.MultiNodeStatus.Off)
+                {
+                    TicketManagerHelper.CheckTicketManagerCertificates(_multiNodeTransfer.RemotingHelper, _certificateDirectory);
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Error checking Ticket Manager certificates. Error Message: {0}", ex.Message);
+                _log.Error("Full Error Details: {0}", ex.ToString());
             }
             lock (_multiNodeTransfer.TransferRecordLockObject)
             {
