@@ -36,6 +36,7 @@ namespace ZalriNia.CentralizedConfiguration
             var bTransferSuccess = true;
             foreach (DataRow row in dtTransfers.Rows)
             {
+                bTransferSuccess = true;
                 lock (_multiNodeTransfer.TransferRecordLockObject)
                 {
                     if (_multiNodeTransfer.IsExiting)
