@@ -253,7 +253,18 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveAntispamRule()");
-                var thread = new Thread(InitializeAntispamDownload);
+                var thread = new Thread(() =>
+                {
+                    try
+                    {
+                        InitializeAntispamDownload();
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error("Error while downloading antispam from master. Error Message: {0}", ex.Message);
+                        _log.Error("Full Error Details: {0}", ex.ToString());
+                    }
+                });
                 thread.Start();
                 return;
             }
@@ -315,6 +326,9 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
+
             var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
@@ -368,7 +382,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializeAntispamDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
+            }
         }
 
         public void SendAntispamToMaster()
