@@ -226,6 +226,7 @@ namespace ZalriNia.CentralizedConfiguration
                     emailexploitDBHandler.Init(CHelper.GetAvapicfgDBPath());
 
                     eeContract.EmailExploit = emailexploitDBHandler.GetEmailExploitRule();
+                    eeContract.NewUpdateDate = dtCurrTimeStamp;
                 }
                 
                 _log.Info("<< GetEmailExploitFromMaster");
@@ -370,6 +371,7 @@ namespace ZalriNia.CentralizedConfiguration
                     trojanDBHandler.Init(CHelper.GetAvapicfgDBPath());
 
                     trContract.Trojan = trojanDBHandler.GetTrojanRule();
+                    trContract.NewUpdateDate = dtCurrTimeStamp;
                 }
 
                 _log.Info("<< GetTrojanFromMaster");
@@ -403,6 +405,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< InitializeEmailExploitDownload()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -421,6 +425,7 @@ namespace ZalriNia.CentralizedConfiguration
                     {
                         emailexploitDBHandler.Init(CHelper.GetAvapicfgDBPath());
                         EEContract contract = channel.GetEmailExploitFromMaster();
+                        dtTimeStamp = contract.NewUpdateDate;
                         emailexploitDBHandler.UpdateRule(contract.EmailExploit);
                     }
                     CsForceRefresh();
@@ -438,9 +443,13 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _log.Info("<< InitializeEmailExploitDownload()");
                 }
+                }
+                finally
+                {
                 // Synchronization for Full Update
                 CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
                     Module.EmailExploit);
+                }
             }
 
             public void InitializeTrojanDownload()
@@ -481,6 +490,7 @@ namespace ZalriNia.CentralizedConfiguration
                     {
                         trojanDBHandler.Init(CHelper.GetAvapicfgDBPath());
                         TRContract contract = channel.GetTrojanFromMaster();
+                        dtTimeStamp = contract.NewUpdateDate;
                         trojanDBHandler.UpdateRule(contract.Trojan);
                     }
                     CsForceRefresh();
