@@ -337,6 +337,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -382,7 +384,11 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeVirusScanDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.VirusScanGeneral);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.VirusScanGeneral);
+      }
     }
 
     public void InitializeVirusScanListPriorityDownload()
@@ -521,6 +527,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -568,8 +576,12 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeAdvancedFilteringDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName,
-        Module.AdvancedFiltering);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName,
+          Module.AdvancedFiltering);
+      }
     }
     #endregion
   }
