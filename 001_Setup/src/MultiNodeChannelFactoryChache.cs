@@ -29,8 +29,7 @@ namespace ZalriNia.CentralizedConfiguration
                 case CommunicationState.Opening:
                     break;
                 case CommunicationState.Closed:
-                    channelFactory.Open();
-                    break;
+                    goto default;
                 default:
                     // Calling Abort() on a faulted channel throws an exception (could be FaultException though).
                     // Rather than calling Abort() here, we need to replace the cache item with a new channel.
