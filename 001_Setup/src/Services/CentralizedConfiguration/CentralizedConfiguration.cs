@@ -92,7 +92,10 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (_serviceHost != null && _serviceHost.State != CommunicationState.Closed)
             {
-                _serviceHost.Close();
+                if (_serviceHost.State == CommunicationState.Faulted)
+                    _serviceHost.Abort();
+                else
+                    _serviceHost.Close();
             }
 
             _serviceHost = new ServiceHost(typeof(SynchronizedConfiguration));
@@ -426,6 +429,9 @@ namespace ZalriNia.CentralizedConfiguration
 
                         if (_serviceHost == null)
                         {
+                            int newPort;
+                            if (Int32.TryParse(centralizationSettings.MultiNodeSetup.LocalPort, out newPort))
+                                _currentPort = newPort;
                             SetupServiceHost(_currentPort);
                             StartServiceHost();
                         }
