@@ -295,6 +295,9 @@ namespace ZalriNia.CentralizedConfiguration
                 }
             }
 
+            try
+            {
+
             var masterServer = CHelper.GetMasterServer();
             var masterServerAddress = masterServer.MultiNodeSetup.MasterServer;
             var ns = masterServer.MultiNodeSetup;
@@ -310,7 +313,12 @@ namespace ZalriNia.CentralizedConfiguration
                 var accessControlDbHandler =
                     new CDBFactory().GetAccessControlDB();
                 var contract = p.GetAccessControlRulesFromMaster();
-                accessControlDbHandler.AddOrUpdateRule(contract.UsersList);
+                if (!accessControlDbHandler.AddOrUpdateRule(contract.UsersList))
+                {
+                    _log.Error("Access control engine...FAILED");
+                    _log.Info("<< InitializeAccessControlRuleDownload()");
+                    return;
+                }
                 newDate = contract.NewUpdateDate;
                 _log.Info("Access control engine...SUCCESS");
 
@@ -321,8 +329,11 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Error("Updating local timestamp...FAILED");
                 _log.Info("<< InitializeAccessControlRuleDownload()");
             }
-
-            CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ACCESS_CONTROL);
+            }
+            finally
+            {
+                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ACCESS_CONTROL);
+            }
         }
 
         public void SendAccessControlRuleToMaster()
