@@ -226,6 +226,11 @@ namespace ZalriNia.CentralizedConfiguration
 
             foreach (MEC.Configuration.Base.CentralizationHost server in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
             {
+                if (CHelper.IsServerNameEqualToMachineName(server.Server, localServerName))
+                    continue;
+                if (CHelper.IsServerNameEqualToMachineName(server.Server, senderServerName))
+                    continue;
+
                 _log.Info("Scheduling tx for [{0}]", server.Server);
                 CMultiNodeHandler.AddEntry(vslContract.VirusScanList,
                     Module.VirusScanList,
@@ -527,6 +532,11 @@ namespace ZalriNia.CentralizedConfiguration
 
             foreach (MEC.Configuration.Base.CentralizationHost server in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
             {
+                if (CHelper.IsServerNameEqualToMachineName(server.Server, localServerName))
+                    continue;
+                if (CHelper.IsServerNameEqualToMachineName(server.Server, senderServerName))
+                    continue;
+
                 _log.Info("Scheduling tx for [{0}]", server.Server);
                 CMultiNodeHandler.AddEntry(acfContract.AdvancedRule,
                     Module.AdvancedFiltering,
