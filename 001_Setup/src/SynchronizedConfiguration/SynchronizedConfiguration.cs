@@ -48,6 +48,8 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("Connecting to master server...");
 
+                try
+                {
                 int port;
 
                 if (!int.TryParse(machineConfig.MultiNodeSetup.RemotePort, out port))
@@ -95,8 +97,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
             
             _log.Info("<< SendKeywordFilteringToMaster()");
-
+                }
+                finally
+                {
                 TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.KEYWORD_FILTERING);
+                }
             }
 
 
@@ -528,6 +533,8 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             CentralizationObj machineConfig = CHelper.GetMasterServer();
+            try
+            {
 
             _log.Info("Connecting to master server...");
 
@@ -585,6 +592,7 @@ namespace ZalriNia.CentralizedConfiguration
                     catch (Exception ex)
                     {
                         _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                        return;
                     }
                 }
 
@@ -603,7 +611,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializePersonalBlacklistDownload()");
             }
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AUTOWHITELIST);
+            }
         }
 
            /// <summary>
@@ -628,6 +640,8 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             CentralizationObj machineConfig = CHelper.GetMasterServer();
+            try
+            {
 
             _log.Info("Connecting to master server...");
 
@@ -668,7 +682,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
                 _log.Info("<< SendPersonalBlacklistToMaster()");
             }
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AUTOWHITELIST);
+            }
 
         }
         #endregion
