@@ -380,7 +380,7 @@ namespace ZalriNia.CentralizedConfiguration
 
                 using (CPWL_DBHandler whtDB = new CDBFactory(SetupType.Master).GetPersonalWhitelistDB())
                 {
-                    if (!whtDB.Init(CHelper.GetConfigDBPath()))
+                    if (!whtDB.Init(CHelper.GetControlListDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
@@ -461,7 +461,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             using (CPWL_DBHandler whtDB = new CDBFactory(SetupType.Master).GetPersonalWhitelistDB())
             {
-                if (!whtDB.Init(CHelper.GetConfigDBPath()))
+                if (!whtDB.Init(CHelper.GetControlListDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
 
@@ -540,6 +540,7 @@ namespace ZalriNia.CentralizedConfiguration
                 catch (Exception ex)
                 {
                     _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                    throw;
                 }
             }
 
@@ -570,7 +571,9 @@ namespace ZalriNia.CentralizedConfiguration
             int remotePort;
             if (!Int32.TryParse(master.MultiNodeSetup.RemotePort, out remotePort))
             {
-                throw new InvalidOperationException("Can not convert remote port to integer.");
+                _log.Error("Can not convert remote port to integer.");
+                TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PersonalWL);
+                return;
             }
 
             _log.Info("Connecting to master server...");
