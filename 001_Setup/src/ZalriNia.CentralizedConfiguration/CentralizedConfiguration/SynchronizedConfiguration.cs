@@ -368,6 +368,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             /* Connect to master server */
             CentralizationObj master = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
@@ -391,12 +393,22 @@ namespace ZalriNia.CentralizedConfiguration
                 using (CLclDom_DBHandler oDBHandler =
                     new CDBFactory(SetupType.ServerSide).GetLocalDomainDB())
                 {
-                    oDBHandler.Init(CHelper.GetAvapicfgDBPath());
+                    if (!oDBHandler.Init(CHelper.GetAvapicfgDBPath()))
+                    {
+                        _log.Error("Failed to initialize database...returning");
+                        _log.Info("<< InitializeLocalDomainRuleDownload()");
+                        return;
+                    }
                     while ((stcs.PageNumber - 1) * stcs.PageSize < iSize)
                     {
                         LDContract stcont = contractClient.GetLocalDomainRuleFromMaster(stcs);
 
-                        oDBHandler.AddOrUpdate(stcont.LocalDomains);
+                        if (!oDBHandler.AddOrUpdate(stcont.LocalDomains))
+                        {
+                            _log.Error("Failed to update database with new list...returning");
+                            _log.Info("<< InitializeLocalDomainRuleDownload()");
+                            return;
+                        }
                         timestamp = stcont.NewUpdateDate;
                         stcs.PageNumber++;
                     }
@@ -416,8 +428,17 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeLocalDomainRuleDownload()");
             }
-
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.LocalDomain);
+            }
+            catch (Exception e)
+            {
+                _log.Error("Error while retrieving local domains from master. Error Message: {0}",
+                           e.Message);
+                _log.Error("Full Error Details: {0}", e.ToString());
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.LocalDomain);
+            }
         }
 
         public void SendLocalDomainRuleToMaster()
