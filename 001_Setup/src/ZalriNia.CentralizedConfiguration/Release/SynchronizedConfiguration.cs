@@ -56,6 +56,8 @@ namespace ZalriNia.CentralizedConfiguration
             #region Establish Connection
 
             _log.Info("Connecting to master server...");
+            try
+            {
             ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
                 Convert.ToInt32(cz.MultiNodeSetup.RemotePort));
             using (WcfClientChannel<ISynchronizedConfiguration> ch = cf.GetClientChannel())
@@ -100,10 +102,14 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< SendPersonalWhitelistToMaster()");
             }
+            }
+            finally
+            {
 
             #endregion
 
             TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PersonalWhitelist);
+            }
         }
 
         /// <summary>
@@ -279,6 +285,8 @@ namespace ZalriNia.CentralizedConfiguration
 
             CentralizationObj cz = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
+            try
+            {
             ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
                 Convert.ToInt32(cz.MultiNodeSetup.RemotePort));
             using (WcfClientChannel<ISynchronizedConfiguration> ch = cf.GetClientChannel())
@@ -295,7 +303,12 @@ namespace ZalriNia.CentralizedConfiguration
                 foreach (string name in names)
                 {
                     TEMContract templateData = proxy.GetTemplateManagerFromMaster(new TemplateName {Name = name});
-                    protection.AddTemplateManager(templateData.TemplateName, templateData.Template);
+                    if (!protection.AddTemplateManager(templateData.TemplateName, templateData.Template))
+                    {
+                        _log.Error("Failed to save new template...returning");
+                        _log.Info("<< InitializeTemplateManagerDownload()");
+                        return;
+                    }
                     nuptdt = templateData.NewUpdateDate;
                 }
 
@@ -313,8 +326,16 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeTemplateManagerDownload()");
             }
-
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Error while downloading templates from master. Error Message: {0}", ex.Message);
+                _log.Error("Full Error Details: {0}", ex.ToString());
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.TemplateManager);
+            }
         }
 
         /// <summary>
@@ -578,6 +599,8 @@ namespace ZalriNia.CentralizedConfiguration
 
             CentralizationObj cz = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
+            try
+            {
             ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
                 Convert.ToInt32(cz.MultiNodeSetup.RemotePort));
             using (WcfClientChannel<ISynchronizedConfiguration> ch = cf.GetClientChannel())
@@ -599,13 +622,23 @@ namespace ZalriNia.CentralizedConfiguration
 
                 using (CPluSet_DBHandler stDB = new CDBFactory(SetupType.Plain).GetPluginGroupDB())
                 {
-                    stDB.Init(CHelper.GetAvapicfgDBPath());
+                    if (!stDB.Init(CHelper.GetAvapicfgDBPath()))
+                    {
+                        _log.Error("Failed to initialize database...returning");
+                        _log.Info("<< InitializePluginGroupDownload()");
+                        return;
+                    }
 
                     #region Initialize Download
                     while ((cks.PageNumber - 1)*cks.PageSize < nOfrecords)
                     {
                         gsPluginGroup stContract = proxy.GetPluginGroupFromMaster(cks);
-                        stDB.UpdateWholeRule(stContract.PluginGroup);
+                        if (!stDB.UpdateWholeRule(stContract.PluginGroup))
+                        {
+                            _log.Error("Failed to update database with new list...returning");
+                            _log.Info("<< InitializePluginGroupDownload()");
+                            return;
+                        }
 
                         nuptdt = stContract.NewUpdateDate;
 
@@ -633,8 +666,16 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializePluginGroupDownload()");
             }
-
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Error while downloading plugin group from master. Error Message: {0}", ex.Message);
+                _log.Error("Full Error Details: {0}", ex.ToString());
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PluginGroup);
+            }
         }
     }
 }
