@@ -223,6 +223,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var master1 = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(master1.MultiNodeSetup.MasterServer, Convert.ToInt32(master1.MultiNodeSetup.RemotePort));
@@ -253,7 +255,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeHtmlSanitizerDownload()");
             }
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
         }
 
         #endregion
@@ -367,6 +373,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var master1 = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(master1.MultiNodeSetup.MasterServer, Convert.ToInt32(master1.MultiNodeSetup.RemotePort));
@@ -389,7 +397,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
             }
             _log.Info("<< SendLocalHtmlSanitizerToMaster()");
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
         }
 
         #endregion
