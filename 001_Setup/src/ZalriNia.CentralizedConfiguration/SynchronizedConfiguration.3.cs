@@ -26,6 +26,8 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< SendTicketManagerToMaster()");
                 return;
             }
+            try
+            {
             CentralizationObj m = CHelper.GetMasterServer();
 
             _log.Info("Connecting to master server...");
@@ -59,7 +61,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
                 _log.Info("<< SendTicketManagerToMaster()");
             }
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.TicketManager);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.TicketManager);
+            }
         }
 
         #region GWL
