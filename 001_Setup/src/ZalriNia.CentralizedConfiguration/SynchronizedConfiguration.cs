@@ -165,7 +165,17 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
         {
             _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
             _log.Info("<< UpdateToSlaveAutoupdateRule()");
-            var trd = new Thread(InitializeAutoupdateDownload);
+            var trd = new Thread(() =>
+            {
+                try
+                {
+                    InitializeAutoupdateDownload();
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("Error while downloading autoupdate from master. Error Details: {0}", ex.ToString());
+                }
+            });
             trd.Start();
             return;
 
@@ -223,6 +233,8 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
             return;
         }
 
+        try
+        {
         CentralizationObj masterServer = CHelper.GetMasterServer();
 
         _log.Info("Connecting to master server...");
@@ -264,8 +276,11 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
 
             _log.Info("<< InitializeAutoupdateDownload()");
         }
-
+        }
+        finally
+        {
         TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Autoupdate);  
+        }
 
 
     }
