@@ -564,6 +564,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             CentralizationObj masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             ChannelFactory<ISynchronizedConfiguration> factory = GetFactoryRemotePort(masterServer);
@@ -588,8 +590,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeDecompressionEngineDownload()");
             }
-
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.DecompressionEngine);
+            }
         }
 
         /// <summary>
