@@ -452,6 +452,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             // Create a connection to the master server...
             CentralizationObj ct = CHelper.GetMasterServer();
 
@@ -507,7 +509,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeAttachmentFilteringDownload()");
             }
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ATTACHMENTFILTERING);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ATTACHMENTFILTERING);
+            }
         }
 
         public void SendAttachmentFilteringToMaster()
