@@ -502,6 +502,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var ms = CHelper.GetMasterServer();
 
             _log.Info("Connecting to master server...");
@@ -523,12 +525,22 @@ namespace ZalriNia.CentralizedConfiguration
 
                 using (var dbHandler = new CDBFactory(SetupType.File).GetKeywordFilteringDB())
                 {
-                    dbHandler.Init(CHelper.GetAvapicfgDBPath());
+                    if (dbHandler.Init(CHelper.GetAvapicfgDBPath()) == false)
+                    {
+                        _log.Error("Failed to initialize database...returning");
+                        _log.Info("<< InitializeKeywordFilteringDownload()");
+                        return;
+                    }
 
                     while ((chunkSize.PageNumber - 1) * chunkSize.PageSize < total)
                     {
                         var kfc = masterSyncConfig.GetKeywordFilteringFromMaster(chunkSize);
-                        dbHandler.AddOrUpdateWholeRule(kfc.ContentRule);
+                        if (dbHandler.AddOrUpdateWholeRule(kfc.ContentRule) == false)
+                        {
+                            _log.Error("Failed to update database with new list...returning");
+                            _log.Info("<< InitializeKeywordFilteringDownload()");
+                            return;
+                        }
                         newTimeStamp = kfc.NewUpdateDate;
 
                         chunkSize.PageNumber++;
@@ -541,8 +553,11 @@ namespace ZalriNia.CentralizedConfiguration
                 LogUpdateTimeStamp(Module.ContentFiltering_KeywordFiltering, newTimeStamp);
                 _log.Info("<< InitializeKeywordFilteringDownload()");
             }
-
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ContentFiltering_KeywordFiltering);
+            }
         }
     }
 }
