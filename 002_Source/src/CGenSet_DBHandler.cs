@@ -219,11 +219,11 @@ namespace ZalriNia.ControlLists.GeneralSettings.Settings
                 }
                 else
                 {
-                    if (stoLookup.Serial == String.Empty)
+                    if (stRule.Serial == String.Empty)
                     {
                         stoLookup.AdministratorEmail = stRule.AdministratorEmail;
                     }
-                    else if (stoLookup.AdministratorEmail == String.Empty)
+                    else if (stRule.AdministratorEmail == String.Empty)
                     {
                         stoLookup.Serial = stRule.Serial;
                     }
