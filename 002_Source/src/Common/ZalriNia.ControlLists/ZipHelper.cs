@@ -87,7 +87,12 @@ namespace ZalriNia.ControlLists
                     byte[] buffer = new byte[4096];
                     Stream zipStream = zipFile.GetInputStream(zipEntry);
 
-                    String fullZipToPath = Path.Combine(outFolder, entryFileName);
+                    String fullZipToPath = Path.GetFullPath(Path.Combine(outFolder, entryFileName));
+                    string rootPath = Path.GetFullPath(outFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    if (!fullZipToPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
 
                     string directoryName = Path.GetDirectoryName(fullZipToPath);
 
