@@ -60,6 +60,7 @@ namespace ZalriNia.ControlLists.LocalDomain
         public static bool InitOnce(string dbPath)
         {
             bool bRetVal = true;
+            bool bLocked = false;
             try
             {
                 if (!_mLock.WaitOne(30000))
@@ -67,6 +68,7 @@ namespace ZalriNia.ControlLists.LocalDomain
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;
                 }
+                bLocked = true;
 
                 if (!_bInitOnce)
                 {
@@ -78,7 +80,13 @@ namespace ZalriNia.ControlLists.LocalDomain
                     }
                     else if (dbPath.Contains("emailsecurity"))
                     {
-                        _meDbPath = System.IO.Path.Combine(dbPath.Replace("emailsecurity", "antispam").Replace("data", String.Empty), "config.mdb");
+                        string mePath = dbPath.Replace("emailsecurity", "antispam");
+                        int dataIdx = mePath.LastIndexOf("data", StringComparison.Ordinal);
+                        if (dataIdx >= 0)
+                        {
+                            mePath = mePath.Remove(dataIdx, "data".Length);
+                        }
+                        _meDbPath = System.IO.Path.Combine(mePath, "config.mdb");
                         _msecDbPath = System.IO.Path.Combine(dbPath, "avapicfg.mdb");
                     }
 
@@ -139,7 +147,10 @@ namespace ZalriNia.ControlLists.LocalDomain
             }
             finally
             {
-                _mLock.ReleaseMutex();
+                if (bLocked)
+                {
+                    _mLock.ReleaseMutex();
+                }
             }
 
             return bRetVal;
