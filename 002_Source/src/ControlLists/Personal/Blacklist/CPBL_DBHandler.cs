@@ -386,6 +386,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
 
             if (string.IsNullOrEmpty(user))
                 return false;
+            user = user.ToLowerInvariant();
 
             using (var dal = _dalFactory.OpenWithTransaction(false))
             {
@@ -447,6 +448,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
 
                 if (string.IsNullOrEmpty(user))
                     return false;
+                user = user.ToLowerInvariant();
 
                 using (var dal = _dalFactory.OpenWithTransaction(false))
                 {
@@ -504,6 +506,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 user = _helper.GetSID(user);
             if (string.IsNullOrEmpty(user))
                 return false;
+            user = user.ToLowerInvariant();
 
             try
             {
@@ -618,14 +621,14 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                     List<string> sids =
                         dal.GetRepositoryFor<PersonalBlacklist>().Select(x => x.Id.UserId.Sid).Distinct().ToList();
 
-                    foreach (var sid in sids)
+                    foreach (var sid in sids.Skip((pageNumber - 1) * pageSize))
                     {
                         List<string> emails =
                            dal.GetRepositoryFor<PersonalBlacklist>().Where(x => x.Id.UserId.Sid.Equals(sid)).Select(x=> x.Id.EmailId.EmailAddress).ToList();
 
                         retValue.Add(sid, emails);
 
-                        if (retValue.Count > pageNumber * pageSize)
+                        if (retValue.Count >= pageSize)
                             break;
                     }
                 }
@@ -745,6 +748,8 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
 
             if (user.Contains("@"))
                 user = _helper.GetSID(user);
+            if (string.IsNullOrEmpty(user))
+                return retValue;
             user = user.ToLowerInvariant();
 
             using (var dal = _dalFactory.OpenWithoutTransaction(false))
