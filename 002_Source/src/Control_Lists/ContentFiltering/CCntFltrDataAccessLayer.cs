@@ -69,7 +69,17 @@ namespace ZalriNia.ControlLists.ContentFiltering
             try
             {
                 // Wait till the init operation is completed...
-                if (!_mLock.WaitOne(30 * 1000))
+                bool bAcquired;
+                try
+                {
+                    bAcquired = _mLock.WaitOne(30 * 1000);
+                }
+                catch (AbandonedMutexException)
+                {
+                    bAcquired = true;
+                }
+
+                if (!bAcquired)
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;
