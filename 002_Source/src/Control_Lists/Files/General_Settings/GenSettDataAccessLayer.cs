@@ -72,10 +72,17 @@ namespace ZalriNia.ControlLists.ContentFiltering
             try
             {
                 // Wait till the init operation is completed...
-                if (!_mLock.WaitOne(30 * 1000))
+                try
                 {
-                    _log.Error("Failed to aquire mutex after 30 seconds!!");
-                    return false;
+                    if (!_mLock.WaitOne(30 * 1000))
+                    {
+                        _log.Error("Failed to aquire mutex after 30 seconds!!");
+                        return false;
+                    }
+                }
+                catch (AbandonedMutexException)
+                {
+                    _log.Info("Mutex was abandoned by a previous holder; acquired it.");
                 }
                 bLocked = true;
 
