@@ -108,7 +108,7 @@ namespace ZalriNia.ControlLists.GBL
                         gblEntries = GetGlobalBlacklist(dataAccessLayer);
 
                         gblEntries = gblEntries.Take(pageNumber * pageSize).ToList();
-                        gblEntries.RemoveRange(0, (pageNumber - 1) * pageSize);
+                        gblEntries = gblEntries.Skip((pageNumber - 1) * pageSize).ToList();
                     }
                 }
                 catch (Exception ex)
@@ -258,7 +258,7 @@ namespace ZalriNia.ControlLists.GBL
                         totalRecords = gblEntries.Count;
 
                         gblEntries = gblEntries.Take(pageNumber * pageSize).ToList();
-                        gblEntries.RemoveRange(0, (pageNumber - 1) * pageSize);
+                        gblEntries = gblEntries.Skip((pageNumber - 1) * pageSize).ToList();
                     }
                 }
                 catch (Exception ex)
