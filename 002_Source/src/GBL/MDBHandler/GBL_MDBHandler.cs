@@ -43,7 +43,7 @@ namespace ZalriNia.ControlLists.GBL
 
                     GBContract CObject = new GBContract();
                     CObject.AllGlobalBlacklist = thousandEntries;
-                    success = CMultiNodeHandler.AddEntry(CObject, Module.GlobalBlacklist, MultiNodeAction.Add);
+                    success &= CMultiNodeHandler.AddEntry(CObject, Module.GlobalBlacklist, MultiNodeAction.Add);
 
                     gblEntries.RemoveAll(x => thousandEntries.Contains(x));
                 }
@@ -69,7 +69,11 @@ namespace ZalriNia.ControlLists.GBL
 
         public override bool Update(bool isGlobalBlocklistEnabled)
         {
-            base.Update(isGlobalBlocklistEnabled);
+            if (!base.Update(isGlobalBlocklistEnabled))
+            {
+                _log.Error("Updating local db...FAILED");
+                return false;
+            }
 
             _log.Info(">> Update (isGlobalWhitelistEnabled [{0}])", isGlobalBlocklistEnabled);
 
