@@ -341,7 +341,7 @@ namespace ZalriNia.ControlLists.GWL
                     allEntries = allEntries.Take((pageNumber * pageSize))
                                          .ToList();
 
-                    allEntries.RemoveRange(0, (pageNumber - 1) * pageSize);
+                    allEntries.RemoveRange(0, Math.Min(allEntries.Count, Math.Max(0, (pageNumber - 1) * pageSize)));
                 }
                 catch (Exception x)
                 {
