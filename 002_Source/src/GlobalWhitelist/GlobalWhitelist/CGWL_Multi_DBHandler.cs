@@ -47,7 +47,7 @@ namespace ZalriNia.ControlLists.GWL
 
                     GWContract contract = new GWContract();
                     contract.AllGlobalWhitelist = thousandEntries;
-                    bSuccess = CMultiNodeHandler.AddEntry(contract, Module.GlobalWhitelist, MultiNodeAction.Insert);
+                    bSuccess &= CMultiNodeHandler.AddEntry(contract, Module.GlobalWhitelist, MultiNodeAction.Insert);
 
                     //Remove the sent batch from the list
                     gwlEntries.RemoveAll(x => thousandEntries.Contains(x));
@@ -82,7 +82,11 @@ namespace ZalriNia.ControlLists.GWL
         /// <returns>Returns true on success, otherwise false</returns>
         public override bool Update(bool isGlobalWhitelistEnabled)
         {
-            base.Update(isGlobalWhitelistEnabled);
+            if (!base.Update(isGlobalWhitelistEnabled))
+            {
+                _log.Error("Updating local db...FAILED");
+                return false;
+            }
 
             _log.Info(">> Update (isGlobalWhitelistEnabled [{0}])", isGlobalWhitelistEnabled);
 
