@@ -401,6 +401,7 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
 
                 if (String.IsNullOrEmpty(user))
                     return false;
+                user = user.ToLowerInvariant();
 
                 using (var tx = _dalFactory.OpenWithTransaction(false))
                 {
@@ -538,7 +539,11 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
                         userEmail = user;
                         userDetails = tx.GetRepositoryFor<User>().Where(x => x.UserEmails.Contains(userEmail)).FirstOrDefault();
                         if (userDetails == null)
+                        {
                             user = _helper.GetSID(user);
+                            if (user != null)
+                                user = user.ToLowerInvariant();
+                        }
                     }
                     else if (String.IsNullOrEmpty(user))
                     {
@@ -664,7 +669,10 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
                     var sids = tx.GetRepositoryFor<PersonalWhitelist>()
                         .Select(x => x.Id.UserId.Sid)
                         .Distinct()
+                        .OrderBy(x => x)
+                        .Take(pageNumber * pageSize)
                         .ToList();
+                    sids.RemoveRange(0, Math.Min(sids.Count, (pageNumber - 1) * pageSize));
                     foreach (var sid in sids)
                     {
                         var emails = tx.GetRepositoryFor<PersonalWhitelist>()
