@@ -64,12 +64,14 @@ namespace ZalriNia.ControlLists.GeneralSettings
         private static bool InitOnce(String dbPath)
         {
             bool result = true;
+            bool acquired = true;
 
             try
             {
                 if (_mLock.WaitOne(30000) == false)
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
+                    acquired = false;
                     return false;
                 }
 
@@ -110,7 +112,10 @@ namespace ZalriNia.ControlLists.GeneralSettings
             }
             finally
             {
-                _mLock.ReleaseMutex();
+                if (acquired)
+                {
+                    _mLock.ReleaseMutex();
+                }
             }
 
             return result;
