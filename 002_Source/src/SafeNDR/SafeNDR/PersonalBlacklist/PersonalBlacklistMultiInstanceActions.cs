@@ -55,7 +55,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 while (pblEntries.Count > 0)
                 {
                     var tenEntries = pblEntries.Take(Cfg.BatchSize).ToList();
-                    responseCode = CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
+                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
                        Module.PersonalBlacklist,
                        MultiNodeAction.Add);
                     pblEntries.RemoveAll(x => tenEntries.Contains(x));
@@ -140,7 +140,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 while (pblEntries.Count > 0)
                 {
                     var tenEntries = pblEntries.Take(Cfg.BatchSize).ToList();
-                    responseCode = CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
+                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
                        Module.PersonalBlacklist,
                        MultiNodeAction.Delete);
 
