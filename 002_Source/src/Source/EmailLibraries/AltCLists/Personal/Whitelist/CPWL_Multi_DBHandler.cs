@@ -70,7 +70,7 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
           var mnForPersonalWhitelist = new PWContract();
           mnForPersonalWhitelist.AllPersonalWhitelist = thousandEntries;
 
-          success = CMultiNodeHandler.AddEntry(
+          success &= CMultiNodeHandler.AddEntry(
                      mnForPersonalWhitelist, 
                       Module.PersonalWhitelist, MultiNodeAction.ADD);
 
@@ -198,7 +198,7 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
           var mnForPersonalWhitelist = new PWContract();
           mnForPersonalWhitelist.AllPersonalWhitelist = tenEntries;
 
-          success = CMultiNodeHandler.AddEntry(
+          success &= CMultiNodeHandler.AddEntry(
                       mnForPersonalWhitelist,
                        Module.PersonalWhitelist, MultiNodeAction.DELETE);
 
