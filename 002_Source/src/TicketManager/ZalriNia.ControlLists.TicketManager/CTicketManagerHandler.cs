@@ -83,9 +83,15 @@ namespace ZalriNia.ControlLists.TicketManager
 
             idList = idList.Take(pageNumber * pageSize).ToList();
 
-            idList.RemoveRange(0, (pageNumber - 1) * pageSize);
+            idList.RemoveRange(0, Math.Min(idList.Count, Math.Max(pageNumber - 1, 0) * pageSize));
 
             TMContract tm = new TMContract();
+
+            if (idList.Count == 0)
+            {
+                _log.Info("<< GetTicketManager() - no certificate on requested page");
+                return tm;
+            }
 
             tm.Certificate = CHelper.ReadBinaryFile(Path.Combine(_tmPath, idList[0] + ".bin"));
             tm.CertificateID = idList[0];
