@@ -414,7 +414,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.ContentChecking
                     bool bUpdated = false;
                     foreach (CCAttachment attachment in attachments)
                     {
-                        if (_ccDal.GetRepositoryFor<CCAttachment>().FirstOrDefault(x => x.Extension.ToLowerInvariant().Equals(attachment.Extension.ToLowerInvariant())) == null)
+                        if (update.AttachmentList.FirstOrDefault(x => x.Extension.ToLowerInvariant().Equals(attachment.Extension.ToLowerInvariant())) == null)
                         {
                             update.AttachmentList.Add(attachment);
                             bUpdated = true;
@@ -531,7 +531,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.ContentChecking
                     bool bUpdated = false;
                     foreach (CCSubject subject in subjects)
                     {
-                        if (_ccDal.GetRepositoryFor<CCSubject>().FirstOrDefault(x => x.Words.ToLowerInvariant().Equals(subject.Words.ToLowerInvariant()) && x.Operand == subject.Operand) == null)
+                        if (update.SubjectList.FirstOrDefault(x => x.Words.ToLowerInvariant().Equals(subject.Words.ToLowerInvariant()) && x.Operand == subject.Operand) == null)
                         {
                             update.SubjectList.Add(subject);
                             bUpdated = true;
