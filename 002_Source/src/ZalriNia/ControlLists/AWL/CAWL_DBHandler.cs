@@ -441,7 +441,7 @@ namespace ZalriNia.ControlLists.AWL
 
                     awls = currentAwls.ToList();
                     awls = awls.Take(pageNumber * pageSize).ToList();
-                    awls.RemoveRange(0, (pageNumber - 1) * pageSize);
+                    awls = awls.Skip((pageNumber - 1) * pageSize).ToList();
                 }
                 catch (Exception ex)
                 {
