@@ -163,7 +163,7 @@ namespace ZalriNia.ControlLists.SmtpUser
                 _dal.Open();
                 list = (from u in _dal.GetRepositoryFor<MEC.Configuration.Base.SmtpUser>() orderby u.Mail select new MEC.Configuration.Base.SmtpUser() { Mail = u.Mail }).ToList<MEC.Configuration.Base.SmtpUser>();
                 list = list.Take(pageNumber * pageSize).ToList<MEC.Configuration.Base.SmtpUser>();
-                list.RemoveRange(0, ((pageNumber - 1) * pageSize));
+                list.RemoveRange(0, Math.Min(list.Count, ((pageNumber - 1) * pageSize)));
             }
             catch (Exception ex)
             {
