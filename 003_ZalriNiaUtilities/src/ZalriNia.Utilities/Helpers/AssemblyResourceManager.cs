@@ -20,7 +20,7 @@ namespace ZalriNia.Utilities
         public static Stream Load(Assembly assembly, string path)
         {
             //use this for reading assemblies for other assembly
-            string url = string.Format("/{1};component/{0}", path, assembly.FullName);
+            string url = string.Format("/{1};component/{0}", path, assembly.FullName.Split(',')[0]);
             StreamResourceInfo info = Application.GetResourceStream(new Uri(url,UriKind.Relative));
             if (info == null)
                 throw new IOException("Cannot find specified path in assembly resources");
