@@ -206,6 +206,12 @@ namespace ZalriNia.Utilities
                                         hasEncounteredUnquotedDots = !hasEncounteredUnquotedDots;
                                     }
                                 }
+                                else if (emailExtractionState == EmailExtractionState.PossibleEmailAddress)
+                                {
+                                    // may be part of a display name; only accepted if a bracketed address follows
+                                    sb.Append(c);
+                                    hasSpaces = true;
+                                }
                                 else
                                 {
                                     isInvalid = true;
