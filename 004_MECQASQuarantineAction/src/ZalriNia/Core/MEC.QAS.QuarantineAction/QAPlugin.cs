@@ -711,7 +711,7 @@ namespace MEC.QAS
                     }
                     else
                     {
-                        sb.AppendFormat(@"<{0}><![CDATA[{1}]]></{0}>", tmp, ValidateUnicodeString(prop.Value.ToString()));
+                        sb.AppendFormat(@"<{0}><![CDATA[{1}]]></{0}>", tmp, ValidateUnicodeString(prop.Value.ToString()).Replace("]]>", "]]]]><![CDATA[>"));
                     }
                 }
             }
@@ -1055,8 +1055,6 @@ namespace MEC.QAS
                             _userLookups = null;
                         }
 
-                        _connectionString = sConnStr;
-
                         Type type = typeof(LANDETROUserDBClass);
                         if (bMailsite)
                         {
@@ -1064,8 +1062,9 @@ namespace MEC.QAS
                         }
 
                         db = (IGFIDB)Activator.CreateInstance(type);
-                        db.Open((int)QueryStateEnum.QueryStateValues.QUERYSTATE_CONNECT, _connectionString);
+                        db.Open((int)QueryStateEnum.QueryStateValues.QUERYSTATE_CONNECT, sConnStr);
                         _userLookups = (IGFIUserLocator)db;
+                        _connectionString = sConnStr;
                     }
                     finally
                     {
