@@ -574,7 +574,7 @@ namespace ZalriNia.Utilities.NativeWrappers.Interop {
 		/// specified by the typeMask parameter includes the corresponding bit flag 
 		/// in the the structure formed by the system. Ignored.
 		/// </summary>
-		Or = 6
+		Or = 7
 	}
 
 	/// <summary>
