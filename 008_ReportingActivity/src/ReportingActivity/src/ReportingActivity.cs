@@ -86,7 +86,7 @@ namespace MEC.ReportingActivity
             var senderAddress = ItemHelpers.GetValue<string>(item, ItemSchema.PROPID_ItemSenderEmailAddress, string.Empty);
             if (string.IsNullOrEmpty(senderAddress))
             {
-                senderAddress = (string) item.Properties[ItemSchema.PROPID_ItemSenderName];
+                senderAddress = (string) item.Properties[ItemSchema.PROPID_ItemSenderName] ?? string.Empty;
             }
             Log.Info("Sender Address - [{0}]", senderAddress);
             rec.Sender = new ReportingEmailAddress(senderAddress, IsLocal(senderAddress));
@@ -99,7 +99,10 @@ namespace MEC.ReportingActivity
             Log.Info("ProcessItem:: Direction {0}", rec.Direction);
 
             var addrTo = ItemHelpers.GetValue<string> (item, ItemSchema.PROPID_ItemAddrTo, string.Empty).ToLower();
-            addrTo += ItemHelpers.GetValue<string> (item, ItemSchema.PROPID_ItemAddrCc, string.Empty).ToLower();
+            var addrCc = ItemHelpers.GetValue<string> (item, ItemSchema.PROPID_ItemAddrCc, string.Empty).ToLower();
+            if (addrTo.Length != 0 && addrCc.Length != 0 && !addrTo.EndsWith(";"))
+                addrTo += ",";
+            addrTo += addrCc;
             Log.Info("ProcessItem:: Raw Address List {0}", addrTo);
             if (string.IsNullOrEmpty(addrTo))
                 return;
