@@ -50,7 +50,7 @@ namespace MEC.ReportingActivity
 
             try
             {
-                while (!args.Cancel)
+                while (!_worker.CancellationPending)
                 {
                     IMiddleManRxMessage recoveryMessage = _middleManRxRecovery.GetNext();
                     if (recoveryMessage == null)
@@ -65,17 +65,19 @@ namespace MEC.ReportingActivity
                 inRecovery = true;
             }
 
-            while (!args.Cancel)
+            while (!_worker.CancellationPending)
             {
                 if (inRecovery)
                 {
                     Log.Info("Going into sleep before we retry");
                     Thread.Sleep(TimeSpan.FromMinutes(10));
+                    if (_worker.CancellationPending)
+                        break;
                     Log.Info("Waking up, trying to process recovery queue items");
                     _middleManRxRecovery.Reset();
                     try
                     {
-                        while (!args.Cancel)
+                        while (!_worker.CancellationPending)
                         {
                             IMiddleManRxMessage message = _middleManRxRecovery.GetNext();
                             if (message == null)
@@ -93,7 +95,7 @@ namespace MEC.ReportingActivity
                     }
                 }
                 
-                if (!inRecovery)
+                if (!inRecovery && !_worker.CancellationPending)
                 {
                     try
                     {
