@@ -92,7 +92,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux
 
 		bool ICommand.CanExecute(object parameter)
 		{
-			return CanExecute((T)parameter);
+			return CanExecute(parameter is T ? (T)parameter : default(T));
 		}
 
 		private EventHandler _canExecuteChanged;
