@@ -78,12 +78,13 @@ namespace ZalriNia.Installer.Bootstrapper.Wizard
 		/// </summary>
 		public IEnumerable<WizardSection> GetSections()
 		{
-			if (Sections.Count == 0)
+			List<WizardSection> sections;
+			if (Sections.Count == 0 || !Sections.TryGetValue(Mode, out sections) || sections == null)
 			{
 				return EmptyWizardSectionList;
 			}
 
-			return Sections[Mode];
+			return sections;
 		}
 
 		public IWizardPaneModel CurrentPane
