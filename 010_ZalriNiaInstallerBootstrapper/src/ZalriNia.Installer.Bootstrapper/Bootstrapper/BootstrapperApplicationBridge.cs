@@ -184,6 +184,15 @@ namespace ZalriNia.Installer.Bootstrapper
 			else
 			{
 				Log.Error("Planning failed - {0:X}", args.Status);
+
+				if (this.Command.Display == Display.Full)
+				{
+					this._installerCore.NavigateToSetupCompleteView(this._installerCore.PlannedAction, args.Status, ApplyRestart.None);
+				}
+				else
+				{
+					Engine.Quit(args.Status);
+				}
 			}
 		}
 
