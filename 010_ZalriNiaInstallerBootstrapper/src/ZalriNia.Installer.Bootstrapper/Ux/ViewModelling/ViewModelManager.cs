@@ -207,7 +207,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
         viewHost.DataContext = topLevelView.DataContext;
       }
 
-      if ((viewModelViewOptions != null) && (viewModelViewOptions.ViewMode & ViewMode.ModalWindow) != 0)
+      if ((viewModelViewOptions != null) && (viewModelViewOptions.ViewMode & ViewMode.Modal) != 0)
       {
         var modalResult = ViewHandler.ShowDialog(viewHost);
 
