@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
 {
@@ -27,7 +28,7 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
           dt = new DataTemplate(item.GetType());
 
           var viewHostFactory = new FrameworkElementFactory(viewType, "viewHostFactory");
-          viewHostFactory.SetValue(FrameworkElement.DataContextProperty, item);
+          viewHostFactory.SetBinding(FrameworkElement.DataContextProperty, new Binding());
 
           dt.VisualTree = viewHostFactory;
           
