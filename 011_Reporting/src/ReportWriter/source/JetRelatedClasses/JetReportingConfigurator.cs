@@ -30,9 +30,17 @@ namespace ZalriNia.Reporting
 				}
 
 				CreateDatabase(path);
-				CreateTables(connectionString);
+				if (!CreateTables(connectionString))
+				{
+					File.Delete(path);
+					throw new InvalidOperationException("Table creation failed");
+				}
 
-				CreateTableRelationships(connectionString);
+				if (!CreateTableRelationships(connectionString))
+				{
+					File.Delete(path);
+					throw new InvalidOperationException("Table relationship creation failed");
+				}
 			}
 		}
 
