@@ -76,7 +76,7 @@ namespace ZalriNia.Reporting
             get { return _subject;  }
             set
             {
-                _subject = value.Substring(0, Math.Min(254, value.Length)); // Ensure value is lass than 255 chars
+                _subject = value == null ? null : value.Substring(0, Math.Min(254, value.Length)); // Ensure value is lass than 255 chars
             }
         }
 
