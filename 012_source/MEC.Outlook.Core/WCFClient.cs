@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Security;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using MEC.Configuration.Base;
@@ -40,7 +41,8 @@ namespace MEC.Outlook.Core
             var binding = new BasicHttpBinding(address.Scheme == Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             binding.SendTimeout = TimeSpan.FromSeconds(30);
             if (ignoreSslErrors)
-                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                    errors == SslPolicyErrors.None || sender is HttpWebRequest && ((HttpWebRequest)sender).RequestUri.Host == address.Host;
             return new ChannelFactory<IClientAccessService>(binding, new EndpointAddress(address)).CreateChannel();
         }
 
