@@ -450,6 +450,7 @@ namespace IxraRel
                 settings.ClientProperties.EncPassword = Properties.Settings.Default.Password;
                 settings.ClientProperties.URL = Properties.Settings.Default.CustomMElocation;
                 settings.ClientProperties.IgnoreSSLErros = Properties.Settings.Default.IgnoreSSLErrors;
+                settings.ClientProperties.IsWindowsAuth = Properties.Settings.Default.WindowsAuth;
                 settings.UseCustomMElocation = Properties.Settings.Default.UseCustomMElocation;
                 settings.SaveCredentials = Properties.Settings.Default.CredentialsStored;
             }
