@@ -232,9 +232,9 @@ namespace MEC.Sid
                                 }
                             }
 
-                            if (!alreadyAddedGroup && grpPrincipal.GetGroups().Any())
+                            if (!alreadyAddedGroup && grpPrincipal.GetMembers().OfType<GroupPrincipal>().Any())
                             {
-                                foreach (var nestedPrincipal in grpPrincipal.GetGroups())
+                                foreach (var nestedPrincipal in grpPrincipal.GetMembers().OfType<GroupPrincipal>())
                                 {
                                     if (GetListOfMembersInSubGroups(nestedPrincipal.Sid.Value, usernameSplited))
                                     {
@@ -260,7 +260,7 @@ namespace MEC.Sid
 
         static bool GetListOfMembersInSubGroups(string grpSid, string[] usernameSplited)
         {
-            var pcGrp = new PrincipalContext(ContextType.Machine);
+            var pcGrp = new PrincipalContext(ContextType.Domain);
             var grpPrincipal = GroupPrincipal.FindByIdentity(pcGrp, IdentityType.Sid, grpSid);
             if (grpPrincipal != null)
             {
@@ -280,9 +280,9 @@ namespace MEC.Sid
                         }
                     }
 
-                    if (grpPrincipal.GetGroups().Any())
+                    if (grpPrincipal.GetMembers().OfType<GroupPrincipal>().Any())
                     {
-                        foreach (var nestedPrincipal in grpPrincipal.GetGroups())
+                        foreach (var nestedPrincipal in grpPrincipal.GetMembers().OfType<GroupPrincipal>())
                         {
                             if (GetListOfMembersInSubGroups(nestedPrincipal.Sid.Value, usernameSplited))
                                 return true;
@@ -522,9 +522,10 @@ namespace MEC.Sid
 
                         foreach (var childPrincipal in childGroupPrincipals)
                         {
-                            if (!foundSIDs.Contains(childPrincipal.Sid.Value))
+                            if (!result.Any(p => p.Sid.Value == childPrincipal.Sid.Value))
                             {
-                                foundSIDs.Add(childPrincipal.Sid.Value);
+                                if (!foundSIDs.Contains(childPrincipal.Sid.Value))
+                                    foundSIDs.Add(childPrincipal.Sid.Value);
                                 result.Add(childPrincipal);
                                 if (maximumCount.HasValue && foundSIDs.Count >= maximumCount)
                                 {
@@ -689,7 +690,8 @@ namespace MEC.Sid
         private static string GetRawSID(string sid)
         {
             IntPtr ptrsid;
-            ConvertStringSidToSid(sid, out ptrsid);
+            if (!ConvertStringSidToSid(sid, out ptrsid) || ptrsid == IntPtr.Zero)
+                throw new ArgumentException("Invalid SID string.", "sid");
             var length = GetLengthSid(ptrsid);
             byte[] rawSid = new byte[length];
             Marshal.Copy(ptrsid, rawSid, 0, length);
@@ -1070,6 +1072,7 @@ namespace MEC.Sid
                 GroupPrincipal groupP = GroupPrincipal.FindByIdentity(pcSid, IdentityType.Sid, sid);
                 if (groupP != null)
                     return groupP.DisplayName;
+                return string.Empty;
             }
 
             return userP.DisplayName;
