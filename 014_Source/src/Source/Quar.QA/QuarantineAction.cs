@@ -295,9 +295,10 @@ namespace Quar.QA
                             string dstfile = Guid.NewGuid().ToString() + ".txt";
                             
                             debug("PreQuar Saving Email to " + dstfile);
-                            Stream fDst = new FileStream(System.IO.Path.Combine(quarpreDir, dstfile), FileMode.CreateNew);
-                            
-                            QuarHelp.CopyStream(fStream, fDst); //Only copy the stream to fDst
+                            using (Stream fDst = new FileStream(System.IO.Path.Combine(quarpreDir, dstfile), FileMode.CreateNew))
+                            {
+                                QuarHelp.CopyStream(fStream, fDst); //Only copy the stream to fDst
+                            }
 
                             action -= MES_ACTION_MOVE_TO_QUARANTINE;
                             item.Properties[MEC.ItemSchema.MES_ACTIONS_PROP_CURRENT_ACTION] = action;
