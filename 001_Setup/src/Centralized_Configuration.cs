@@ -27,8 +27,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< AddToSlavePerimterSMTP()");
 
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(
-                   new System.Threading.ThreadStart(InitializePerimeterSMTPDownload));
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
+                {
+                    try { InitializePerimeterSMTPDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 threadFullDownload.Start();
                 return;
             }
@@ -131,8 +134,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlavePerimterSMTP()");
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(
-                   new System.Threading.ThreadStart(InitializePerimeterSMTPDownload));
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
+                {
+                    try { InitializePerimeterSMTPDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 threadFullDownload.Start();
                 return;
             }
@@ -235,8 +241,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlavePerimeterSMTP()");
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(
-                   new System.Threading.ThreadStart(InitializePerimeterSMTPDownload));
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
+                {
+                    try { InitializePerimeterSMTPDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 threadFullDownload.Start();
                 return;
             }

@@ -188,6 +188,8 @@ namespace ZalriNia.CentralizedConfiguration
 				return;
 			}
 
+			try
+			{
 			CentralizationObj cObj = CHelper.GetMasterServer();
 
 			_log.Info("Connecting to master server...");
@@ -225,7 +227,11 @@ namespace ZalriNia.CentralizedConfiguration
 				}
 				_log.Info("<< SendGlobalBlacklistToMaster()");
 			}
-			TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GlobalBL);
+			}
+			finally
+			{
+				TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GlobalBL);
+			}
 		}
 		#endregion
 
@@ -421,7 +427,11 @@ namespace ZalriNia.CentralizedConfiguration
 			{
 				_log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
 				_log.Info("<< UpdateToSlaveGlobalBlocklist()");
-				ThreadPool.QueueUserWorkItem(c => InitializeGlobalBlacklistDownload());
+				ThreadPool.QueueUserWorkItem(c =>
+				{
+					try { InitializeGlobalBlacklistDownload(); }
+					catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+				});
 				return;
 			}
 
@@ -468,7 +478,11 @@ namespace ZalriNia.CentralizedConfiguration
                 if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.GlobalBL) == false)
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    var t = new Thread(InitializeGlobalBlacklistDownload);
+                    var t = new Thread(() =>
+                    {
+                        try { InitializeGlobalBlacklistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     t.Start();
                 }
                 //end temp SCM3369

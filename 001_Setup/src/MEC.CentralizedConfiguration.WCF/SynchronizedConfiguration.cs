@@ -41,6 +41,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
@@ -80,7 +82,11 @@ namespace ZalriNia.CentralizedConfiguration
 
             _log.Info("<< SendAdvancedFilteringToMaster()");
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AdvancedFiltering);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AdvancedFiltering);
+            }
         }
 
         #endregion AdvancedFiltering
@@ -407,6 +413,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
@@ -440,9 +448,12 @@ namespace ZalriNia.CentralizedConfiguration
                     }
                 }
 
-                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
-
                 _log.Info("<< SendAntispamToMaster()");
+            }
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
             }
         }
 

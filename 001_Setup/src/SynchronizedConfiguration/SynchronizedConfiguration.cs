@@ -320,7 +320,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 using (var dbHandler = new CDBFactory(SetupType.MULTI_NODE).GetPersonalBlacklistDB())
                 {
-                    if (!dbHandler.Init(CHelper.GetConfigDBPath()))
+                    if (!dbHandler.Init(CHelper.GetControlListDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
@@ -394,7 +394,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlavePersonalBlacklist()");
-                ThreadPool.QueueUserWorkItem(delegate { InitializePersonalBlacklistDownload(); });
+                ThreadPool.QueueUserWorkItem(c =>
+                {
+                    try { InitializePersonalBlacklistDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 return;
             }
 
@@ -402,7 +406,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             using (var dbHandler = new CDBFactory(SetupType.MULTI_NODE).GetPersonalBlacklistDB())
             {
-                if (!dbHandler.Init(CHelper.GetConfigDBPath()))
+                if (!dbHandler.Init(CHelper.GetControlListDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< UpdateToSlavePersonalBlacklist()");
@@ -465,7 +469,11 @@ namespace ZalriNia.CentralizedConfiguration
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
 
-                    Thread worker = new Thread(new ThreadStart(InitializePersonalBlacklistDownload));
+                    Thread worker = new Thread(() =>
+                    {
+                        try { InitializePersonalBlacklistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     worker.Start();
                 }
                 _log.Info("<< {0}()", methodName);

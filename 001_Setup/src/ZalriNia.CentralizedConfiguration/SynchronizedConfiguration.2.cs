@@ -181,7 +181,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< {0}()", methodName);
-                var thread = new Thread(threadMethod);
+                var thread = new Thread(() =>
+                {
+                    try { threadMethod(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 thread.Start();
                 return;
             }
@@ -427,7 +431,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveHtmlSanitizerSettings()");
-                var thread = new Thread(InitializeHtmlSanitizerDownload);
+                var thread = new Thread(() =>
+                {
+                    try { InitializeHtmlSanitizerDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 thread.Start();
                 return;
             }

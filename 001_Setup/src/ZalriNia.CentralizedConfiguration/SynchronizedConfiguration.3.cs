@@ -248,7 +248,7 @@ namespace ZalriNia.CentralizedConfiguration
 
                 using (var dbHandler = new CDBFactory(SetupType.Master).GetGlobalWhitelistDB())
                 {
-                    if (dbHandler.Init(CHelper.GetConfigDBPath()) == false)
+                    if (dbHandler.Init(CHelper.GetControlListDBPath()) == false)
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
@@ -310,7 +310,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveGlobalWhitelist()");
-                ThreadPool.QueueUserWorkItem((o) => InitializeGlobalWhitelistDownload());
+                ThreadPool.QueueUserWorkItem(c =>
+                {
+                    try { InitializeGlobalWhitelistDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 return;
             }
 
@@ -318,7 +322,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             using (var dbHandler = new CDBFactory(SetupType.Master).GetGlobalWhitelistDB())
             {
-                if (dbHandler.Init(CHelper.GetConfigDBPath()) == false)
+                if (dbHandler.Init(CHelper.GetControlListDBPath()) == false)
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< UpdateToSlaveGlobalWhitelist()");
@@ -369,7 +373,11 @@ namespace ZalriNia.CentralizedConfiguration
                 if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.Spam) == false)
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    var downloadThread = new Thread(InitializeGlobalWhitelistDownload);
+                    var downloadThread = new Thread(() =>
+                    {
+                        try { InitializeGlobalWhitelistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     downloadThread.Start();
                 }
 
@@ -571,7 +579,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< AddToSlaveTicketManager()");
-                var downloadThread = new Thread(InitializeTicketManagerDownload);
+                var downloadThread = new Thread(() =>
+                {
+                    try { InitializeTicketManagerDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 downloadThread.Start();
                 return;
             }

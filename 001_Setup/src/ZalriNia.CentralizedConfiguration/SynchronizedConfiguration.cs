@@ -303,6 +303,8 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
             return;
         }
 
+        try
+        {
         CentralizationObj masterServer = CHelper.GetMasterServer();
 
         _log.Info("Connecting to master server...");
@@ -340,8 +342,12 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
                 }
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Autoupdate);
             _log.Info("<< SendAutoupdateToMaster()");
+        }
+        }
+        finally
+        {
+            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Autoupdate);
         }
 
     }
@@ -529,7 +535,7 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
     public void UpdateToMasterAutoWhitelist(AWContract awlContract)
     {
         ModifyMasterAutoWhitelist(awlContract, "UpdateToMasterAutoWhitelist", MultiNodeAction.Update,
-            (handler, contract) => handler.Update(contract.IsAutoWhitelistEnabled, contract.IsAutoWhitelistAutoPopulated, contract.MaxNumberOfEntries), CHelper.GetConfigDBPath());
+            (handler, contract) => handler.Update(contract.IsAutoWhitelistEnabled, contract.IsAutoWhitelistAutoPopulated, contract.MaxNumberOfEntries), CHelper.GetControlListDBPath());
     }
 }
 }

@@ -191,6 +191,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             CentralizationObj masterServer = CHelper.GetMasterServer();
 
             _log.Info("Connecting to master server...");
@@ -235,7 +237,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< SendAutoWhitelistToMaster()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AutoWhitelist);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AutoWhitelist);
+            }
         }
 
         #endregion
@@ -294,6 +300,11 @@ namespace ZalriNia.CentralizedConfiguration
 
             foreach (var m in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
             {
+                if (CHelper.IsServerNameEqualToMachineName(m.Server, localMachineName))
+                    continue;
+                if (CHelper.IsServerNameEqualToMachineName(m.Server, senderMachineName))
+                    continue;
+
                 _log.Info("Scheduling tx for [{0}]", m.Server);
                 CMultiNodeHandler.AddEntry(
                     eelContract.EmailExploitList,
@@ -461,6 +472,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             CentralizationObj masterServer = CHelper.GetMasterServer();
 
             _log.Info("Connecting to master server...");
@@ -506,7 +519,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializeGeneralSettingsDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GeneralSettings);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GeneralSettings);
+            }
         }
 
         public void SendGeneralSettingsToMaster()
@@ -527,6 +544,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             CentralizationObj masterServer = CHelper.GetMasterServer();
 
             _log.Info("Connecting to master server...");
@@ -565,9 +584,12 @@ namespace ZalriNia.CentralizedConfiguration
                     }
                 }
 
-                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GeneralSettings);
-
                 _log.Info("<< SendGeneralSettingsToMaster()");
+            }
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GeneralSettings);
             }
         }
         

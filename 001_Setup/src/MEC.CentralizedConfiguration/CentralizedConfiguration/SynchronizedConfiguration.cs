@@ -44,6 +44,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< SendPluginGroupToMaster()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -84,10 +86,13 @@ namespace ZalriNia.CentralizedConfiguration
                         }
                     } //using (CPluSet_DBHandler dbHandler = new CDBFactory(SetupType.SlaveSide).GetPluginGroupDB())
 
+                    _log.Info("<< SendPluginGroupToMaster()");
+                }
+                }
+                finally
+                {
                     // Synchronization for Full Update
                     CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PluginGroup);
-
-                    _log.Info("<< SendPluginGroupToMaster()");
                 }
 	        }
 
@@ -145,6 +150,11 @@ namespace ZalriNia.CentralizedConfiguration
                 // TX to other slave from master
                 foreach (CentralizationHost host in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
                 {
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, myServer))
+                        continue;
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, senderServer))
+                        continue;
+
                     _log.Info("Scheduling tx for [{0}]", host.Server);
                     CMultiNodeHandler.AddEntry(
                         eeContract.EmailExploit, 
@@ -290,6 +300,11 @@ namespace ZalriNia.CentralizedConfiguration
                 // TX to other slave from master
                 foreach (CentralizationHost host in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
                 {
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, myServer))
+                        continue;
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, senderServer))
+                        continue;
+
                     _log.Info("Scheduling tx for [{0}]", host.Server);
                     CMultiNodeHandler.AddEntry(
                         trContract.Trojan, 
@@ -472,6 +487,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< InitializeTrojanDownload()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -508,9 +525,13 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _log.Info("<< InitializeTrojanDownload()");
                 }
-                // Synchronization for Full Update
-                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
-                    Module.Trojan);
+                }
+                finally
+                {
+                    // Synchronization for Full Update
+                    CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
+                        Module.Trojan);
+                }
             }
 
             public void InitializeTicketManagerDownload()
@@ -526,6 +547,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< InitializeTicketManagerDownload()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -555,9 +578,13 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _log.Info("<< InitializeTicketManagerDownload()");
                 }
-                // Synchronization for Full Update
-                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
-                    Module.TicketManager);
+                }
+                finally
+                {
+                    // Synchronization for Full Update
+                    CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
+                        Module.TicketManager);
+                }
             }
 
             #endregion

@@ -411,6 +411,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -447,8 +449,12 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeVirusScanListPriorityDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName,
-        Module.VirusScanList_Priorities);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName,
+          Module.VirusScanList_Priorities);
+      }
     }
 
     public void InitializeVirusScanListDownload()
@@ -471,6 +477,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -503,8 +511,12 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeVirusScanListDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName,
-        Module.VirusScan_ItemList);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName,
+          Module.VirusScan_ItemList);
+      }
     }
 
     public void InitializeAdvancedFilteringDownload()

@@ -137,7 +137,11 @@ namespace ZalriNia.CentralizedConfiguration
                 if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    Thread td = new Thread(InitializePersonalWhitelistDownload);
+                    Thread td = new Thread(() =>
+                    {
+                        try { InitializePersonalWhitelistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     td.Start();
                 }
 
@@ -298,7 +302,11 @@ namespace ZalriNia.CentralizedConfiguration
                 if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    Thread td = new Thread(InitializePersonalWhitelistDownload);
+                    Thread td = new Thread(() =>
+                    {
+                        try { InitializePersonalWhitelistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     td.Start();
                 }
 
@@ -450,7 +458,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< UpdateToSlavePersonalWhitelist()");
 
-                ThreadPool.QueueUserWorkItem((c) => InitializePersonalWhitelistDownload());
+                ThreadPool.QueueUserWorkItem(c =>
+                {
+                    try { InitializePersonalWhitelistDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
 
                 return;
             }

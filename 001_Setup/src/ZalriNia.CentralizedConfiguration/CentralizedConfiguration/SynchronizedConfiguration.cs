@@ -461,6 +461,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             /* Connect to master server */
             CentralizationObj master = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
@@ -504,9 +506,12 @@ namespace ZalriNia.CentralizedConfiguration
                     }
                 }
 
-                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.LocalDomain);
-
                 _log.Info("<< SendLocalDomainRuleToMaster()");
+            }
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.LocalDomain);
             }
         }
         #endregion

@@ -164,7 +164,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info(string.Format("<< {0}()", methodName));
-                Thread decompressionThread = new Thread(this.InitializeDecompressionEngineDownload);
+                Thread decompressionThread = new Thread(() =>
+                {
+                    try { InitializeDecompressionEngineDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 decompressionThread.Start();
                 return;
             }
@@ -619,6 +623,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             CentralizationObj masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             ChannelFactory<ISynchronizedConfiguration> factory = GetFactoryRemotePort(masterServer);
@@ -658,8 +664,12 @@ namespace ZalriNia.CentralizedConfiguration
                     }                    
                 }
 
-                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.DecompressionEngine);
                 _log.Info("<< SendDecompressionEngineToMaster()");
+            }
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.DecompressionEngine);
             }
         }
 

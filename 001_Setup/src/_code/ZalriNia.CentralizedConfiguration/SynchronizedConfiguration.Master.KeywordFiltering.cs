@@ -111,7 +111,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< AddToSlaveKeywordFilteringRule()");
-                var cThread = new Thread(InitializeKeywordFilteringDownload);
+                var cThread = new Thread(() =>
+                {
+                    try { InitializeKeywordFilteringDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 cThread.Start();
                 return;
             }
@@ -192,7 +196,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveKeywordFilteringRule()");
-                var cThread = new Thread(InitializeKeywordFilteringDownload);
+                var cThread = new Thread(() =>
+                {
+                    try { InitializeKeywordFilteringDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 cThread.Start();
                 return;
             }
@@ -329,7 +337,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlaveKeywordFilteringRule()");
-                var cThread = new Thread(InitializeKeywordFilteringDownload);
+                var cThread = new Thread(() =>
+                {
+                    try { InitializeKeywordFilteringDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 cThread.Start();
                 return;
             }

@@ -104,7 +104,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< AddToSlaveGeneralSettingsRule()");
-                var workerThread = new Thread(InitializeGeneralSettingsDownload);
+                var workerThread = new Thread(() =>
+                {
+                    try { InitializeGeneralSettingsDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 workerThread.Start();
                 return;
             }
@@ -234,7 +238,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveGeneralSettingsRule()");
-                var workerThread = new Thread(InitializeGeneralSettingsDownload);
+                var workerThread = new Thread(() =>
+                {
+                    try { InitializeGeneralSettingsDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 workerThread.Start();
                 return;
             }
@@ -347,7 +355,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlaveGeneralSettingsRule()");
-                var workerThread = new Thread(InitializeGeneralSettingsDownload);
+                var workerThread = new Thread(() =>
+                {
+                    try { InitializeGeneralSettingsDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 workerThread.Start();
                 return;
             }

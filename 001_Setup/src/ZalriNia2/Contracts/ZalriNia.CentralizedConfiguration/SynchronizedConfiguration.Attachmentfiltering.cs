@@ -534,6 +534,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             // Create a connection to the master server...
             CentralizationObj ct = CHelper.GetMasterServer();
 
@@ -567,7 +569,11 @@ namespace ZalriNia.CentralizedConfiguration
                     }
                 }
             }
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ATTACHMENTFILTERING);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ATTACHMENTFILTERING);
+            }
             _log.Info("<< SendAttachmentFilteringToMaster()");
         }
     }

@@ -357,6 +357,8 @@ namespace ZalriNia.CentralizedConfiguration
                 }
             }
 
+            try
+            {
             var masterServer = CHelper.GetMasterServer();
             var masterServerAddress = masterServer.MultiNodeSetup.MasterServer;
             var ns = masterServer.MultiNodeSetup;
@@ -384,8 +386,12 @@ namespace ZalriNia.CentralizedConfiguration
                         _log.Error("Full Error Details: {0}", ex.ToString());
                     }
                 }
-                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ACCESS_CONTROL);
                 _log.Info("<< SendAccessControlRuleToMaster()");
+            }
+            }
+            finally
+            {
+                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.ACCESS_CONTROL);
             }
         }
     }

@@ -63,6 +63,11 @@ namespace ZalriNia.CentralizedConfiguration
 
             foreach (var node in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
             {
+                if (CHelper.IsServerNameEqualToMachineName(node.Server, localServerName))
+                    continue;
+                if (CHelper.IsServerNameEqualToMachineName(node.Server, requestServerName))
+                    continue;
+
                 _log.Info("Scheduling tx for [{0}]", node.Server);
 
                 CMultiNodeHandler.AddEntry(vclContract.VirusScan, Module.VIRUS_SCAN,
