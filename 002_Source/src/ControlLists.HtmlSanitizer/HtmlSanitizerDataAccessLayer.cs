@@ -55,6 +55,7 @@ namespace ZalriNia.ControlLists.HtmlSanitizer
         private static bool InitOnce(string dbPath)
         {
             bool bRetVal = true;
+            bool bLocked = false;
 
             try
             {
@@ -63,6 +64,7 @@ namespace ZalriNia.ControlLists.HtmlSanitizer
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;
                 }
+                bLocked = true;
 
                 if (!_bInitOnce)
                 {
@@ -108,7 +110,10 @@ namespace ZalriNia.ControlLists.HtmlSanitizer
             }
             finally
             {
-                _mLock.ReleaseMutex();
+                if (bLocked)
+                {
+                    _mLock.ReleaseMutex();
+                }
             }
 
             return bRetVal;

@@ -73,7 +73,17 @@ namespace ZalriNia.ControlLists.SmtpUser
             try
             {
                 // If the lock hasn't been freed after 30 seconds, give up
-                if (!_mLock.WaitOne(30 * 1000))
+                bool bAcquired;
+                try
+                {
+                    bAcquired = _mLock.WaitOne(30 * 1000);
+                }
+                catch (AbandonedMutexException)
+                {
+                    bAcquired = true;
+                }
+
+                if (!bAcquired)
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;

@@ -80,7 +80,11 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
 
         public override bool Update(bool isPersonalBlocklistEnabled)
         {
-            base.Update(isPersonalBlocklistEnabled);
+            if (!base.Update(isPersonalBlocklistEnabled))
+            {
+                _log.Error("Updating local db...FAILED");
+                return false;
+            }
             _log.Info(">> Update (isPersonalBlocklistEnabled [{0}])", isPersonalBlocklistEnabled);
             bool responseCode = true;
 

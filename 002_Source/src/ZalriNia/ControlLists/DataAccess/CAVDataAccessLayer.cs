@@ -60,7 +60,17 @@ namespace ZalriNia.ControlLists.DataAccess
         {
             bool bRetVal = true;
 
-            if (!_mLock.WaitOne(30000))
+            bool bAcquired;
+            try
+            {
+                bAcquired = _mLock.WaitOne(30000);
+            }
+            catch (AbandonedMutexException)
+            {
+                bAcquired = true;
+            }
+
+            if (!bAcquired)
             {
                 _log.Error("Failed to aquire mutex after 30 seconds!!");
                 return false;

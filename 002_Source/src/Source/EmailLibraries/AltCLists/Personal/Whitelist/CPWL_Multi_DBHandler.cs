@@ -101,7 +101,11 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
     //Enables/disables pwl and adds corr. entry to transactions db
     public override bool Update(bool isPersonalWhitelistEnabled)
     {
-      base.Update(isPersonalWhitelistEnabled);
+      if (!base.Update(isPersonalWhitelistEnabled))
+      {
+        _log.Error("Updating local db...FAILED");
+        return false;
+      }
       _log.Info(">> Update (isPersonalWhitelistEnabled [{0}])",
           isPersonalWhitelistEnabled);
 
