@@ -325,7 +325,10 @@ namespace ZalriNia.Reporting
 				if (moveSuccessful == true)
 				{
 					JetReportingConfigurator.CreateDatabase(sourceDBFullPath);
-					JetReportingConfigurator.CreateTables(connStr);
+					if (!JetReportingConfigurator.CreateTables(connStr))
+					{
+						File.Delete(sourceDBFullPath);
+					}
 				}
 
 				_log.Info("<< MoveDB - returning [{0}]", moveSuccessful);
