@@ -48,7 +48,7 @@ namespace IxraRel.OutlookAddin.Tests
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var url = string.Format("http://localhost:{0}/", port);
-            service = new ClientAccessService.ClientAccessService(serverVersion, new Dictionary<string, string> { { "alice", "secret" } },
+            service = new ClientAccessService.ClientAccessService(serverVersion, new Dictionary<string, string> { { "alice", "secret" }, { Environment.UserName, "" } },
                 new[] { "IsAddToSpamEnabled", "IsAddSenderToPBLEnabled", "IsAddDomainToPBLEnabled", "IsAddToLegitEnabled", "IsAddSenderToPWLEnabled",
                         "IsAddDomainToPWLEnabled", "IsAddEmailToDiscussionEnabled", "IsOutlookJunkSettingToME", "IsOutlookContactsToMEPWL",
                         "IsOverrideOutlookJunkEnabled", "IsShowConsoleButton" });
@@ -195,6 +195,20 @@ namespace IxraRel.OutlookAddin.Tests
             host.Close(inspector);
             host.Quit();
             Until(() => Log().Contains("Manager stopped."));
+        }
+
+        [Fact]
+        public void Settings_AcceptedUnchanged_KeepTheWindowsSignIn()
+        {
+            Start();
+            var settings = (ApplicationSettingsBase)Type.GetType("IxraRel.Properties.Settings, IxraRel.OutlookAddin").GetProperty("Default").GetValue(null);
+            settings["WindowsAuth"] = true;
+            settings.Save();
+
+            host.ClickRibbon("Settings");
+            Until(() => service.Records.Count(r => r.StartsWith("Configuration")) == 2);
+            Assert.Contains(service.Records, r => r.EndsWith("(Windows: True): accepted"));
+            Assert.True((bool)settings["WindowsAuth"]);
         }
 
         [Fact]

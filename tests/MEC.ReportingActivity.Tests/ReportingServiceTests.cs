@@ -147,6 +147,17 @@ namespace MEC.ReportingActivity.Tests
         }
 
         [Fact]
+        public void MessageWithoutSender_IsWrittenWithEachToAndCcRecipient()
+        {
+            StartHost();
+            Put(_queue, "m1", Guid.NewGuid(), 1, Property(ItemSchema.PROPID_ItemSenderEmailAddress, ""),
+                Property(ItemSchema.PROPID_ItemAddrTo, "smtp:bob@localhost"), Property(ItemSchema.PROPID_ItemAddrCc, "smtp:carol@example.com"));
+            WaitFor(() => Files(_queue).Length == 0 && ReadAll().Length == 1);
+
+            Assert.Equal(new[] { "bob@localhost", "carol@example.com" }, ReadAll()[0].ReportEntry.Recipients.Select(r => r.Address).OrderBy(a => a));
+        }
+
+        [Fact]
         public void FailedInsert_GoesToTheRecoveryQueueWithItsTryCount_UntilTheLimitIsReached()
         {
             var id = Guid.NewGuid();

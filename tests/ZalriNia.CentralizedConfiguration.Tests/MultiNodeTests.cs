@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using MEC.Configuration.Base;
 using MEC.Configuration.Base.ControlLists;
 using Xunit;
@@ -103,6 +104,29 @@ namespace ZalriNia.CentralizedConfiguration.Tests
             _slave.Call(c => c.AddToSlaveGlobalWhitelist(Whitelist("master.invalid", local.AddHours(2), local.AddHours(1), "z@behind.test")));
             Node.Until(() => _slave.GlobalWhitelist().Contains("m@behind.test"));
             Assert.DoesNotContain("z@behind.test", _slave.GlobalWhitelist());
+        }
+
+        [Fact]
+        public void SlaveWhoseDownloadFailedWhileTheMasterWasAway_TakesTheNextChange()
+        {
+            string settings = File.ReadAllText(Path.Combine(_slave.Dir, "ProductSettings.xml"));
+            _slave.Write("ProductSettings.xml", settings.Replace("<RemotePort>" + _master.Port + "</RemotePort>", "<RemotePort>1</RemotePort>"));
+            try
+            {
+                DateTime local = Stamp(_slave);
+                _slave.Call(c => c.AddToSlaveGlobalWhitelist(Whitelist("master.invalid", local.AddHours(2), local.AddHours(1), "v@away.test")));
+                Thread.Sleep(2000); // the download it starts fails at once: nothing listens on port 1
+                Node.Until(() =>
+                {
+                    _slave.Call(c => c.AddToSlaveGlobalWhitelist(Whitelist("master.invalid", local.AddSeconds(5), local, "w@away.test")));
+                    return true;
+                });
+                Assert.Contains("w@away.test", _slave.GlobalWhitelist());
+            }
+            finally
+            {
+                _slave.Write("ProductSettings.xml", settings);
+            }
         }
 
         [Fact]
