@@ -27,8 +27,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< AddToSlavePerimterSMTP()");
 
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(
-                   new System.Threading.ThreadStart(InitializePerimeterSMTPDownload));
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
+                {
+                    try { InitializePerimeterSMTPDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 threadFullDownload.Start();
                 return;
             }
@@ -131,8 +134,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlavePerimterSMTP()");
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(
-                   new System.Threading.ThreadStart(InitializePerimeterSMTPDownload));
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
+                {
+                    try { InitializePerimeterSMTPDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 threadFullDownload.Start();
                 return;
             }
@@ -235,8 +241,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlavePerimeterSMTP()");
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(
-                   new System.Threading.ThreadStart(InitializePerimeterSMTPDownload));
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
+                {
+                    try { InitializePerimeterSMTPDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 threadFullDownload.Start();
                 return;
             }
@@ -433,6 +442,8 @@ namespace ZalriNia.CentralizedConfiguration
             ChannelFactory<ISynchronizedConfiguration> fc = CHelper.BuildChannelFactory(
                 centralizationObject.MultiNodeSetup.MasterServer, Convert.ToInt32(centralizationObject.MultiNodeSetup.RemotePort));
 
+            try
+            {
             using (WcfClientChannel<ISynchronizedConfiguration> client = fc.GetClientChannel())
             {
                 ISynchronizedConfiguration proxy = client.Channel;
@@ -469,6 +480,8 @@ namespace ZalriNia.CentralizedConfiguration
                     catch (Exception ex)
                     {
                         _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                        _log.Info("<< InitializeGlobalWhitelistDownload()");
+                        return;
                     }
                 }
 
@@ -478,8 +491,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeGlobalWhitelistDownload()");
             }
-
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GWL);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.GWL);
+            }
         }
     }
 }

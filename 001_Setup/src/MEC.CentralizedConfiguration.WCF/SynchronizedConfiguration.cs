@@ -41,6 +41,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
@@ -80,7 +82,11 @@ namespace ZalriNia.CentralizedConfiguration
 
             _log.Info("<< SendAdvancedFilteringToMaster()");
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AdvancedFiltering);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AdvancedFiltering);
+            }
         }
 
         #endregion AdvancedFiltering
@@ -253,7 +259,18 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveAntispamRule()");
-                var thread = new Thread(InitializeAntispamDownload);
+                var thread = new Thread(() =>
+                {
+                    try
+                    {
+                        InitializeAntispamDownload();
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error("Error while downloading antispam from master. Error Message: {0}", ex.Message);
+                        _log.Error("Full Error Details: {0}", ex.ToString());
+                    }
+                });
                 thread.Start();
                 return;
             }
@@ -315,6 +332,9 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
+
             var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
@@ -368,7 +388,11 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("<< InitializeAntispamDownload()");
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
+            }
         }
 
         public void SendAntispamToMaster()
@@ -389,6 +413,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
@@ -422,9 +448,12 @@ namespace ZalriNia.CentralizedConfiguration
                     }
                 }
 
-                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
-
                 _log.Info("<< SendAntispamToMaster()");
+            }
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Antispam);
             }
         }
 

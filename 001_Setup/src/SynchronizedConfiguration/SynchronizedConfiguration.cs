@@ -48,6 +48,8 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("Connecting to master server...");
 
+                try
+                {
                 int port;
 
                 if (!int.TryParse(machineConfig.MultiNodeSetup.RemotePort, out port))
@@ -95,8 +97,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
             
             _log.Info("<< SendKeywordFilteringToMaster()");
-
+                }
+                finally
+                {
                 TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.KEYWORD_FILTERING);
+                }
             }
 
 
@@ -315,7 +320,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 using (var dbHandler = new CDBFactory(SetupType.MULTI_NODE).GetPersonalBlacklistDB())
                 {
-                    if (!dbHandler.Init(CHelper.GetConfigDBPath()))
+                    if (!dbHandler.Init(CHelper.GetControlListDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
@@ -389,7 +394,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlavePersonalBlacklist()");
-                ThreadPool.QueueUserWorkItem(delegate { InitializePersonalBlacklistDownload(); });
+                ThreadPool.QueueUserWorkItem(c =>
+                {
+                    try { InitializePersonalBlacklistDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 return;
             }
 
@@ -397,7 +406,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             using (var dbHandler = new CDBFactory(SetupType.MULTI_NODE).GetPersonalBlacklistDB())
             {
-                if (!dbHandler.Init(CHelper.GetConfigDBPath()))
+                if (!dbHandler.Init(CHelper.GetControlListDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< UpdateToSlavePersonalBlacklist()");
@@ -460,7 +469,11 @@ namespace ZalriNia.CentralizedConfiguration
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
 
-                    Thread worker = new Thread(new ThreadStart(InitializePersonalBlacklistDownload));
+                    Thread worker = new Thread(() =>
+                    {
+                        try { InitializePersonalBlacklistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     worker.Start();
                 }
                 _log.Info("<< {0}()", methodName);
@@ -528,6 +541,8 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             CentralizationObj machineConfig = CHelper.GetMasterServer();
+            try
+            {
 
             _log.Info("Connecting to master server...");
 
@@ -585,6 +600,7 @@ namespace ZalriNia.CentralizedConfiguration
                     catch (Exception ex)
                     {
                         _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                        return;
                     }
                 }
 
@@ -603,7 +619,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializePersonalBlacklistDownload()");
             }
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AUTOWHITELIST);
+            }
         }
 
            /// <summary>
@@ -628,6 +648,8 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             CentralizationObj machineConfig = CHelper.GetMasterServer();
+            try
+            {
 
             _log.Info("Connecting to master server...");
 
@@ -668,7 +690,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
                 _log.Info("<< SendPersonalBlacklistToMaster()");
             }
+            }
+            finally
+            {
             TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.AUTOWHITELIST);
+            }
 
         }
         #endregion

@@ -181,7 +181,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< {0}()", methodName);
-                var thread = new Thread(threadMethod);
+                var thread = new Thread(() =>
+                {
+                    try { threadMethod(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 thread.Start();
                 return;
             }
@@ -223,6 +227,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var master1 = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(master1.MultiNodeSetup.MasterServer, Convert.ToInt32(master1.MultiNodeSetup.RemotePort));
@@ -253,7 +259,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< InitializeHtmlSanitizerDownload()");
             }
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
         }
 
         #endregion
@@ -367,6 +377,8 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
+            try
+            {
             var master1 = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             var factory = CHelper.BuildChannelFactory(master1.MultiNodeSetup.MasterServer, Convert.ToInt32(master1.MultiNodeSetup.RemotePort));
@@ -389,7 +401,11 @@ namespace ZalriNia.CentralizedConfiguration
                 }
             }
             _log.Info("<< SendLocalHtmlSanitizerToMaster()");
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
+            finally
+            {
+                TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.htmlSanitizer);
+            }
         }
 
         #endregion
@@ -415,7 +431,11 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveHtmlSanitizerSettings()");
-                var thread = new Thread(InitializeHtmlSanitizerDownload);
+                var thread = new Thread(() =>
+                {
+                    try { InitializeHtmlSanitizerDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
                 thread.Start();
                 return;
             }

@@ -165,7 +165,17 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
         {
             _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
             _log.Info("<< UpdateToSlaveAutoupdateRule()");
-            var trd = new Thread(InitializeAutoupdateDownload);
+            var trd = new Thread(() =>
+            {
+                try
+                {
+                    InitializeAutoupdateDownload();
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("Error while downloading autoupdate from master. Error Details: {0}", ex.ToString());
+                }
+            });
             trd.Start();
             return;
 
@@ -223,6 +233,8 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
             return;
         }
 
+        try
+        {
         CentralizationObj masterServer = CHelper.GetMasterServer();
 
         _log.Info("Connecting to master server...");
@@ -264,8 +276,11 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
 
             _log.Info("<< InitializeAutoupdateDownload()");
         }
-
+        }
+        finally
+        {
         TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Autoupdate);  
+        }
 
 
     }
@@ -288,6 +303,8 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
             return;
         }
 
+        try
+        {
         CentralizationObj masterServer = CHelper.GetMasterServer();
 
         _log.Info("Connecting to master server...");
@@ -325,8 +342,12 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
                 }
             }
 
-            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Autoupdate);
             _log.Info("<< SendAutoupdateToMaster()");
+        }
+        }
+        finally
+        {
+            TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.Autoupdate);
         }
 
     }
@@ -514,7 +535,7 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
     public void UpdateToMasterAutoWhitelist(AWContract awlContract)
     {
         ModifyMasterAutoWhitelist(awlContract, "UpdateToMasterAutoWhitelist", MultiNodeAction.Update,
-            (handler, contract) => handler.Update(contract.IsAutoWhitelistEnabled, contract.IsAutoWhitelistAutoPopulated, contract.MaxNumberOfEntries), CHelper.GetConfigDBPath());
+            (handler, contract) => handler.Update(contract.IsAutoWhitelistEnabled, contract.IsAutoWhitelistAutoPopulated, contract.MaxNumberOfEntries), CHelper.GetControlListDBPath());
     }
 }
 }

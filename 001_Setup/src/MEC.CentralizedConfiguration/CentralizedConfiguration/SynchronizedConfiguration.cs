@@ -44,6 +44,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< SendPluginGroupToMaster()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -84,10 +86,13 @@ namespace ZalriNia.CentralizedConfiguration
                         }
                     } //using (CPluSet_DBHandler dbHandler = new CDBFactory(SetupType.SlaveSide).GetPluginGroupDB())
 
+                    _log.Info("<< SendPluginGroupToMaster()");
+                }
+                }
+                finally
+                {
                     // Synchronization for Full Update
                     CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.PluginGroup);
-
-                    _log.Info("<< SendPluginGroupToMaster()");
                 }
 	        }
 
@@ -145,6 +150,11 @@ namespace ZalriNia.CentralizedConfiguration
                 // TX to other slave from master
                 foreach (CentralizationHost host in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
                 {
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, myServer))
+                        continue;
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, senderServer))
+                        continue;
+
                     _log.Info("Scheduling tx for [{0}]", host.Server);
                     CMultiNodeHandler.AddEntry(
                         eeContract.EmailExploit, 
@@ -226,6 +236,7 @@ namespace ZalriNia.CentralizedConfiguration
                     emailexploitDBHandler.Init(CHelper.GetAvapicfgDBPath());
 
                     eeContract.EmailExploit = emailexploitDBHandler.GetEmailExploitRule();
+                    eeContract.NewUpdateDate = dtCurrTimeStamp;
                 }
                 
                 _log.Info("<< GetEmailExploitFromMaster");
@@ -289,6 +300,11 @@ namespace ZalriNia.CentralizedConfiguration
                 // TX to other slave from master
                 foreach (CentralizationHost host in CHelper.GetMasterServer().MultiNodeSetup.HostNames)
                 {
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, myServer))
+                        continue;
+                    if (CHelper.IsServerNameEqualToMachineName(host.Server, senderServer))
+                        continue;
+
                     _log.Info("Scheduling tx for [{0}]", host.Server);
                     CMultiNodeHandler.AddEntry(
                         trContract.Trojan, 
@@ -370,6 +386,7 @@ namespace ZalriNia.CentralizedConfiguration
                     trojanDBHandler.Init(CHelper.GetAvapicfgDBPath());
 
                     trContract.Trojan = trojanDBHandler.GetTrojanRule();
+                    trContract.NewUpdateDate = dtCurrTimeStamp;
                 }
 
                 _log.Info("<< GetTrojanFromMaster");
@@ -403,6 +420,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< InitializeEmailExploitDownload()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -421,6 +440,7 @@ namespace ZalriNia.CentralizedConfiguration
                     {
                         emailexploitDBHandler.Init(CHelper.GetAvapicfgDBPath());
                         EEContract contract = channel.GetEmailExploitFromMaster();
+                        dtTimeStamp = contract.NewUpdateDate;
                         emailexploitDBHandler.UpdateRule(contract.EmailExploit);
                     }
                     CsForceRefresh();
@@ -438,9 +458,13 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _log.Info("<< InitializeEmailExploitDownload()");
                 }
+                }
+                finally
+                {
                 // Synchronization for Full Update
                 CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
                     Module.EmailExploit);
+                }
             }
 
             public void InitializeTrojanDownload()
@@ -463,6 +487,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< InitializeTrojanDownload()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -481,6 +507,7 @@ namespace ZalriNia.CentralizedConfiguration
                     {
                         trojanDBHandler.Init(CHelper.GetAvapicfgDBPath());
                         TRContract contract = channel.GetTrojanFromMaster();
+                        dtTimeStamp = contract.NewUpdateDate;
                         trojanDBHandler.UpdateRule(contract.Trojan);
                     }
                     CsForceRefresh();
@@ -498,9 +525,13 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _log.Info("<< InitializeTrojanDownload()");
                 }
-                // Synchronization for Full Update
-                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
-                    Module.Trojan);
+                }
+                finally
+                {
+                    // Synchronization for Full Update
+                    CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
+                        Module.Trojan);
+                }
             }
 
             public void InitializeTicketManagerDownload()
@@ -516,6 +547,8 @@ namespace ZalriNia.CentralizedConfiguration
                     _log.Info("<< InitializeTicketManagerDownload()");
                     return;
                 }
+                try
+                {
                 CentralizationObj masterObj = CHelper.GetMasterServer();
 
                 _log.Info("Connecting to master server...");
@@ -545,9 +578,13 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _log.Info("<< InitializeTicketManagerDownload()");
                 }
-                // Synchronization for Full Update
-                CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
-                    Module.TicketManager);
+                }
+                finally
+                {
+                    // Synchronization for Full Update
+                    CentralizedConfiguration.TrxMonitor.EndUpdateSlave(Environment.MachineName, 
+                        Module.TicketManager);
+                }
             }
 
             #endregion

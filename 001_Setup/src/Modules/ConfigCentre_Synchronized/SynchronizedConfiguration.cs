@@ -337,6 +337,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -382,7 +384,11 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeVirusScanDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.VirusScanGeneral);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName, Module.VirusScanGeneral);
+      }
     }
 
     public void InitializeVirusScanListPriorityDownload()
@@ -405,6 +411,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -441,8 +449,12 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeVirusScanListPriorityDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName,
-        Module.VirusScanList_Priorities);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName,
+          Module.VirusScanList_Priorities);
+      }
     }
 
     public void InitializeVirusScanListDownload()
@@ -465,6 +477,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -497,8 +511,12 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeVirusScanListDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName,
-        Module.VirusScan_ItemList);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName,
+          Module.VirusScan_ItemList);
+      }
     }
 
     public void InitializeAdvancedFilteringDownload()
@@ -521,6 +539,8 @@ namespace ZalriNia.CentralizedConfiguration {
         return;
       }
 
+      try
+      {
       CentralizationObj c = CHelper.GetMasterServer();
 
       _log.Info("Connecting to master server...");
@@ -568,8 +588,12 @@ namespace ZalriNia.CentralizedConfiguration {
         _log.Info("<< InitializeAdvancedFilteringDownload()");
       }
 
-      TrxMonitor.EndUpdateSlave(Environment.MachineName,
-        Module.AdvancedFiltering);
+      }
+      finally
+      {
+        TrxMonitor.EndUpdateSlave(Environment.MachineName,
+          Module.AdvancedFiltering);
+      }
     }
     #endregion
   }

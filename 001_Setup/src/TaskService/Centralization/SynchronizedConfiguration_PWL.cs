@@ -137,7 +137,11 @@ namespace ZalriNia.CentralizedConfiguration
                 if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    Thread td = new Thread(InitializePersonalWhitelistDownload);
+                    Thread td = new Thread(() =>
+                    {
+                        try { InitializePersonalWhitelistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     td.Start();
                 }
 
@@ -298,7 +302,11 @@ namespace ZalriNia.CentralizedConfiguration
                 if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    Thread td = new Thread(InitializePersonalWhitelistDownload);
+                    Thread td = new Thread(() =>
+                    {
+                        try { InitializePersonalWhitelistDownload(); }
+                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                    });
                     td.Start();
                 }
 
@@ -380,7 +388,7 @@ namespace ZalriNia.CentralizedConfiguration
 
                 using (CPWL_DBHandler whtDB = new CDBFactory(SetupType.Master).GetPersonalWhitelistDB())
                 {
-                    if (!whtDB.Init(CHelper.GetConfigDBPath()))
+                    if (!whtDB.Init(CHelper.GetControlListDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
@@ -450,7 +458,11 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< UpdateToSlavePersonalWhitelist()");
 
-                ThreadPool.QueueUserWorkItem((c) => InitializePersonalWhitelistDownload());
+                ThreadPool.QueueUserWorkItem(c =>
+                {
+                    try { InitializePersonalWhitelistDownload(); }
+                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+                });
 
                 return;
             }
@@ -461,7 +473,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             using (CPWL_DBHandler whtDB = new CDBFactory(SetupType.Master).GetPersonalWhitelistDB())
             {
-                if (!whtDB.Init(CHelper.GetConfigDBPath()))
+                if (!whtDB.Init(CHelper.GetControlListDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
 
@@ -540,6 +552,7 @@ namespace ZalriNia.CentralizedConfiguration
                 catch (Exception ex)
                 {
                     _log.Error("A problem occurred while getting the configuration for Autowhitelist. Ex: {0}", ex);
+                    throw;
                 }
             }
 
@@ -570,7 +583,9 @@ namespace ZalriNia.CentralizedConfiguration
             int remotePort;
             if (!Int32.TryParse(master.MultiNodeSetup.RemotePort, out remotePort))
             {
-                throw new InvalidOperationException("Can not convert remote port to integer.");
+                _log.Error("Can not convert remote port to integer.");
+                TrxMonitor.EndUpdateSlave(System.Environment.MachineName, Module.PersonalWL);
+                return;
             }
 
             _log.Info("Connecting to master server...");

@@ -55,7 +55,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 while (pblEntries.Count > 0)
                 {
                     var tenEntries = pblEntries.Take(Cfg.BatchSize).ToList();
-                    responseCode = CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
+                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
                        Module.PersonalBlacklist,
                        MultiNodeAction.Add);
                     pblEntries.RemoveAll(x => tenEntries.Contains(x));
@@ -80,7 +80,11 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
 
         public override bool Update(bool isPersonalBlocklistEnabled)
         {
-            base.Update(isPersonalBlocklistEnabled);
+            if (!base.Update(isPersonalBlocklistEnabled))
+            {
+                _log.Error("Updating local db...FAILED");
+                return false;
+            }
             _log.Info(">> Update (isPersonalBlocklistEnabled [{0}])", isPersonalBlocklistEnabled);
             bool responseCode = true;
 
@@ -140,7 +144,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 while (pblEntries.Count > 0)
                 {
                     var tenEntries = pblEntries.Take(Cfg.BatchSize).ToList();
-                    responseCode = CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
+                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
                        Module.PersonalBlacklist,
                        MultiNodeAction.Delete);
 

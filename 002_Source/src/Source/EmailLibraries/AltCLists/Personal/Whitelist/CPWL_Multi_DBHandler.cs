@@ -70,7 +70,7 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
           var mnForPersonalWhitelist = new PWContract();
           mnForPersonalWhitelist.AllPersonalWhitelist = thousandEntries;
 
-          success = CMultiNodeHandler.AddEntry(
+          success &= CMultiNodeHandler.AddEntry(
                      mnForPersonalWhitelist, 
                       Module.PersonalWhitelist, MultiNodeAction.ADD);
 
@@ -101,7 +101,11 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
     //Enables/disables pwl and adds corr. entry to transactions db
     public override bool Update(bool isPersonalWhitelistEnabled)
     {
-      base.Update(isPersonalWhitelistEnabled);
+      if (!base.Update(isPersonalWhitelistEnabled))
+      {
+        _log.Error("Updating local db...FAILED");
+        return false;
+      }
       _log.Info(">> Update (isPersonalWhitelistEnabled [{0}])",
           isPersonalWhitelistEnabled);
 
@@ -198,7 +202,7 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
           var mnForPersonalWhitelist = new PWContract();
           mnForPersonalWhitelist.AllPersonalWhitelist = tenEntries;
 
-          success = CMultiNodeHandler.AddEntry(
+          success &= CMultiNodeHandler.AddEntry(
                       mnForPersonalWhitelist,
                        Module.PersonalWhitelist, MultiNodeAction.DELETE);
 
