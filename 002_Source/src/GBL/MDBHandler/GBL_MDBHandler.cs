@@ -39,13 +39,13 @@ namespace ZalriNia.ControlLists.GBL
                 // Process the items in batches
                 while (gblEntries.Count > 0)
                 {
-                    List<GlobalBlacklist> thousandEntries = gblEntries.Take(Cfg.BatchSize).ToList();
+                    List<GlobalBlacklist> batch = gblEntries.Take(Cfg.BatchSize).ToList();
 
                     GBContract CObject = new GBContract();
-                    CObject.AllGlobalBlacklist = thousandEntries;
+                    CObject.AllGlobalBlacklist = batch;
                     success &= CMultiNodeHandler.AddEntry(CObject, Module.GlobalBlacklist, MultiNodeAction.Add);
 
-                    gblEntries.RemoveAll(x => thousandEntries.Contains(x));
+                    gblEntries.RemoveAll(x => batch.Contains(x));
                 }
 
                 if (success)

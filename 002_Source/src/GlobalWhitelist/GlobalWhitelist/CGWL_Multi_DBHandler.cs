@@ -43,14 +43,14 @@ namespace ZalriNia.ControlLists.GWL
 
                 while (gwlEntries.Count > 0)
                 {
-                    var thousandEntries = gwlEntries.Take(Cfg.BatchSize).ToList();
+                    var batch = gwlEntries.Take(Cfg.BatchSize).ToList();
 
                     GWContract contract = new GWContract();
-                    contract.AllGlobalWhitelist = thousandEntries;
+                    contract.AllGlobalWhitelist = batch;
                     bSuccess &= CMultiNodeHandler.AddEntry(contract, Module.GlobalWhitelist, MultiNodeAction.Insert);
 
                     //Remove the sent batch from the list
-                    gwlEntries.RemoveAll(x => thousandEntries.Contains(x));
+                    gwlEntries.RemoveAll(x => batch.Contains(x));
                 }
 
                 if (bSuccess)

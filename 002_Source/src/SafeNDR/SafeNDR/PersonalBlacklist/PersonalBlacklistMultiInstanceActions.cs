@@ -54,11 +54,11 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 _log.Info("Adding to transfers db...");
                 while (pblEntries.Count > 0)
                 {
-                    var tenEntries = pblEntries.Take(Cfg.BatchSize).ToList();
-                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
+                    var batch = pblEntries.Take(Cfg.BatchSize).ToList();
+                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = batch },
                        Module.PersonalBlacklist,
                        MultiNodeAction.Add);
-                    pblEntries.RemoveAll(x => tenEntries.Contains(x));
+                    pblEntries.RemoveAll(x => batch.Contains(x));
                 }
                 if (responseCode)
                 {
@@ -143,12 +143,12 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                 _log.Info("Adding to transfers db...");
                 while (pblEntries.Count > 0)
                 {
-                    var tenEntries = pblEntries.Take(Cfg.BatchSize).ToList();
-                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = tenEntries },
+                    var batch = pblEntries.Take(Cfg.BatchSize).ToList();
+                    responseCode &= CMultiNodeHandler.AddEntry(new PBContract { AllPersonalBlacklist = batch },
                        Module.PersonalBlacklist,
                        MultiNodeAction.Delete);
 
-                    pblEntries.RemoveAll(x => tenEntries.Contains(x));
+                    pblEntries.RemoveAll(x => batch.Contains(x));
                 }
                 if (responseCode)
                 {

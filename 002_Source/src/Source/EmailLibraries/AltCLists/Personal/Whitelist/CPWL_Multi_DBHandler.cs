@@ -65,17 +65,17 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
 
         while (copyEntries.Count > 0)
         {
-          var thousandEntries = copyEntries.Take(Cfg.BatchSize).ToList();
+          var batch = copyEntries.Take(Cfg.BatchSize).ToList();
 
           var mnForPersonalWhitelist = new PWContract();
-          mnForPersonalWhitelist.AllPersonalWhitelist = thousandEntries;
+          mnForPersonalWhitelist.AllPersonalWhitelist = batch;
 
           success &= CMultiNodeHandler.AddEntry(
                      mnForPersonalWhitelist, 
                       Module.PersonalWhitelist, MultiNodeAction.ADD);
 
             //remove added/updated ones
-            copyEntries.RemoveAll(x => thousandEntries.Contains(x));
+            copyEntries.RemoveAll(x => batch.Contains(x));
         }
 
         if (success)
@@ -197,17 +197,17 @@ namespace ZalriNia.ControlLists.Personal.Whitelist
 
         while (pwlEntries.Count > 0)
         {
-          var tenEntries = pwlEntries.Take(Cfg.BatchSize).ToList();
+          var batch = pwlEntries.Take(Cfg.BatchSize).ToList();
 
           var mnForPersonalWhitelist = new PWContract();
-          mnForPersonalWhitelist.AllPersonalWhitelist = tenEntries;
+          mnForPersonalWhitelist.AllPersonalWhitelist = batch;
 
           success &= CMultiNodeHandler.AddEntry(
                       mnForPersonalWhitelist,
                        Module.PersonalWhitelist, MultiNodeAction.DELETE);
 
           //remove txed emails
-          pwlEntries.RemoveAll(x => tenEntries.Contains(x));
+          pwlEntries.RemoveAll(x => batch.Contains(x));
         }
 
 
