@@ -33,7 +33,7 @@ namespace ZalriNia.CentralizedConfiguration
 				return;
 			}
 		
-			if (TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.GlobalWL) == false && TrxMonitor.FirstTimeSyncReady)//SCM3369
+			if (TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.GlobalWL) == false && TrxMonitor.FirstTimeSyncReady)
 			{
 				_log.Info("Another full update is running...returning");
 				_log.Info("<< SendGlobalWhitelistToMaster()");
@@ -96,7 +96,7 @@ namespace ZalriNia.CentralizedConfiguration
 				return;
 			}
 
-			if (TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.GlobalBL) == false && TrxMonitor.FirstTimeSyncReady)//SCM3369
+			if (TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.GlobalBL) == false && TrxMonitor.FirstTimeSyncReady)
 			{
 				_log.Info("Another full update is running...returning");
 				_log.Info("<< InitializeGlobalBlacklistDownload()");
@@ -181,7 +181,7 @@ namespace ZalriNia.CentralizedConfiguration
 				return;
 			}
 
-			if (TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.GlobalBL) == false && TrxMonitor.FirstTimeSyncReady)//SCM3369
+			if (TrxMonitor.BeginUpdateSlave(Environment.MachineName, Module.GlobalBL) == false && TrxMonitor.FirstTimeSyncReady)
 			{
 				_log.Info("Another full update is running...returning");
 				_log.Info("<< SendGlobalBlacklistToMaster()");
@@ -459,7 +459,7 @@ namespace ZalriNia.CentralizedConfiguration
 
 		private void AddOrDeleteSlaveGlobalBlacklist(GBContract gblContract, bool isAdd, string methodName)
 		{
-            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.GlobalBL))//SCM3369
+            if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.GlobalBL))
 			{
 				throw new InvalidOperationException("A full update is running"); 
 			}
@@ -474,7 +474,6 @@ namespace ZalriNia.CentralizedConfiguration
 			var localTimestampState = ControlLists.CHelper.GetTimeStampState(Module.GlobalBL, gblContract.OldUpdateDate);
 			if (localTimestampState == TimeStampState.LocalIsSmaller)
 			{
-                //temp SCM3369
                 if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.GlobalBL) == false)
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
@@ -485,7 +484,6 @@ namespace ZalriNia.CentralizedConfiguration
                     });
                     t.Start();
                 }
-                //end temp SCM3369
 
 				_log.Info("<< {0}()", methodName);
 				return;

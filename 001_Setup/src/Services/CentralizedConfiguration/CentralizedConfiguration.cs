@@ -167,7 +167,7 @@ namespace ZalriNia.CentralizedConfiguration
                                                 string.Format("net.tcp://localhost:{0}/Configuration/mex", tcpPort)
                                                 );
 
-            // --- NEW ROBUST CERTIFICATE SELECTION LOGIC ---
+            // The service certificate: the newest LANDETROZalriNia certificate with its private key
             try
             {
                 var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
@@ -191,7 +191,6 @@ namespace ZalriNia.CentralizedConfiguration
                 else
                 {
                     _log.Warn("No suitable 'LANDETROZalriNia' certificate with private key found; falling back to subject-name selection.");
-                    // Fallback ensures behavior is unchanged if something went wrong with the above logic
                     _serviceHost.Credentials.ServiceCertificate.SetCertificate(
                         StoreLocation.LocalMachine,
                         StoreName.My,
@@ -208,7 +207,6 @@ namespace ZalriNia.CentralizedConfiguration
                     X509FindType.FindBySubjectName,
                     "LANDETROZalriNia");
             }
-            // --- END NEW LOGIC ---
 
             _serviceHost.Credentials.ClientCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.None;
             _serviceHost.Credentials.ClientCertificate.Authentication.RevocationMode = X509RevocationMode.NoCheck;
