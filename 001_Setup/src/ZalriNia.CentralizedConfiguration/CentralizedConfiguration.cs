@@ -140,13 +140,13 @@ namespace ZalriNia.CentralizedConfiguration
                 TransferMode = TransferMode.Streamed,
                 // Max message size
                 MaxReceivedMessageSize = long.MaxValue,
-                MaxBufferSize = 2147483647,
+                MaxBufferSize = int.MaxValue,
                 MaxBufferPoolSize = long.MaxValue,
                 ReaderQuotas = new XmlDictionaryReaderQuotas
                 {
-                    MaxDepth = 2147483647,
-                    MaxArrayLength = 2147483647,
-                    MaxStringContentLength = 2147483647
+                    MaxDepth = int.MaxValue,
+                    MaxArrayLength = int.MaxValue,
+                    MaxStringContentLength = int.MaxValue
                 },
                 SendTimeout = TimeSpan.MaxValue,
                 ReceiveTimeout = TimeSpan.MaxValue

@@ -9,7 +9,7 @@ namespace ZalriNia.CentralizedConfiguration
     /// <summary>
     /// Provides all Centralization services
     /// </summary>
-    [ServiceBehavior(MaxItemsInObjectGraph = 2147483647)]
+    [ServiceBehavior(MaxItemsInObjectGraph = int.MaxValue)]
     public partial class SynchronizedConfiguration : ISynchronizedConfiguration
     {
         private const string AttachmentFilterDisabled
