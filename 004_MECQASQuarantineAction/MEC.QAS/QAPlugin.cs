@@ -1323,8 +1323,7 @@ namespace MEC.QAS
         public IRemotingHelper GetRemotingHelperInstance()
         {
             MEC.RemotingActivator act = new MEC.RemotingActivator();
-            IRemotingHelper remote = (IRemotingHelper)act.GetObject(typeof(IRemotingHelper));
-            return remote;
+            return (IRemotingHelper)act.GetObject(typeof(IRemotingHelper));
         }
 
         private void SetCulture()

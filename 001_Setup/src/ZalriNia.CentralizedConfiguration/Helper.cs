@@ -20,14 +20,12 @@ namespace ZalriNia.CentralizedConfiguration
 
         public static ChannelFactory<ISynchronizedConfiguration> BuildChannelFactory(string host, int port)
         {
-            var cache = _cache.GetChannelFactoryFor(host, port);
-            return cache;
+            return _cache.GetChannelFactoryFor(host, port);
         }
 
         public static ChannelFactory<ISynchronizedConfiguration> BuildChannelFactory(CentralizationHost node)
         {
-            var cache = BuildChannelFactory(node.Server, int.Parse(node.ConfigurationPort));
-            return cache;
+            return BuildChannelFactory(node.Server, int.Parse(node.ConfigurationPort));
         }
 
         public static CentralizationObj GetMasterServer()

@@ -213,9 +213,7 @@ namespace ZalriNia.CentralizedConfiguration
                 case TimeStampState.Outdated:
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                     _log.Info("<< AddToSlaveTemplateManager()");
-                    ThreadStart tST = InitializeTemplateManagerDownload;
-                    Thread tthr = new Thread(tST);
-                    tthr.Start();
+                    new Thread(InitializeTemplateManagerDownload).Start();
                     return;
             }
 
@@ -524,9 +522,7 @@ namespace ZalriNia.CentralizedConfiguration
                 case TimeStampState.Outdated:
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                     _log.Info("<< UpdateToSlavePluginGroupRule()");
-                    ThreadStart tST = InitializePluginGroupDownload;
-                    Thread tthr = new Thread(tST);
-                    tthr.Start();
+                    new Thread(InitializePluginGroupDownload).Start();
                     return;
             }
 

@@ -89,8 +89,7 @@ namespace ZalriNia.ControlLists
                             using (SqlCeEngine en = new SqlCeEngine(_connStr))
                             {
                                 _log.Info("Verifying database...");
-                                var ret_1 = en.Verify();
-                                if (ret_1 == false)
+                                if (en.Verify() == false)
                                 {
                                     _log.Info("Verifying database...verification failed. Will repair database.");
                                     en.Repair(_connStr, RepairOption.RecoverCorruptedRows);

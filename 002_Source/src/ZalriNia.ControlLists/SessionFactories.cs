@@ -33,8 +33,7 @@ namespace ZalriNia.ControlLists
         {
             string newConnStr = "Data Source=" + dbPath + "; SSCE:Max Database Size=2048;SSCE:Default Lock Timeout=10000";
             var msCEConn = MsSqlCeConfiguration.Standard.ConnectionString(newConnStr);
-            var _sessionFactory = CFluentConfig.FluentConfig.Database(msCEConn).BuildSessionFactory();
-            return _sessionFactory;
+            return CFluentConfig.FluentConfig.Database(msCEConn).BuildSessionFactory();
         }
     }
 }

@@ -32,7 +32,7 @@ namespace MEC.ReportingActivity
                     { "[PRODUCTNAME]", GetShortProductName() }
                 };
 
-                noticeObj.ResolveTemplates((Hashtable)templateVars);
+                noticeObj.ResolveTemplates(templateVars);
                 noticeObj.Submit(messageObj);
             }
             catch (Exception ex)

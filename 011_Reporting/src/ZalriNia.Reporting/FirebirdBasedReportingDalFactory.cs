@@ -254,8 +254,7 @@ namespace ZalriNia.Reporting
 
             if (v != null)
             {
-                FirebirdSchemaChecker fsc = new FirebirdSchemaChecker();
-                return fsc.CheckSchema(v);
+                return new FirebirdSchemaChecker().CheckSchema(v);
             }
 
             return false;

@@ -128,9 +128,7 @@ namespace ZalriNia.Reporting
 			var conn = new JetDbConnection(_connectionString);
 			conn.Open();
 
-			var DAL = new ReportingDataAccessLayer(_sessionFactory, conn);
-
-			return DAL;
+			return new ReportingDataAccessLayer(_sessionFactory, conn);
 		}
 
 		private void CheckDBSize()
@@ -196,7 +194,7 @@ namespace ZalriNia.Reporting
 
 				var Envelope = new MessageEnvelope();
 				Envelope.Sender = GetAdministratorEmail();
-				Envelope.AddRecipient((string)Envelope.Sender);
+				Envelope.AddRecipient(Envelope.Sender);
 
 				notificationObject.ResolveTemplates(hs);
 				notificationObject.Submit(Envelope);

@@ -194,7 +194,6 @@ namespace Quar.QA
 
                                 if (qRecord.Module != null)
                                 {
-                                    int int_m = qRecord.Module;
                                     module = qRecord.Module;
                                 }
 

@@ -630,8 +630,7 @@ namespace Quar.QA
         public static IQuar GetQuarInstance()
         {
             var activator = new MEC.RemotingActivator();
-            var quar = (IQuar)activator.GetObject(typeof(IQuar));
-            return quar;
+            return (IQuar)activator.GetObject(typeof(IQuar));
 
         }
 

@@ -57,8 +57,7 @@ namespace ZalriNia.ControlLists.GBL
 
             EmailType type = (EmailType)entry.Type;
 
-            GlobalBlacklist gblEntry = globalBlacklist.FirstOrDefault(x => x.Email.Equals(entry.Email) && x.Type == (int)type);
-            return gblEntry;
+            return globalBlacklist.FirstOrDefault(x => x.Email.Equals(entry.Email) && x.Type == (int)type);
         }
 
         public static List<GlobalBlacklist> GetEntryList(IEnumerable<GlobalBlacklist> entries)

@@ -246,8 +246,7 @@ namespace ZalriNia.ControlLists.GBL
 
         public List<GlobalBlacklist> GetGlobalBlacklist(string searchText, int pageNumber, int pageSize,out int totalRecords)
         {
-            List<GlobalBlacklist> list = BlackListHelper.GetGlobalBlacklist(searchText, pageNumber, pageSize, out totalRecords, _dalFactory, _log);
-            return list;
+            return BlackListHelper.GetGlobalBlacklist(searchText, pageNumber, pageSize, out totalRecords, _dalFactory, _log);
         }
 
         public int GetGlobalBlacklistTotal()

@@ -286,8 +286,7 @@ namespace ZalriNia.ControlLists.GWL
         public static List<GlobalWhitelist> GetProcessedEntries(IEnumerable<GlobalWhitelist> entries)
         {
             CheckNullArgument(entries, "entries");
-            var result = entries.Select(x => new GlobalWhitelist(x.Email.ToLowerInvariant(), (EmailType)x.Type, x.Description)).ToList();
-            return result;
+            return entries.Select(x => new GlobalWhitelist(x.Email.ToLowerInvariant(), (EmailType)x.Type, x.Description)).ToList();
         }
     }
 }

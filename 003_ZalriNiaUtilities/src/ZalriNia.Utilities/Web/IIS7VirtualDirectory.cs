@@ -25,8 +25,7 @@ namespace ZalriNia.Utilities.Web
         {
             ServerManager serverManager = _site.GetServerManager();
             Configuration config = serverManager.GetApplicationHostConfiguration();
-            ConfigurationSection ftpServerSection = config.GetSection(path, _site.Name + "/" + Name);
-            return ftpServerSection;
+            return config.GetSection(path, _site.Name + "/" + Name);
         }
 
         public override void EnableAnonymousAuth(bool value)

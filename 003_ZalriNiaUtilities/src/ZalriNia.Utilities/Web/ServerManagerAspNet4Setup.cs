@@ -62,18 +62,12 @@ namespace ZalriNia.Utilities.Web
             if (section == null || section.GetCollection() == null)
                 return null;
 
-            ConfigurationElementCollection collection = section.GetCollection();
-            return collection;
+            return section.GetCollection();
         }
 
         protected ConfigurationSection GetConfigurationSection(WebSite site, VirtualDirectory vdir, string sectionPath)
         {
-            ConfigurationSection executeExtensionlessUrlHandlerBlock = null;
-
-            string sectionLocation = BuildSectionLocation(site, vdir);
-
-            executeExtensionlessUrlHandlerBlock = HostConfiguration.GetSection(sectionPath, sectionLocation);
-            return executeExtensionlessUrlHandlerBlock;
+            return HostConfiguration.GetSection(sectionPath, BuildSectionLocation(site, vdir));
         }
 
         protected ConfigurationElement GetIsapiRestriction(WebSite site = null, VirtualDirectory vdir = null)
