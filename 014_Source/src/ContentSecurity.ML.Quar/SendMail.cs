@@ -27,10 +27,10 @@ namespace ContentSecurity.ML.Quar
             int c = 1;
             byte[] Data1;
             while (c > 0) {
-                c = fs.Read(Data, 0, 5120);
+                c = fs.Read(Data, 0, Data.Length);
                 if (c <= 0) {
                     break;
-                } else if (c != 5120) {   // write only the bytes actually read.
+                } else if (c != Data.Length) {   // write only the bytes actually read.
                     Data1 = new byte[c];
                     System.Array.Copy(Data, Data1, c);
                     msgs.Write(iMessage, Data1);
