@@ -32,7 +32,7 @@ namespace ZalriNia.CentralizedConfiguration
         private IRemotingHelper _remotingHelper = null;
         private static ConfigurationSyncObj _currentSyncConfig = null;
         static CTransfersMonitor _trxMonitor = new CTransfersMonitor();
-        static MultiNodeTransfer _mnh = new MultiNodeTransfer(_trxMonitor);
+        static MultiNodeTransfer _multiNodeTransfer = new MultiNodeTransfer(_trxMonitor);
 
         static MultiNodeStatus _currentMultiNodeStatus = MultiNodeStatus.Off;
         static int _currentPort;
@@ -247,7 +247,7 @@ namespace ZalriNia.CentralizedConfiguration
         {
             _log.Info(">> Start");
 
-            _mnh.Init();
+            _multiNodeTransfer.Init();
 
             if (_currentMultiNodeStatus != MultiNodeStatus.Off)
             {
@@ -270,7 +270,7 @@ namespace ZalriNia.CentralizedConfiguration
             if (_currentMultiNodeStatus == MultiNodeStatus.Master)
             {
                 _log.Info("Setting up timestamps for master node ...");
-                _mnh.ResetModuleTimestamps(new SqlDateTime(DateTime.Now));
+                _multiNodeTransfer.ResetModuleTimestamps(new SqlDateTime(DateTime.Now));
                 _trxMonitor.FirstTimeSyncReady = false;
             }
         }
@@ -326,7 +326,7 @@ namespace ZalriNia.CentralizedConfiguration
         public void Stop()
         {
             _log.Info(">> Stop");
-            _mnh.Uninit();
+            _multiNodeTransfer.Uninit();
 
             if (_serviceHost != null)
             {
@@ -395,7 +395,7 @@ namespace ZalriNia.CentralizedConfiguration
 
                     _currentMultiNodeStatus = centralizationSettings.MultiNodeSetup.Status;
 
-                    _log.Info("Resetting module timestamps...Success = [{0}]", _mnh.ResetModuleTimestamps());
+                    _log.Info("Resetting module timestamps...Success = [{0}]", _multiNodeTransfer.ResetModuleTimestamps());
 
                     if (_serviceHost.State != CommunicationState.Closed && _serviceHost.State != CommunicationState.Closing)
                     {
@@ -414,7 +414,7 @@ namespace ZalriNia.CentralizedConfiguration
                     && _currentMultiNodeStatus != MultiNodeStatus.Master)
                 {
                     _log.Info("Setting up timestamps for master node ...");
-                    _mnh.ResetModuleTimestamps(new SqlDateTime(DateTime.Now));
+                    _multiNodeTransfer.ResetModuleTimestamps(new SqlDateTime(DateTime.Now));
                     _trxMonitor.FirstTimeSyncReady = false;
                 }
 

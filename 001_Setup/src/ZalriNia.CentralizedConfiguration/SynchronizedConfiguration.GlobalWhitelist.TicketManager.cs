@@ -203,7 +203,7 @@ namespace ZalriNia.CentralizedConfiguration
 
         public void AddToSlaveGlobalWhitelist(GWContract gwlContract)
         {
-            AddOrDeleteSaveGlobalWhitelist(gwlContract, "AddToSlaveGlobalWhitelist", true);
+            AddOrDeleteSlaveGlobalWhitelist(gwlContract, "AddToSlaveGlobalWhitelist", true);
         }
 
         public void DeleteFromMasterGlobalWhitelist(GWContract gwlContract)
@@ -217,7 +217,7 @@ namespace ZalriNia.CentralizedConfiguration
 
         public void DeleteFromSlaveGlobalWhitelist(GWContract gwlContract)
         {
-            AddOrDeleteSaveGlobalWhitelist(gwlContract, "DeleteFromSlaveGlobalWhitelist", false);
+            AddOrDeleteSlaveGlobalWhitelist(gwlContract, "DeleteFromSlaveGlobalWhitelist", false);
         }
 
         public void UpdateToMasterGlobalWhitelist(GWContract gwlContract)
@@ -344,7 +344,7 @@ namespace ZalriNia.CentralizedConfiguration
             _log.Info("<< UpdateToSlaveGlobalWhitelist()");
         }
 
-        private void AddOrDeleteSaveGlobalWhitelist(GWContract gwlContract, string methodName, bool isAdd)
+        private void AddOrDeleteSlaveGlobalWhitelist(GWContract gwlContract, string methodName, bool isAdd)
         {
             ArgumentIsNotNull(gwlContract, "gwlContract");
 

@@ -150,7 +150,7 @@ namespace IxraRel
         private ADXCommandBarButton btnCtxAddDomainToGlobalWhiteList;
         private ADXCommandBarButton btnCtxDiscussionList;
 
-        private int OutookMajorVersion = -1;
+        private int outlookMajorVersion = -1;
         private Manager manager;
         private ClientServiceProps clientProps = new ClientServiceProps();
         private IClientAccessService configSetupClient;

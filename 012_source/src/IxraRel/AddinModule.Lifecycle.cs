@@ -89,13 +89,13 @@ namespace IxraRel
         private void LaunchConfig()
         {
             // get Outlook major version
-            if (this.OutookMajorVersion < 0)
+            if (this.outlookMajorVersion < 0)
             {
                 var version = MEC.Outlook.Core.Manager.ParseOutlookVersion(this.OutlookApp.Version);
-                this.OutookMajorVersion = version.Major;
+                this.outlookMajorVersion = version.Major;
             }
 
-            if (this.OutookMajorVersion > 12)
+            if (this.outlookMajorVersion > 12)
                 Task.Factory.StartNew(() => this.SetConfig());
             else // delegate to main thread: Outlook 2007 or less
                 SendMessage(MSG_SETCONFIG);
@@ -151,7 +151,7 @@ namespace IxraRel
                 var appVersion = MEC.Outlook.Core.Manager.ParseOutlookVersion(this.OutlookApp.Version);
 
                 // retrieving Outlook Version
-                var isOutlook2007Later = appVersion.Major <= 12; // Outlook 2007
+                var isOutlook2007OrEarlier = appVersion.Major <= 12; // Outlook 2007
                 var isOutlook2003 = appVersion.Major <= 11; // Outlook 2003
 
                 if (isOutlook2003)
@@ -160,7 +160,7 @@ namespace IxraRel
                     this.mecToolbarRM.UseForRibbon = true;
                     this.mecToolbarContextMenu.UseForRibbon = true;
                 }
-                else if (isOutlook2007Later)
+                else if (isOutlook2007OrEarlier)
                 {
                     this.mecToolbar.UseForRibbon = true;
                     this.mecToolbarRM.UseForRibbon = false;
@@ -636,7 +636,7 @@ namespace IxraRel
 
         private void SetClientConfig()
         {
-            if (this.OutookMajorVersion > 12)
+            if (this.outlookMajorVersion > 12)
                 this.ClientConfigOutlook2010Later();
             else
                 this.ClientConfigOutlook2007Earlier();

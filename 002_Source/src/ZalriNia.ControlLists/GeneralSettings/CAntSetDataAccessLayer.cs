@@ -172,9 +172,9 @@ namespace ZalriNia.ControlLists.GeneralSettings
                 }
             }
 
-            bool isTransactionValid = _session == null || (!_session.IsOpen);
+            bool needsNewSession = _session == null || (!_session.IsOpen);
 
-            if (isTransactionValid)
+            if (needsNewSession)
             {
                 _session = _sessionFactory.OpenSession(_conn);
             }

@@ -23,12 +23,12 @@ namespace ZalriNia.PatchChecker
                         patchChecker._log.Info("Sending download call home <<<<<<<<<<<<");
                         break;
                     case PatchStatus.BackedupFailed:
-                        var locaPatchDetails = availablePatchDetails
+                        var failedPatchesToReport = availablePatchDetails
                                 .Where(localPatchDetail => localPatchDetail.PatchStatus == status && !localPatchDetail.IsCalledHomeForFailed).ToList();
-                        if (locaPatchDetails.Count() > 0)
+                        if (failedPatchesToReport.Count() > 0)
                         {
                             patchChecker._log.Info("Sending failed call home >>>>>>>>>>>>");
-                            foreach (var l in locaPatchDetails)
+                            foreach (var l in failedPatchesToReport)
                             {
                                 patchChecker.RemotingHelper.callHome(MakeCallActions.Patch, string.Format("{0}|{1}", (int)status, l.Id));
                                 l.IsCalledHomeForFailed = true;
@@ -38,12 +38,12 @@ namespace ZalriNia.PatchChecker
                         }
                         break;
                     case PatchStatus.Installed:
-                        var locaPatchDetails01 = availablePatchDetails
+                        var installedPatchesToReport = availablePatchDetails
                                 .Where(localPatchDetail => localPatchDetail.PatchStatus == status && !localPatchDetail.IsCalledHomeForInstalled).ToList();
-                        if (locaPatchDetails01.Count() > 0)
+                        if (installedPatchesToReport.Count() > 0)
                         {
                             patchChecker._log.Info("Sending installed call home >>>>>>>>>>>>");
-                            foreach (var l in locaPatchDetails01)
+                            foreach (var l in installedPatchesToReport)
                             {
                                 patchChecker.RemotingHelper.callHome(MakeCallActions.Patch, string.Format("{0}|{1}", (int)status, l.Id));
                                 l.IsCalledHomeForInstalled = true;
