@@ -65,14 +65,14 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (!CHelper.IsServerNameEqualToMachineName(server, compName))
             {
-                using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+                using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
                 {
-                    if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                    if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
                     }
-                    if (!bllHandler.AddAttachment(afaContract.Attachment))
+                    if (!attachmentFilteringDb.AddAttachment(afaContract.Attachment))
                     {
                         _log.Error("Failed to update database with new list...returning");
                         return;
@@ -116,15 +116,15 @@ namespace ZalriNia.CentralizedConfiguration
             afaContract.Attachment.ID = 0;
 
             _log.Info("Updating local database...");
-            using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+            using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
             {
-                if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< AddToSlaveAttachmentFilteringAttachment()");
                     return;
                 }
-                if (!bllHandler.AddAttachment(afaContract.Attachment))
+                if (!attachmentFilteringDb.AddAttachment(afaContract.Attachment))
                 {
                     _log.Error("Failed to update database with new list...returning");
                     _log.Info("<< AddToSlaveAttachmentFilteringAttachment()");
@@ -158,14 +158,14 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (!CHelper.IsServerNameEqualToMachineName(server, compName))
             {
-                using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+                using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
                 {
-                    if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                    if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
                     }
-                    if (!bllHandler.DeleteAttachment(afaContract.Attachment))
+                    if (!attachmentFilteringDb.DeleteAttachment(afaContract.Attachment))
                     {
                         _log.Error("Failed to update database with new list...returning");
                         return;
@@ -207,15 +207,15 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             _log.Info("Updating local database...");
-            using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+            using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
             {
-                if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< DeleteFromSlaveAttachmentFilteringAttachment()");
                     return;
                 }
-                if (!bllHandler.DeleteAttachment(afaContract.Attachment))
+                if (!attachmentFilteringDb.DeleteAttachment(afaContract.Attachment))
                 {
                     _log.Error("Failed to update database with new list...returning");
                     _log.Info("<< DeleteFromSlaveAttachmentFilteringAttachment()");
@@ -251,14 +251,14 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (!CHelper.IsServerNameEqualToMachineName(server, compName))
             {
-                using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+                using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
                 {
-                    if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                    if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
                     }
-                    if (!bllHandler.AddRuleUser(afuContract.User))
+                    if (!attachmentFilteringDb.AddRuleUser(afuContract.User))
                     {
                         _log.Error("Failed to update database with new list...returning");
                         return;
@@ -302,15 +302,15 @@ namespace ZalriNia.CentralizedConfiguration
             afuContract.User.ID = 0;
 
             _log.Info("Updating local database...");
-            using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+            using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
             {
-                if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< AddToSlaveAttachmentFilteringUser()");
                     return;
                 }
-                if (!bllHandler.AddRuleUser(afuContract.User))
+                if (!attachmentFilteringDb.AddRuleUser(afuContract.User))
                 {
                     _log.Error("Failed to update database with new list...returning");
                     _log.Info("<< AddToSlaveAttachmentFilteringUser()");
@@ -345,14 +345,14 @@ namespace ZalriNia.CentralizedConfiguration
 
             if (!CHelper.IsServerNameEqualToMachineName(server, compName))
             {
-                using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+                using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
                 {
-                    if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                    if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                     {
                         _log.Error("Failed to initialize database...returning");
                         return;
                     }
-                    if (!bllHandler.DeleteRuleUser(afuContract.User))
+                    if (!attachmentFilteringDb.DeleteRuleUser(afuContract.User))
                     {
                         _log.Error("Failed to update database with new list...returning");
                         return;
@@ -394,15 +394,15 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             _log.Info("Updating local database...");
-            using (CAttachFltr_DBHandler bllHandler = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
+            using (CAttachFltr_DBHandler attachmentFilteringDb = new CDBFactory(SetupType.EG3).GetAttachmentFilteringDB())
             {
-                if (!bllHandler.Init(CHelper.GetAvapicfgDBPath()))
+                if (!attachmentFilteringDb.Init(CHelper.GetAvapicfgDBPath()))
                 {
                     _log.Error("Failed to initialize database...returning");
                     _log.Info("<< DeleteFromSlaveAttachmentFilteringUser()");
                     return;
                 }
-                if (!bllHandler.DeleteRuleUser(afuContract.User))
+                if (!attachmentFilteringDb.DeleteRuleUser(afuContract.User))
                 {
                     _log.Error("Failed to update database with new list...returning");
                     _log.Info("<< DeleteFromSlaveAttachmentFilteringUser()");

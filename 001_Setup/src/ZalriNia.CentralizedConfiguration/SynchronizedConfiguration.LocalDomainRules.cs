@@ -377,16 +377,16 @@ namespace ZalriNia.CentralizedConfiguration
                 CHelper.BuildChannelFactory(master.MultiNodeSetup.MasterServer,
                                             Convert.ToInt32(master.MultiNodeSetup.RemotePort));
             using (
-                WcfClientChannel<ISynchronizedConfiguration> ofProxy =
+                WcfClientChannel<ISynchronizedConfiguration> clientChannel =
                     oChannelFactory.GetClientChannel())
             {
-                ISynchronizedConfiguration contractClient = ofProxy.Channel;
+                ISynchronizedConfiguration contractClient = clientChannel.Channel;
 
                 int iSize = contractClient.GetLocalDomainRuleSizeFromMaster();
                 DateTime timestamp = new DateTime();
-                ChunkSize stcs = new ChunkSize();
-                stcs.PageNumber = 1;
-                stcs.PageSize = 1;
+                ChunkSize chunkSize = new ChunkSize();
+                chunkSize.PageNumber = 1;
+                chunkSize.PageSize = 1;
 
                 _log.Info("Local domains engine...");
 
@@ -399,18 +399,18 @@ namespace ZalriNia.CentralizedConfiguration
                         _log.Info("<< InitializeLocalDomainRuleDownload()");
                         return;
                     }
-                    while ((stcs.PageNumber - 1) * stcs.PageSize < iSize)
+                    while ((chunkSize.PageNumber - 1) * chunkSize.PageSize < iSize)
                     {
-                        LDContract stcont = contractClient.GetLocalDomainRuleFromMaster(stcs);
+                        LDContract localDomainContract = contractClient.GetLocalDomainRuleFromMaster(chunkSize);
 
-                        if (!oDBHandler.AddOrUpdate(stcont.LocalDomains))
+                        if (!oDBHandler.AddOrUpdate(localDomainContract.LocalDomains))
                         {
                             _log.Error("Failed to update database with new list...returning");
                             _log.Info("<< InitializeLocalDomainRuleDownload()");
                             return;
                         }
-                        timestamp = stcont.NewUpdateDate;
-                        stcs.PageNumber++;
+                        timestamp = localDomainContract.NewUpdateDate;
+                        chunkSize.PageNumber++;
                     }
                 }
 
@@ -470,10 +470,10 @@ namespace ZalriNia.CentralizedConfiguration
                 CHelper.BuildChannelFactory(master.MultiNodeSetup.MasterServer,
                                             Convert.ToInt32(master.MultiNodeSetup.RemotePort));
             using (
-                WcfClientChannel<ISynchronizedConfiguration> ofProxy =
+                WcfClientChannel<ISynchronizedConfiguration> clientChannel =
                     oChannelFactory.GetClientChannel())
             {
-                ISynchronizedConfiguration contractClient = ofProxy.Channel;
+                ISynchronizedConfiguration contractClient = clientChannel.Channel;
 
                 using (CLclDom_DBHandler oDBHandler =
                     new CDBFactory(SetupType.ServerSide).GetLocalDomainDB())

@@ -229,19 +229,19 @@ namespace ZalriNia.CentralizedConfiguration
 
             try
             {
-            var master1 = CHelper.GetMasterServer();
+            var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
-            var factory = CHelper.BuildChannelFactory(master1.MultiNodeSetup.MasterServer, Convert.ToInt32(master1.MultiNodeSetup.RemotePort));
+            var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
             using (var channel = factory.GetClientChannel())
             {
-                var conf = channel.Channel;
+                var proxy = channel.Channel;
                 var newUpdateTime = new DateTime();
                 _log.Info("Retrieving html sanitizer settings...");
                 using (var dbHandler = new CDBFactory(SetupType.Slave).GetHtmlSanitizerDB())
                 {
                     dbHandler.Init(CHelper.GetAvapicfgDBPath());
 
-                    var html = conf.GetHtmlSanitizerFromMaster();
+                    var html = proxy.GetHtmlSanitizerFromMaster();
                     dbHandler.UpdateSanitizerSettings(html.SanitizerOptions);
                     newUpdateTime = html.NewUpdateDate;
                 }
@@ -379,19 +379,19 @@ namespace ZalriNia.CentralizedConfiguration
 
             try
             {
-            var master1 = CHelper.GetMasterServer();
+            var masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
-            var factory = CHelper.BuildChannelFactory(master1.MultiNodeSetup.MasterServer, Convert.ToInt32(master1.MultiNodeSetup.RemotePort));
+            var factory = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer, Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
             using (var channel = factory.GetClientChannel())
             {
-                var conf = channel.Channel;
+                var proxy = channel.Channel;
                 using (var dbHandler = new CDBFactory(SetupType.Slave).GetHtmlSanitizerDB())
                 {
                     try
                     {
                         dbHandler.Init(CHelper.GetAvapicfgDBPath());
-                        var x = new HtmlSanitizerObjContract { SanitizerOptions = dbHandler.GetSanitizerOptions(), NewUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.htmlSanitizer) };
-                        conf.UpdateToMasterHtmlSanitizerSettings(x);
+                        var contract = new HtmlSanitizerObjContract { SanitizerOptions = dbHandler.GetSanitizerOptions(), NewUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.htmlSanitizer) };
+                        proxy.UpdateToMasterHtmlSanitizerSettings(contract);
                     }
                     catch (Exception e)
                     {

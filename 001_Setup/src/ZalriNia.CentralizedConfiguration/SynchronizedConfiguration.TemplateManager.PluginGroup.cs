@@ -49,7 +49,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            CentralizationObj cz = CHelper.GetMasterServer();
+            CentralizationObj masterServer = CHelper.GetMasterServer();
 
             #endregion
 
@@ -58,8 +58,8 @@ namespace ZalriNia.CentralizedConfiguration
             _log.Info("Connecting to master server...");
             try
             {
-            ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
-                Convert.ToInt32(cz.MultiNodeSetup.RemotePort));
+            ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer,
+                Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
             using (WcfClientChannel<ISynchronizedConfiguration> ch = cf.GetClientChannel())
             {
                 ISynchronizedConfiguration proxy = ch.Channel;
@@ -79,12 +79,12 @@ namespace ZalriNia.CentralizedConfiguration
 
                         #region Send Data in chunks
 
-                        int ele = 0;
-                        while (ele++*Cfg.BatchSize < nOfrecords)
+                        int pageNumber = 0;
+                        while (pageNumber++*Cfg.BatchSize < nOfrecords)
                         {
                             pwWhitelist contract = new pwWhitelist
                             {
-                                AllPersonalWhitelist = pwl.GetPersonalWhitelist(ele, Cfg.BatchSize),
+                                AllPersonalWhitelist = pwl.GetPersonalWhitelist(pageNumber, Cfg.BatchSize),
                                 NewUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.PersonalWhitelist)
                             };
 
@@ -118,8 +118,8 @@ namespace ZalriNia.CentralizedConfiguration
         public IList<string> GetTemplateNamesFromMaster()
         {
             _log.Info(">> GetTemplateNamesFromMaster()");
-            CTemplateManagerHandler protection = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
-            List<string> names = protection.GetAllTemplateNames();
+            CTemplateManagerHandler templateManager = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
+            List<string> names = templateManager.GetAllTemplateNames();
             _log.Info("Number of templates on master [{0}]", names.Count);
             _log.Info("<< GetTemplateNamesFromMaster()");
 
@@ -135,9 +135,9 @@ namespace ZalriNia.CentralizedConfiguration
             _log.Info("Requesting Template {0}", templateName);
             TEMContract result = new TEMContract();
 
-            CTemplateManagerHandler protection = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
+            CTemplateManagerHandler templateManager = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
 
-            result = protection.GetTemplateManager(templateName.Name);
+            result = templateManager.GetTemplateManager(templateName.Name);
             result.NewUpdateDate = ControlLists.CHelper.GetCurrentTimeStamp(Module.TemplateManager);
 
             _log.Info("<< GetTemplateManagerFromMaster");
@@ -197,18 +197,18 @@ namespace ZalriNia.CentralizedConfiguration
 
             #region Get Slave Config
 
-            CentralizationObj cz = CHelper.GetMasterServer();
+            CentralizationObj masterServer = CHelper.GetMasterServer();
 
-            if (!cz.ConfigurationSync.IsTemplatesEnabled)
+            if (!masterServer.ConfigurationSync.IsTemplatesEnabled)
             {
                 _log.Info("Templates sync is disabled...returning");
                 _log.Info("<< AddToSlaveTemplateManager()");
                 return;
             }
 
-            TimeStampState tst = ControlLists.CHelper.GetTimeStampState(Module.TemplateManager, tmContract.OldUpdateDate);
+            TimeStampState timeStampState = ControlLists.CHelper.GetTimeStampState(Module.TemplateManager, tmContract.OldUpdateDate);
 
-            switch (tst)
+            switch (timeStampState)
             {
                 case TimeStampState.Outdated:
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
@@ -223,8 +223,8 @@ namespace ZalriNia.CentralizedConfiguration
 
             using (
                 WcfClientChannel<ISynchronizedConfiguration> ch =
-                    CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
-                        Convert.ToInt32(cz.MultiNodeSetup.RemotePort)).GetClientChannel())
+                    CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer,
+                        Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort)).GetClientChannel())
             {
                 ISynchronizedConfiguration proxy = ch.Channel;
                 _log.Info("Retrieving Template from master...");
@@ -233,8 +233,8 @@ namespace ZalriNia.CentralizedConfiguration
                 templateName.Name = tmContract.TemplateName;
 
                 TEMContract newData = proxy.GetTemplateManagerFromMaster(templateName);
-                CTemplateManagerHandler protection = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
-                if (!protection.AddTemplateManager(newData.TemplateName, newData.Template))
+                CTemplateManagerHandler templateManager = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
+                if (!templateManager.AddTemplateManager(newData.TemplateName, newData.Template))
                 {
                     _log.Error("Failed to save new template...returning");
                     _log.Info("<< AddToSlaveTemplateManager()");
@@ -244,7 +244,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             _log.Info("Updating local database...SUCCESS");
 
-            switch (tst)
+            switch (timeStampState)
             {
                 case TimeStampState.Update:
                     _log.Info("Updating local timestamp...");
@@ -281,39 +281,39 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            CentralizationObj cz = CHelper.GetMasterServer();
+            CentralizationObj masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             try
             {
-            ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
-                Convert.ToInt32(cz.MultiNodeSetup.RemotePort));
+            ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer,
+                Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
             using (WcfClientChannel<ISynchronizedConfiguration> ch = cf.GetClientChannel())
             {
                 ISynchronizedConfiguration proxy = ch.Channel;
 
 
                 IList<string> names = proxy.GetTemplateNamesFromMaster();
-                DateTime nuptdt = new DateTime();
+                DateTime newUpdateDate = new DateTime();
 
                 _log.Info("Retrieving Template manager...");
 
-                CTemplateManagerHandler protection = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
+                CTemplateManagerHandler templateManager = new CTemplateManagerHandler(CHelper.GetTemplatesPath());
                 foreach (string name in names)
                 {
                     TEMContract templateData = proxy.GetTemplateManagerFromMaster(new TemplateName {Name = name});
-                    if (!protection.AddTemplateManager(templateData.TemplateName, templateData.Template))
+                    if (!templateManager.AddTemplateManager(templateData.TemplateName, templateData.Template))
                     {
                         _log.Error("Failed to save new template...returning");
                         _log.Info("<< InitializeTemplateManagerDownload()");
                         return;
                     }
-                    nuptdt = templateData.NewUpdateDate;
+                    newUpdateDate = templateData.NewUpdateDate;
                 }
 
                 _log.Info("Retrieving Template manager...SUCCESS");
 
                 _log.Info("Updating local timestamp...");
-                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.TemplateManager, nuptdt))
+                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.TemplateManager, newUpdateDate))
                 {
                     _log.Info("Updating local timestamp...SUCCESS");
                 }
@@ -496,9 +496,9 @@ namespace ZalriNia.CentralizedConfiguration
 
             #region Get Slave Config
 
-            CentralizationObj cz = CHelper.GetMasterServer();
+            CentralizationObj masterServer = CHelper.GetMasterServer();
 
-            if (!cz.ConfigurationSync.IsGeneralSettingsEnabled)
+            if (!masterServer.ConfigurationSync.IsGeneralSettingsEnabled)
             {
                 _log.Info("General Settings is disabled...returning");
                 _log.Info("<< UpdateToSlavePluginGroupRule()");
@@ -506,7 +506,7 @@ namespace ZalriNia.CentralizedConfiguration
             }
 
             // check for time sync
-            TimeStampState tst = ControlLists.CHelper.GetTimeStampState(Module.PluginGroup, stContract.OldUpdateDate);
+            TimeStampState timeStampState = ControlLists.CHelper.GetTimeStampState(Module.PluginGroup, stContract.OldUpdateDate);
 
             // update only if newer version
             if (ControlLists.CHelper.GetTimeStampState(Module.PluginGroup, stContract.NewUpdateDate) == TimeStampState.Newer)
@@ -517,7 +517,7 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            switch (tst)
+            switch (timeStampState)
             {
                 case TimeStampState.Outdated:
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
@@ -556,7 +556,7 @@ namespace ZalriNia.CentralizedConfiguration
 
             #endregion
 
-            switch (tst)
+            switch (timeStampState)
             {
                 case TimeStampState.Update:
                     _log.Info("Updating local timestamp...");
@@ -593,12 +593,12 @@ namespace ZalriNia.CentralizedConfiguration
                 return;
             }
 
-            CentralizationObj cz = CHelper.GetMasterServer();
+            CentralizationObj masterServer = CHelper.GetMasterServer();
             _log.Info("Connecting to master server...");
             try
             {
-            ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(cz.MultiNodeSetup.MasterServer,
-                Convert.ToInt32(cz.MultiNodeSetup.RemotePort));
+            ChannelFactory<ISynchronizedConfiguration> cf = CHelper.BuildChannelFactory(masterServer.MultiNodeSetup.MasterServer,
+                Convert.ToInt32(masterServer.MultiNodeSetup.RemotePort));
             using (WcfClientChannel<ISynchronizedConfiguration> ch = cf.GetClientChannel())
             {
                 ISynchronizedConfiguration proxy = ch.Channel;
@@ -606,14 +606,14 @@ namespace ZalriNia.CentralizedConfiguration
                 #region Initialize DB
 
                 int nOfrecords = proxy.GetPluginGroupSizeFromMaster();
-                DateTime nuptdt = new DateTime();
+                DateTime newUpdateDate = new DateTime();
 
                 #endregion
 
                 #region Pull in chunks
-                ChunkSize cks = new ChunkSize();
-                cks.PageNumber = 1;
-                cks.PageSize = 1;
+                ChunkSize chunkSize = new ChunkSize();
+                chunkSize.PageNumber = 1;
+                chunkSize.PageSize = 1;
                 _log.Info("Retrieving PluginGroup form master...");
 
                 using (CPluSet_DBHandler stDB = new CDBFactory(SetupType.Plain).GetPluginGroupDB())
@@ -626,9 +626,9 @@ namespace ZalriNia.CentralizedConfiguration
                     }
 
                     #region Initialize Download
-                    while ((cks.PageNumber - 1)*cks.PageSize < nOfrecords)
+                    while ((chunkSize.PageNumber - 1)*chunkSize.PageSize < nOfrecords)
                     {
-                        gsPluginGroup stContract = proxy.GetPluginGroupFromMaster(cks);
+                        gsPluginGroup stContract = proxy.GetPluginGroupFromMaster(chunkSize);
                         if (!stDB.UpdateWholeRule(stContract.PluginGroup))
                         {
                             _log.Error("Failed to update database with new list...returning");
@@ -636,9 +636,9 @@ namespace ZalriNia.CentralizedConfiguration
                             return;
                         }
 
-                        nuptdt = stContract.NewUpdateDate;
+                        newUpdateDate = stContract.NewUpdateDate;
 
-                        cks.PageNumber++;
+                        chunkSize.PageNumber++;
                     }
                     #endregion
 
@@ -651,7 +651,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Info("Retrieving PluginGroup settings...SUCCESS");
 
                 _log.Info("Updating local timestamp...");
-                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.PluginGroup, nuptdt))
+                if (ControlLists.CHelper.UpdateLocalTimestamp(Module.PluginGroup, newUpdateDate))
                 {
                     _log.Info("Updating local timestamp...SUCCESS");
                 }
