@@ -728,7 +728,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.AttachmentFiltering
                 if (tempRule == null)
                 {
                     // Create the rule
-                    AttachmentFiltering sikritRule = new AttachmentFiltering()
+                    AttachmentFiltering newRule = new AttachmentFiltering()
                     {
                         ActionType = afRule.ActionType,
                         AttachmentCheckingMode = afRule.AttachmentCheckingMode,
@@ -760,18 +760,18 @@ namespace ZalriNia.ControlLists.ContentFiltering.AttachmentFiltering
                     // duplicate any IDs!
                     foreach (AFAttachment att in afRule.AttachmentList)
                     {
-                        sikritRule.AttachmentList.Add(new AFAttachment() { Item = att.Item });
+                        newRule.AttachmentList.Add(new AFAttachment() { Item = att.Item });
                     }
                     // Add the users
                     // We DO NOT set the ID! This will cause NHibernate to throw an exception if the ID already exists. We CREATE A NEW RULE, thus, we cannot
                     // duplicate any IDs!
                     foreach (RuleUsers ru in afRule.Users)
                     {
-                        sikritRule.Users.Add(new RuleUsers() { UserID = ru.UserID, RuleType = ru.RuleType });
+                        newRule.Users.Add(new RuleUsers() { UserID = ru.UserID, RuleType = ru.RuleType });
                     }
 
                     // Create the rule
-                    afRep.Insert(sikritRule);
+                    afRep.Insert(newRule);
                 }
                 else
                 {
@@ -809,9 +809,9 @@ namespace ZalriNia.ControlLists.ContentFiltering.AttachmentFiltering
                     {
                         AFAttachment att = tempRule.AttachmentList[i];
 
-                        AFAttachment afATT = afRule.AttachmentList.FirstOrDefault(x => x.Item.ToLowerInvariant().Equals(att.Item.ToLowerInvariant()));
+                        AFAttachment existingAttachment = afRule.AttachmentList.FirstOrDefault(x => x.Item.ToLowerInvariant().Equals(att.Item.ToLowerInvariant()));
 
-                        if (afATT == null)
+                        if (existingAttachment == null)
                         {
                             // Remove it from the rule, so the next call to update will not trigger a save for it!
                             tempRule.AttachmentList.Remove(att);

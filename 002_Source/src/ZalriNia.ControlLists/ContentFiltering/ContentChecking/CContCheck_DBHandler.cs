@@ -907,18 +907,18 @@ namespace ZalriNia.ControlLists.ContentFiltering.ContentChecking
                     IRepository<CCAttachment> atts = _ccDal.GetRepositoryFor<CCAttachment>();
                     for (int att = exists.AttachmentList.Count - 1; att >= 0; att--)
                     {
-                        CCAttachment ab = exists.AttachmentList[att];
-                        CCAttachment invalid = contCheck.AttachmentList.FirstOrDefault(x => x.Extension.ToLowerInvariant().Equals(ab.Extension.ToLowerInvariant()));
+                        CCAttachment eattachment = exists.AttachmentList[att];
+                        CCAttachment invalid = contCheck.AttachmentList.FirstOrDefault(x => x.Extension.ToLowerInvariant().Equals(eattachment.Extension.ToLowerInvariant()));
                         if (invalid == null)
                         {
-                            exists.AttachmentList.Remove(ab);
-                            atts.Delete(ab);
+                            exists.AttachmentList.Remove(eattachment);
+                            atts.Delete(eattachment);
                         }
                     }
                     foreach (CCAttachment att in contCheck.AttachmentList)
                     {
-                        CCAttachment exatb = exists.AttachmentList.FirstOrDefault(x => x.Extension.ToLowerInvariant().Equals(att.Extension.ToLowerInvariant()));
-                        if (exatb == null)
+                        CCAttachment exattachment = exists.AttachmentList.FirstOrDefault(x => x.Extension.ToLowerInvariant().Equals(att.Extension.ToLowerInvariant()));
+                        if (exattachment == null)
                         {
                             exists.AttachmentList.Add(att);
                         }
@@ -927,18 +927,18 @@ namespace ZalriNia.ControlLists.ContentFiltering.ContentChecking
                     IRepository<RuleUsers> users = _ccDal.GetRepositoryFor<RuleUsers>();
                     for (int user = exists.Users.Count - 1; user >= 0; user--)
                     {
-                        RuleUsers ben = exists.Users[user];
-                        RuleUsers invalid = contCheck.Users.FirstOrDefault(x => x.RuleType.ToLowerInvariant().Equals(ben.RuleType.ToLowerInvariant()) && x.UserID.ToLowerInvariant().Equals(ben.UserID.ToLowerInvariant()));
+                        RuleUsers euser = exists.Users[user];
+                        RuleUsers invalid = contCheck.Users.FirstOrDefault(x => x.RuleType.ToLowerInvariant().Equals(euser.RuleType.ToLowerInvariant()) && x.UserID.ToLowerInvariant().Equals(euser.UserID.ToLowerInvariant()));
                         if (invalid == null)
                         {
-                            exists.Users.Remove(ben);
-                            users.Delete(ben);
+                            exists.Users.Remove(euser);
+                            users.Delete(euser);
                         }
                     }
                     foreach (RuleUsers user in contCheck.Users)
                     {
-                        RuleUsers eben = exists.Users.FirstOrDefault(x => x.RuleType.ToLowerInvariant().Equals(user.RuleType.ToLowerInvariant()) && x.UserID.ToLowerInvariant().Equals(user.UserID.ToLowerInvariant()));
-                        if (eben == null)
+                        RuleUsers exuser = exists.Users.FirstOrDefault(x => x.RuleType.ToLowerInvariant().Equals(user.RuleType.ToLowerInvariant()) && x.UserID.ToLowerInvariant().Equals(user.UserID.ToLowerInvariant()));
+                        if (exuser == null)
                         {
                             exists.Users.Add(user);
                         }

@@ -119,8 +119,8 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
         {
             _log.Info(">> AddOrUpdate() - List Size {0}", pblEntries.Count);
             bool retStatus = true;
-            var pwltemp = new CDBFactory(SetupType.LocalNode).GetPersonalWhitelistDB();
-            if (!pwltemp.Init(_dbPath))
+            var personalWhitelistDb = new CDBFactory(SetupType.LocalNode).GetPersonalWhitelistDB();
+            if (!personalWhitelistDb.Init(_dbPath))
             {
                 _log.Error("Failed to initialize PWL. Returning false...");
                 return false;
@@ -166,7 +166,7 @@ namespace ZalriNia.ControlLists.Personal.Blacklist
                                 Id = new PersonalBlacklistId {EmailId = emailDetails, UserId = userDetails}
                             });
                         dal.Commit();
-                        _log.Debug("Deleting from Whitelist...Success[{0}]", pwltemp.Delete(userDetails.Sid, emailDetails.EmailAddress));
+                        _log.Debug("Deleting from Whitelist...Success[{0}]", personalWhitelistDb.Delete(userDetails.Sid, emailDetails.EmailAddress));
                     }
                     catch (NonUniqueObjectException)
                     {
