@@ -85,9 +85,9 @@ namespace MEC.Sid
             {
                 try
                 {
-                    NTAccount f = new NTAccount(username);
-                    SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
-                    return s.Value;
+                    NTAccount account = new NTAccount(username);
+                    SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                    return sid.Value;
                 }
                 catch (Exception exc)
                 {
@@ -874,10 +874,10 @@ namespace MEC.Sid
         {
             try
             {
-                SecurityIdentifier sid1 = new SecurityIdentifier(SIDString);
-                IdentityReference ss1 = sid1.Translate(typeof(NTAccount));
-                var Parts1 = ss1.Value.Split('\\');
-                return Parts1[0];
+                SecurityIdentifier sid = new SecurityIdentifier(SIDString);
+                IdentityReference account = sid.Translate(typeof(NTAccount));
+                var parts = account.Value.Split('\\');
+                return parts[0];
             }
             catch (Exception exc)
             {
@@ -912,15 +912,15 @@ namespace MEC.Sid
                         if (userP != null)
                         {
                             Trace.WriteLine("GetNameFromSid::User was found by Identity", TraceCategory);
-                            var dsplitedArray = userP.DistinguishedName.Split(',');
+                            var dnParts = userP.DistinguishedName.Split(',');
                             var foundDomainToReturn = string.Empty;
-                            foreach (var dSpart in dsplitedArray)
+                            foreach (var dnPart in dnParts)
                             {
-                                if (dSpart.Length > 3)
+                                if (dnPart.Length > 3)
                                 {
-                                    if (dSpart.Substring(0, 3) == "DC=")
+                                    if (dnPart.Substring(0, 3) == "DC=")
                                     {
-                                        foundDomainToReturn = dSpart.Replace("DC=", "") + "\\";
+                                        foundDomainToReturn = dnPart.Replace("DC=", "") + "\\";
                                         break;
                                     }
                                 }
@@ -937,15 +937,15 @@ namespace MEC.Sid
                             GroupPrincipal groupP = GroupPrincipal.FindByIdentity(pcSid, IdentityType.Sid, sid);
                             if (groupP != null)
                             {
-                                var dsplitedArray = groupP.DistinguishedName.Split(',');
+                                var dnParts = groupP.DistinguishedName.Split(',');
                                 var foundDomainToReturn = string.Empty;
-                                foreach (var dSpart in dsplitedArray)
+                                foreach (var dnPart in dnParts)
                                 {
-                                    if (dSpart.Length > 3)
+                                    if (dnPart.Length > 3)
                                     {
-                                        if (dSpart.Substring(0, 3) == "DC=")
+                                        if (dnPart.Substring(0, 3) == "DC=")
                                         {
-                                            foundDomainToReturn = dSpart.Replace("DC=", "") + "\\";
+                                            foundDomainToReturn = dnPart.Replace("DC=", "") + "\\";
                                             break;
                                         }
                                     }
@@ -1087,13 +1087,13 @@ namespace MEC.Sid
         {
             try
             {
-                SecurityIdentifier sid1 = new SecurityIdentifier(sid);
-                IdentityReference ss1 = sid1.Translate(typeof(NTAccount));
+                SecurityIdentifier securityIdentifier = new SecurityIdentifier(sid);
+                IdentityReference account = securityIdentifier.Translate(typeof(NTAccount));
 
-                if (string.IsNullOrEmpty(ss1.Value))
+                if (string.IsNullOrEmpty(account.Value))
                     throw new Exception("Translate Failed. Account value is null!");
 
-                return ss1.Value;
+                return account.Value;
             }
             catch (Exception exc)
             {
