@@ -299,7 +299,7 @@ namespace MEC.QAS
                     string sItemId = String.Empty;
 
                     Trace.WriteLine("ProcessItem: getting input interface...", _cat);
-                    IQuarInput iface = quarantineStoreServices.getQuarInput();
+                    IQuarInput quarInput = quarantineStoreServices.getQuarInput();
 
                     try
                     {
@@ -324,7 +324,7 @@ namespace MEC.QAS
                         }
                         else
                         {
-                            if (iface.addQuarItem(item.Properties, sFilePath, out sItemId) != QSSRESULT.RESULT_SUCCESS)
+                            if (quarInput.addQuarItem(item.Properties, sFilePath, out sItemId) != QSSRESULT.RESULT_SUCCESS)
                             {
                                 Trace.WriteLine("Error: ProcessItem: failed to add quar item", _cat);
                                 throw new ApplicationException("ProcessItem: failed to add quar item");
@@ -359,9 +359,9 @@ namespace MEC.QAS
                         string sItemIdShort = String.Empty;
                         try
                         {
-                            IQuarManageItem iman = quarantineStoreServices.getQuarManageItem();
+                            IQuarManageItem quarManageItem = quarantineStoreServices.getQuarManageItem();
                             Hashtable hash = null;
-                            iman.getItemProps(sItemId, ref hash);
+                            quarManageItem.getItemProps(sItemId, ref hash);
                             sItemIdShort = hash[MEC.ItemSchema.PROPID_ItemIdShort].ToString();
                         }
                         catch (Exception ex)

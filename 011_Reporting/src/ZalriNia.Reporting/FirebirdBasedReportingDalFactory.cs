@@ -314,8 +314,8 @@ namespace ZalriNia.Reporting
             _log.Info("GetShortProductName: RegistryKey.ini Path [" + registrykey + "]");
             
             // use LANDETRORegistry.GetStringVal
-            LANDETRORegistry greg = new LANDETRORegistry(registrykey);
-            string ShortProductName = greg.GetStringVal("StandardSchema\\CSEC\\ProductName\\", "Short");
+            LANDETRORegistry registry = new LANDETRORegistry(registrykey);
+            string ShortProductName = registry.GetStringVal("StandardSchema\\CSEC\\ProductName\\", "Short");
             
             _log.Info("GetShortProductName: Short product name [" + ShortProductName + "]");			
             _log.Info("GetShortProductName: Getting product name...ok");	        

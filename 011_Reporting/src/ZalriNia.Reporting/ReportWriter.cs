@@ -223,19 +223,19 @@ namespace ZalriNia.Reporting
                 IRepository<Servers> serverRepo = dal.GetRepositoryFor<Servers>();
 
 
-                Servers serverx = (from x in serverRepo where x.ServerName.Equals(entry.ServerName) select x).FirstOrDefault();
+                Servers existingServer = (from x in serverRepo where x.ServerName.Equals(entry.ServerName) select x).FirstOrDefault();
 
                 var serverId = -1;
 
 
-                if (serverx == null)
+                if (existingServer == null)
                 {
                     // new server
                     serverId = entry.ServerName.GetHashCode32();
                     serverRepo.Insert(new Servers { Id = serverId, ServerName = entry.ServerName });
                     dal.Commit();
                 }
-                else serverId = serverx.Id;
+                else serverId = existingServer.Id;
 
 
                 Action<ReportingEmailAddress> proc =

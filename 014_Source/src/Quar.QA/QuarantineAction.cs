@@ -484,7 +484,7 @@ namespace Quar.QA
 
                                             Array sDecRecipList = (Array)itemProps[MEC.ItemSchema.MES_ACTIONS_PROP_MAIL_RECIPIENT_LIST];
                                             
-                                            int int_type = 0;
+                                            int addressType = 0;
 
                                             foreach (string szAddr in sDecRecipList)
                                             {
@@ -494,7 +494,7 @@ namespace Quar.QA
 
                                                     debug("Quar " + decRecip);
 
-                                                    if (int_type == 1)
+                                                    if (addressType == 1)
                                                     {
                                                         var r = new QuarantineEmailAddress();
 
@@ -515,7 +515,7 @@ namespace Quar.QA
                                                 }
                                                 else
                                                 {
-                                                    int.TryParse(szAddr, out int_type);
+                                                    int.TryParse(szAddr, out addressType);
                                                 }
                                             }
 

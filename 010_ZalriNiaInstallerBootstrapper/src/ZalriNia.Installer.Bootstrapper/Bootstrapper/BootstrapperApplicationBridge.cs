@@ -320,14 +320,14 @@ namespace ZalriNia.Installer.Bootstrapper
 					this._installerCore.LicenseKeyArg = "";
 
 					// Note: msiexec uses the /option argument form so we'll treat /license the same as -license
-					var i1 = commandLineArgs.IndexOf("-license");
-					var i2 = (i1 != -1) ? i1 : commandLineArgs.IndexOf("/license");
+					var dashLicenseIndex = commandLineArgs.IndexOf("-license");
+					var licenseIndex = (dashLicenseIndex != -1) ? dashLicenseIndex : commandLineArgs.IndexOf("/license");
 
-					if (i2 != -1)
+					if (licenseIndex != -1)
 					{
-						if (i2 >= 0 && i2 < commandLineArgs.Count - 1)
+						if (licenseIndex >= 0 && licenseIndex < commandLineArgs.Count - 1)
 						{
-							this._installerCore.LicenseKeyArg = commandLineArgs[i2 + 1];
+							this._installerCore.LicenseKeyArg = commandLineArgs[licenseIndex + 1];
 						}
 						else
 						{

@@ -20,10 +20,10 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.Behaviours
 
     public static readonly DependencyProperty OnClosingProperty = DependencyProperty.RegisterAttached(
                     "OnClosing", typeof(ICommand), typeof(WindowBehaviour),
-       new FrameworkPropertyMetadata(new PropertyChangedCallback((depo, args) =>
+       new FrameworkPropertyMetadata(new PropertyChangedCallback((dependencyObject, args) =>
                                                     {
                                                       var cmd = (ICommand)args.NewValue;
-                                                      var w = (Window) depo;
+                                                      var w = (Window) dependencyObject;
                                                       w.Closing += (sender, args2) =>
                                                                    {
                                                                      if (cmd != null)

@@ -22,17 +22,17 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
       ContentControl view = null;
       if (value is IViewModel)
       {        
-        var vmt = value.GetType();
-        if (!_viewCache.ContainsKey(vmt))
+        var viewModelType = value.GetType();
+        if (!_viewCache.ContainsKey(viewModelType))
         {
           // create view
-          view = _vmmFactory.GetManager().GetViewFor(vmt);
+          view = _vmmFactory.GetManager().GetViewFor(viewModelType);
           // cache
-          _viewCache[vmt] = view;
+          _viewCache[viewModelType] = view;
         }
         else
         {
-          view = _viewCache[vmt];
+          view = _viewCache[viewModelType];
         }
         view.DataContext = value;
 

@@ -18,12 +18,12 @@ namespace ZalriNia.Installer.Bootstrapper.Ux.ViewModelling
 
       if (item is IViewModel)
       {
-        var vmt = item.GetType();
+        var viewModelType = item.GetType();
         var viewType = _vmmFactory.GetManager().GetViewTypeFor(item.GetType());
 
         DataTemplate dt = null;
 
-        if (!_dtCache.ContainsKey(vmt))
+        if (!_dtCache.ContainsKey(viewModelType))
         {
           dt = new DataTemplate(item.GetType());
 
