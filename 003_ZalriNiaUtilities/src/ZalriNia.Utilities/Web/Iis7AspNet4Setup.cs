@@ -40,7 +40,7 @@ namespace ZalriNia.Utilities.Web
         {
             if (!IsInstalled())
             {
-                Log.Info("Invoke DCIM to install required components");
+                Log.Info("Invoke DISM to install required components");
 
                 // NOTE: After Windows Vista with SP2 or Windows Server 2008 with SP2 operating systems, the ASP.NET feature has been split into 2 features Microsoft-ASPNET and Microsoft-ASPNET45.
                 // Microsoft-ASPNET45 feature should be used with .NET Framework 4 application.  
