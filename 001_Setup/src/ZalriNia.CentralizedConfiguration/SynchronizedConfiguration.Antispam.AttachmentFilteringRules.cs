@@ -259,18 +259,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveAntispamRule()");
-                var thread = new Thread(() =>
-                {
-                    try
-                    {
-                        InitializeAntispamDownload();
-                    }
-                    catch (Exception ex)
-                    {
-                        _log.Error("Error while downloading antispam from master. Error Message: {0}", ex.Message);
-                        _log.Error("Full Error Details: {0}", ex.ToString());
-                    }
-                });
+                var thread = new Thread(() => LogDownloadFailure(InitializeAntispamDownload));
                 thread.Start();
                 return;
             }

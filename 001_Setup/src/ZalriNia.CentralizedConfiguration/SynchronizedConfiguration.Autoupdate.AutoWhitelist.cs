@@ -165,17 +165,7 @@ public partial class SynchronizedConfiguration : ISynchronizedConfiguration
         {
             _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
             _log.Info("<< UpdateToSlaveAutoupdateRule()");
-            var trd = new Thread(() =>
-            {
-                try
-                {
-                    InitializeAutoupdateDownload();
-                }
-                catch (Exception ex)
-                {
-                    _log.Error("Error while downloading autoupdate from master. Error Details: {0}", ex.ToString());
-                }
-            });
+            var trd = new Thread(() => LogDownloadFailure(InitializeAutoupdateDownload));
             trd.Start();
             return;
 

@@ -164,11 +164,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info(string.Format("<< {0}()", methodName));
-                Thread decompressionThread = new Thread(() =>
-                {
-                    try { InitializeDecompressionEngineDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                Thread decompressionThread = new Thread(() => LogDownloadFailure(InitializeDecompressionEngineDownload));
                 decompressionThread.Start();
                 return;
             }

@@ -104,11 +104,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< AddToSlaveGeneralSettingsRule()");
-                var workerThread = new Thread(() =>
-                {
-                    try { InitializeGeneralSettingsDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var workerThread = new Thread(() => LogDownloadFailure(InitializeGeneralSettingsDownload));
                 workerThread.Start();
                 return;
             }
@@ -238,11 +234,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveGeneralSettingsRule()");
-                var workerThread = new Thread(() =>
-                {
-                    try { InitializeGeneralSettingsDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var workerThread = new Thread(() => LogDownloadFailure(InitializeGeneralSettingsDownload));
                 workerThread.Start();
                 return;
             }
@@ -355,11 +347,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlaveGeneralSettingsRule()");
-                var workerThread = new Thread(() =>
-                {
-                    try { InitializeGeneralSettingsDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var workerThread = new Thread(() => LogDownloadFailure(InitializeGeneralSettingsDownload));
                 workerThread.Start();
                 return;
             }

@@ -427,11 +427,7 @@ namespace ZalriNia.CentralizedConfiguration
 			{
 				_log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
 				_log.Info("<< UpdateToSlaveGlobalBlocklist()");
-				ThreadPool.QueueUserWorkItem(c =>
-				{
-					try { InitializeGlobalBlacklistDownload(); }
-					catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-				});
+				ThreadPool.QueueUserWorkItem(c => LogDownloadFailure(InitializeGlobalBlacklistDownload));
 				return;
 			}
 
@@ -477,11 +473,7 @@ namespace ZalriNia.CentralizedConfiguration
                 if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.GlobalBL) == false)
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    var t = new Thread(() =>
-                    {
-                        try { InitializeGlobalBlacklistDownload(); }
-                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                    });
+                    var t = new Thread(() => LogDownloadFailure(InitializeGlobalBlacklistDownload));
                     t.Start();
                 }
 

@@ -310,11 +310,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveGlobalWhitelist()");
-                ThreadPool.QueueUserWorkItem(c =>
-                {
-                    try { InitializeGlobalWhitelistDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                ThreadPool.QueueUserWorkItem(c => LogDownloadFailure(InitializeGlobalWhitelistDownload));
                 return;
             }
 
@@ -373,11 +369,7 @@ namespace ZalriNia.CentralizedConfiguration
                 if (TrxMonitor.IsFullUpdateRunning(Environment.MachineName, Module.Spam) == false)
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    var downloadThread = new Thread(() =>
-                    {
-                        try { InitializeGlobalWhitelistDownload(); }
-                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                    });
+                    var downloadThread = new Thread(() => LogDownloadFailure(InitializeGlobalWhitelistDownload));
                     downloadThread.Start();
                 }
 
@@ -579,11 +571,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< AddToSlaveTicketManager()");
-                var downloadThread = new Thread(() =>
-                {
-                    try { InitializeTicketManagerDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var downloadThread = new Thread(() => LogDownloadFailure(InitializeTicketManagerDownload));
                 downloadThread.Start();
                 return;
             }

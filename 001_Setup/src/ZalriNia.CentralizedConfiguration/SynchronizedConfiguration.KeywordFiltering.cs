@@ -111,11 +111,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< AddToSlaveKeywordFilteringRule()");
-                var cThread = new Thread(() =>
-                {
-                    try { InitializeKeywordFilteringDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var cThread = new Thread(() => LogDownloadFailure(InitializeKeywordFilteringDownload));
                 cThread.Start();
                 return;
             }
@@ -196,11 +192,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveKeywordFilteringRule()");
-                var cThread = new Thread(() =>
-                {
-                    try { InitializeKeywordFilteringDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var cThread = new Thread(() => LogDownloadFailure(InitializeKeywordFilteringDownload));
                 cThread.Start();
                 return;
             }
@@ -337,11 +329,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlaveKeywordFilteringRule()");
-                var cThread = new Thread(() =>
-                {
-                    try { InitializeKeywordFilteringDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var cThread = new Thread(() => LogDownloadFailure(InitializeKeywordFilteringDownload));
                 cThread.Start();
                 return;
             }

@@ -27,11 +27,7 @@ namespace ZalriNia.CentralizedConfiguration
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< AddToSlavePerimterSMTP()");
 
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
-                {
-                    try { InitializePerimeterSMTPDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() => LogDownloadFailure(InitializePerimeterSMTPDownload));
                 threadFullDownload.Start();
                 return;
             }
@@ -134,11 +130,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< DeleteFromSlavePerimterSMTP()");
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
-                {
-                    try { InitializePerimeterSMTPDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() => LogDownloadFailure(InitializePerimeterSMTPDownload));
                 threadFullDownload.Start();
                 return;
             }
@@ -241,11 +233,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlavePerimeterSMTP()");
-                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() =>
-                {
-                    try { InitializePerimeterSMTPDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                System.Threading.Thread threadFullDownload = new System.Threading.Thread(() => LogDownloadFailure(InitializePerimeterSMTPDownload));
                 threadFullDownload.Start();
                 return;
             }

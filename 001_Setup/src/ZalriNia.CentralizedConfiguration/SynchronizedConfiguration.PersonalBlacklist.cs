@@ -394,11 +394,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the ops timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlavePersonalBlacklist()");
-                ThreadPool.QueueUserWorkItem(c =>
-                {
-                    try { InitializePersonalBlacklistDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                ThreadPool.QueueUserWorkItem(c => LogDownloadFailure(InitializePersonalBlacklistDownload));
                 return;
             }
 
@@ -469,11 +465,7 @@ namespace ZalriNia.CentralizedConfiguration
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
 
-                    Thread worker = new Thread(() =>
-                    {
-                        try { InitializePersonalBlacklistDownload(); }
-                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                    });
+                    Thread worker = new Thread(() => LogDownloadFailure(InitializePersonalBlacklistDownload));
                     worker.Start();
                 }
                 _log.Info("<< {0}()", methodName);

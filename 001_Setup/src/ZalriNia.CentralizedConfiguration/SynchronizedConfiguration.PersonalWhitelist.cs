@@ -137,11 +137,7 @@ namespace ZalriNia.CentralizedConfiguration
                 if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    Thread td = new Thread(() =>
-                    {
-                        try { InitializePersonalWhitelistDownload(); }
-                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                    });
+                    Thread td = new Thread(() => LogDownloadFailure(InitializePersonalWhitelistDownload));
                     td.Start();
                 }
 
@@ -302,11 +298,7 @@ namespace ZalriNia.CentralizedConfiguration
                 if (!TrxMonitor.IsFullUpdateRunning(System.Environment.MachineName, Module.PersonalWL)) // are we doing a full update ?
                 {
                     _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
-                    Thread td = new Thread(() =>
-                    {
-                        try { InitializePersonalWhitelistDownload(); }
-                        catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                    });
+                    Thread td = new Thread(() => LogDownloadFailure(InitializePersonalWhitelistDownload));
                     td.Start();
                 }
 
@@ -458,11 +450,7 @@ namespace ZalriNia.CentralizedConfiguration
 
                 _log.Info("<< UpdateToSlavePersonalWhitelist()");
 
-                ThreadPool.QueueUserWorkItem(c =>
-                {
-                    try { InitializePersonalWhitelistDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                ThreadPool.QueueUserWorkItem(c => LogDownloadFailure(InitializePersonalWhitelistDownload));
 
                 return;
             }

@@ -181,11 +181,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< {0}()", methodName);
-                var thread = new Thread(() =>
-                {
-                    try { threadMethod(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var thread = new Thread(() => LogDownloadFailure(threadMethod));
                 thread.Start();
                 return;
             }
@@ -431,11 +427,7 @@ namespace ZalriNia.CentralizedConfiguration
             {
                 _log.Warn("Local timestamp is smaller then the old timestamp...forcing a full download.");
                 _log.Info("<< UpdateToSlaveHtmlSanitizerSettings()");
-                var thread = new Thread(() =>
-                {
-                    try { InitializeHtmlSanitizerDownload(); }
-                    catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
-                });
+                var thread = new Thread(() => LogDownloadFailure(InitializeHtmlSanitizerDownload));
                 thread.Start();
                 return;
             }

@@ -1,5 +1,7 @@
 #region NameSpaces
+using System;
 using System.ServiceModel;
+using System.Threading;
 using MEC.Configuration.Base;
 using ZalriNia.Logger;
 #endregion
@@ -18,5 +20,12 @@ namespace ZalriNia.CentralizedConfiguration
         private static ILoggerEx _log = MasterLogger.Instance;
 
         private static CTransfersMonitor TrxMonitor { get { return CentralizedConfiguration.TrxMonitor; } }
+
+        // Runs a download started on a thread of its own: its failure is logged instead of ending the service.
+        private static void LogDownloadFailure(ThreadStart download)
+        {
+            try { download(); }
+            catch (Exception ex) { _log.Error("Error while downloading from master. Error Details: {0}", ex); }
+        }
     }
 }
