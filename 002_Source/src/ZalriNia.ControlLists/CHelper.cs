@@ -6,6 +6,7 @@ using System.Data.SqlTypes;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Serialization;
 
 using MEC.Configuration.Base;
@@ -25,6 +26,13 @@ namespace ZalriNia.ControlLists
     {
         private static readonly ILoggerEx _log = LogManager.GetLogger("ZalriNia.ControlLists.CHelper");
         private static IRemotingHelper _remotingHelper;
+
+        /// <summary>Waits for a data-access layer's named mutex; one that its holder abandoned (ended holding it) is held now.</summary>
+        public static bool WaitForMutex(Mutex mutex, int millisecondsTimeout)
+        {
+            try { return mutex.WaitOne(millisecondsTimeout); }
+            catch (AbandonedMutexException) { return true; }
+        }
 
         public const string MultiNodeDBName = "Transfers.sdf";
         private const string UserManagementFileName = "UserManagement.xml";

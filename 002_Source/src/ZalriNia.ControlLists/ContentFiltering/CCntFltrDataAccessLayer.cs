@@ -69,17 +69,7 @@ namespace ZalriNia.ControlLists.ContentFiltering
             try
             {
                 // Wait till the init operation is completed...
-                bool bAcquired;
-                try
-                {
-                    bAcquired = _mLock.WaitOne(30 * 1000);
-                }
-                catch (AbandonedMutexException)
-                {
-                    bAcquired = true;
-                }
-
-                if (!bAcquired)
+                if (!CHelper.WaitForMutex(_mLock, 30 * 1000))
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;

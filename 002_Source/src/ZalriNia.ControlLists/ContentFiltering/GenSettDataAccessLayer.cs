@@ -72,17 +72,10 @@ namespace ZalriNia.ControlLists.ContentFiltering
             try
             {
                 // Wait till the init operation is completed...
-                try
+                if (!CHelper.WaitForMutex(_mLock, 30 * 1000))
                 {
-                    if (!_mLock.WaitOne(30 * 1000))
-                    {
-                        _log.Error("Failed to aquire mutex after 30 seconds!!");
-                        return false;
-                    }
-                }
-                catch (AbandonedMutexException)
-                {
-                    _log.Info("Mutex was abandoned by a previous holder; acquired it.");
+                    _log.Error("Failed to aquire mutex after 30 seconds!!");
+                    return false;
                 }
                 bLocked = true;
 

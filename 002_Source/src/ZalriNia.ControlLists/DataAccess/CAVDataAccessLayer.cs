@@ -60,17 +60,7 @@ namespace ZalriNia.ControlLists.DataAccess
         {
             bool bRetVal = true;
 
-            bool bAcquired;
-            try
-            {
-                bAcquired = _mLock.WaitOne(30000);
-            }
-            catch (AbandonedMutexException)
-            {
-                bAcquired = true;
-            }
-
-            if (!bAcquired)
+            if (!CHelper.WaitForMutex(_mLock, 30000))
             {
                 _log.Error("Failed to aquire mutex after 30 seconds!!");
                 return false;

@@ -63,17 +63,7 @@ namespace ZalriNia.ControlLists.LocalDomain
             bool bLocked = false;
             try
             {
-                bool bAcquired;
-                try
-                {
-                    bAcquired = _mLock.WaitOne(30000);
-                }
-                catch (AbandonedMutexException)
-                {
-                    bAcquired = true;
-                }
-
-                if (!bAcquired)
+                if (!CHelper.WaitForMutex(_mLock, 30000))
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;

@@ -96,14 +96,7 @@ namespace ZalriNia.ControlLists.PerimeterSmtp
             bool lockTaken = false;
             try
             {
-                try
-                {
-                    lockTaken = _mLock.WaitOne(30000);
-                }
-                catch (AbandonedMutexException)
-                {
-                    lockTaken = true;
-                }
+                lockTaken = CHelper.WaitForMutex(_mLock, 30000);
                 if (!lockTaken)
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");

@@ -73,17 +73,7 @@ namespace ZalriNia.ControlLists.SmtpUser
             try
             {
                 // If the lock hasn't been freed after 30 seconds, give up
-                bool bAcquired;
-                try
-                {
-                    bAcquired = _mLock.WaitOne(30 * 1000);
-                }
-                catch (AbandonedMutexException)
-                {
-                    bAcquired = true;
-                }
-
-                if (!bAcquired)
+                if (!CHelper.WaitForMutex(_mLock, 30 * 1000))
                 {
                     _log.Error("Failed to aquire mutex after 30 seconds!!");
                     return false;
