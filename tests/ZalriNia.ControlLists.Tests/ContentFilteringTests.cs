@@ -128,6 +128,10 @@ namespace ZalriNia.ControlLists.Tests
                 Assert.Equal(new[] { "backup.zip" }, db.GetDecompressionEngineExclusions("Zip bombs").Select(x => x.Entry));
                 Assert.True(db.DeleteExclusion(new DEExclusion { Entry = "backup.zip", RuleDisplayName = "Zip bombs" }));
                 Assert.Empty(db.GetDecompressionEngineExclusions("Zip bombs"));
+                // a list whose last entry is not stored: the deletions before it are committed all the same
+                Assert.True(db.AddExclusion(new DEExclusion { Entry = "old.zip", RuleDisplayName = "Zip bombs" }));
+                Assert.True(db.DeleteExclusion(new List<DEExclusion> { new DEExclusion { Entry = "old.zip", RuleDisplayName = "Zip bombs" }, new DEExclusion { Entry = "never.zip", RuleDisplayName = "Zip bombs" } }));
+                Assert.Empty(db.GetDecompressionEngineExclusions("Zip bombs"));
                 Assert.True(db.DeleteRule(new DecompressionEngine { DisplayName = "Zip bombs" }));
                 Assert.Equal(0, db.GetNumberOfDecompressionEngineRules());
             }

@@ -326,6 +326,11 @@ namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
                     
                 }
                 }
+
+                if (i % 10 != 0)
+                {
+                    _deDal.Commit();
+                }
             }
             catch (Exception ex)
             {
