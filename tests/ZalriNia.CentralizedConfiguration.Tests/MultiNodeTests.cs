@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using MEC.Configuration.Base;
+using MEC.Configuration.Base.AdvancedEmailSecurityRules;
 using MEC.Configuration.Base.ControlLists;
 using Xunit;
 
@@ -138,6 +139,11 @@ namespace ZalriNia.CentralizedConfiguration.Tests
             Assert.Subset(new HashSet<string>(_slave.GlobalWhitelist()), new HashSet<string>(_master.GlobalWhitelist()));
             Assert.Equal(Stamp(_master).ToString("s"), Stamp(_slave).ToString("s"));
             Assert.Empty(_master.Call(c => c.GetVirusScanListPriorityListFromMaster()).PriorityList);
+
+            DateTime exploits = _master.Call(c => c.GetModuleTimestamp(Module.EmailExploitList)).AddMinutes(1);
+            _master.Call(c => c.AddToMasterEmailExploitList(new EELContract { SenderMachineName = "slave.invalid", NewUpdateDate = exploits, EmailExploitList = new List<EmailExploitListItem>() }));
+            _slave.Client.InitializeEmailExploitListDownload();
+            Assert.Equal(exploits.ToString("s"), _slave.Call(c => c.GetModuleTimestamp(Module.EmailExploitList)).ToString("s"));
         }
 
         [Fact]

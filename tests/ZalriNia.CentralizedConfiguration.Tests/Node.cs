@@ -49,6 +49,11 @@ namespace ZalriNia.CentralizedConfiguration.Tests
         {
             new SynchronizedConfiguration().InitializeGlobalWhitelistDownload();
         }
+
+        public void InitializeEmailExploitListDownload()
+        {
+            new SynchronizedConfiguration().InitializeEmailExploitListDownload();
+        }
     }
 
     // One server: a service host (ML.Svc) with its shipped configs, its settings file and data in a folder of its own,

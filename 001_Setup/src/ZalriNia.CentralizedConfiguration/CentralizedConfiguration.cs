@@ -701,7 +701,7 @@ namespace ZalriNia.CentralizedConfiguration
                             _log.Info("Global Blacklist is up-to-date...no need for synch'ing");
                         }
 
-                        if (CHelper.GetCurrentTimeStamp(Module.AutoWhitelist).Year - DateTime.Today.DayOfYear >= 1)
+                        if ((DateTime.Today - CHelper.GetCurrentTimeStamp(Module.AutoWhitelist).Date).Days >= 1)
                         {
                             _log.Info("Sending local auto whitelist to master server...");
                             syncConfig.SendAutoWhitelistToMaster();
