@@ -338,7 +338,8 @@ namespace IxraRel
                     #region override defaults
                     foreach (SettingsProperty setting in existingConfigurations.Properties)
                     {
-                        IxraRel.Properties.Settings.Default[setting.Name] = existingConfigurations[setting.Name];
+                        if (Convert.ToString(IxraRel.Properties.Settings.Default[setting.Name]) == Convert.ToString(setting.DefaultValue))
+                            IxraRel.Properties.Settings.Default[setting.Name] = existingConfigurations[setting.Name];
                     }
                     IxraRel.Properties.Settings.Default.CallUpgrade = false;
                     IxraRel.Properties.Settings.Default.Save();
