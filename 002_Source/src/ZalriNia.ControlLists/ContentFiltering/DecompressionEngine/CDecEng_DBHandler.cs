@@ -317,7 +317,7 @@ namespace ZalriNia.ControlLists.ContentFiltering.DecompressionEngine
                     {
                         repDEEx.Delete(ex);
                        
-                        if (++i % 10 == 0 || i == deExclusions.Count)
+                        if (++i % 10 == 0)
                         {
                             _deDal.Commit();
                         }
